@@ -206,7 +206,7 @@ internal sealed class CleanupService(PackageManager nv) {
             } else if (key == Resources.Messages.Xo()) {
                 var form = (MainForm)Program.Window;
                 // WebView2 belongs to the UI thread; Invoke returns the task so it can be awaited.
-                await form.Invoke(() => form.ClearBrowsingDataAsync());
+                await (Task)form.Invoke(() => form.ClearBrowsingDataAsync());
             } else {
                 // These processes are stopped before the delete so they aren't holding files open;
                 // which set is stopped depends on the key.

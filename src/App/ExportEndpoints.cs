@@ -33,7 +33,7 @@ namespace App
         private T OnUiThread<T>(Func<T> action)
         {
             if (Owner != null && !Owner.IsDisposed)
-                return Owner.Invoke(action);
+                return (T)Owner.Invoke(action);
             return action();
         }
     }

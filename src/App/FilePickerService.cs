@@ -48,7 +48,7 @@ internal sealed class FilePickerService
             var title = (string?)body?["title"] ?? Localizer.Pick(Resources.Messages.tC(), Resources.Messages.tc());
             // The dialog must run on the form's UI thread. The request thread waits here until the
             // user closes it.
-            var paths = Owner.Invoke(() =>
+            var paths = (string[]?)Owner.Invoke(() =>
             {
                 // FilterIndex 1 selects the first filter entry, which is the combined entry
                 // whenever any group is valid.

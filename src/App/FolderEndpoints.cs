@@ -67,7 +67,7 @@ internal sealed class FolderEndpoints
 
     /// <summary>Run on the UI thread. Invokes the Owner form if available and not disposed.</summary>
     T Ui<T>(Func<T> f)
-        => Owner is not null && !Owner.IsDisposed ? Owner.Invoke(f) : f();
+        => Owner is not null && !Owner.IsDisposed ? (T)Owner.Invoke(f) : f();
 
     /// <summary>Lets the user choose a folder (starting at the previous one) and returns an ID for it.</summary>
     IResult Pick()
@@ -103,7 +103,6 @@ internal sealed class FolderEndpoints
                 using var dlg = new FolderBrowserDialog
                 {
                     Description = Localizer.Pick(Messages.XG(), Messages.Xg()),
-                    UseDescriptionForTitle = true,
                     SelectedPath = start,
                     ShowNewFolderButton = true,
                 };

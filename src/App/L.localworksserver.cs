@@ -99,7 +99,7 @@ namespace App
             // With no live form, the dialog runs on the calling thread without an owner.
             if (Owner == null || Owner.IsDisposed) return func();
             // Invoke blocks the request thread until the dialog closes.
-            return Owner.Invoke(func);
+            return (T)Owner.Invoke(func);
         }
         private static string Name(string name)
         {

@@ -457,7 +457,7 @@ internal sealed class LibraryServer
     /// </summary>
     private T OnUiThread<T>(Func<T> func)
     {
-        if (Owner != null && !Owner.IsDisposed) return Owner.Invoke(func);
+        if (Owner != null && !Owner.IsDisposed) return (T)Owner.Invoke(func);
         return func();
     }
 
@@ -739,7 +739,6 @@ internal sealed class LibraryServer
         using var dlg = new System.Windows.Forms.FolderBrowserDialog
         {
             Description = Localizer.Pick(Msg.Gc(), Msg.GD()),
-            UseDescriptionForTitle = true,
             SelectedPath = UserDir,
         };
         return dlg.ShowDialog(Owner) == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;

@@ -79,8 +79,8 @@ internal static class Program
         var form = new MainForm(url, false, hub, settings); Window = form; catalog.Owner = form; opcUa.Owner = form; dbPerf.Owner = form; outputs.Owner = form; exports.Owner = form; tsdb.Owner = form; pg.Owner = form; mssql.Owner = form; Exports.Owner = form; CadPick.Owner = form;
         // Invoke blocks the calling thread until the user answers. No is the default button, and a
         // disposed form always means false.
-        hub.ConfirmWrite = text => !form.IsDisposed && form.Invoke(() => MessageBox.Show(form, text, Localizer.Pick(Resources.Messages.wT(), Resources.Messages.wt()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
-        hub.ConfirmCertificate = text => !form.IsDisposed && form.Invoke(() => MessageBox.Show(form, text, Localizer.Pick(Resources.Messages.wU(), Resources.Messages.wu()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
+        hub.ConfirmWrite = text => !form.IsDisposed && (bool)form.Invoke(() => MessageBox.Show(form, text, Localizer.Pick(Resources.Messages.wT(), Resources.Messages.wt()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
+        hub.ConfirmCertificate = text => !form.IsDisposed && (bool)form.Invoke(() => MessageBox.Show(form, text, Localizer.Pick(Resources.Messages.wU(), Resources.Messages.wu()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
         Application.Run(form);
         // Runs after the window closes. The server gets a 2-second stop timeout, and errors are
         // ignored so the disposals below still run.

@@ -91,7 +91,7 @@ internal sealed class SaveFileEndpoints
 
     /// <summary>Run on the UI thread. Invokes the Owner form if available and not disposed.</summary>
     T Ui<T>(Func<T> f)
-        => Owner is not null && !Owner.IsDisposed ? Owner.Invoke(f) : f();
+        => Owner is not null && !Owner.IsDisposed ? (T)Owner.Invoke(f) : f();
 
     /// <summary>
     /// Maps kind to extension and type. An unknown kind is rejected before any dialog opens.

@@ -444,7 +444,7 @@ internal sealed class UrcapService {
 
     private T OnUiThread<T>(Func<T> action) {
         if (Owner != null && !Owner.IsDisposed) {
-            return Owner.Invoke(action);
+            return (T)Owner.Invoke(action);
         }
         return action();
     }
