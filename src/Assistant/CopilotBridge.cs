@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using App.Licensing;
+using Buffers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -86,7 +86,7 @@ sealed class CopilotBridge
 
             // Checked before logging or starting a CLI. The denied reply has the same shape as a
             // failure, with an empty call list.
-            if (LicenseManager.Current?.IsFeatureAvailable(Res.t()) != true)
+            if (LicenseManager.Current?.IsFeatureAllowed(Res.t()) != true)
             {
                 var denied = new JsonObject
                 {
@@ -984,7 +984,7 @@ sealed class CopilotBridge
             var name = (string)request[Res.Dc()]?[Res.Bu()];
             var args = request[Res.Dc()]?[Res.Bv()]?.DeepClone() ?? new JsonObject();
             // The license is checked again for every tool call, not only for the AI command.
-            if (LicenseManager.Current?.IsFeatureAvailable(Res.t()) != true)
+            if (LicenseManager.Current?.IsFeatureAllowed(Res.t()) != true)
             {
                 result = ToolText(Localizer.A(Res.sF(), Res.sf()), true);
             }
