@@ -252,7 +252,7 @@ internal sealed class RobotContactMonitor : IDisposable
         var ti = input.TryGetValue(Resources.Messages.JS(), out var tiv) ? (double[])tiv! : new double[6];
         var interval = AxisAngleToMatrix(te[3], te[4], te[5]);
         var invRotation = AxisAngleToMatrix(ti[3], ti[4], ti[5]);
-        var rel = MulTransposed(interval, invRotation);
+        var rel = MulTransposed3(interval, invRotation);
         var posRel = Mul(rel, new[] { ti[0], ti[1], ti[2] });
         return (rel, new[] { te[0] - posRel[0], te[1] - posRel[1], te[2] - posRel[2] });
     }

@@ -22,6 +22,15 @@ internal static class Messages
     public static string GF() => "http://" + om() + ":";
     public static string Gf() => "/?" + ji() + "=";
     public static string om() => "127.0.0.1";
+    // The controller's HTTP API address: scheme, then host ":" port, then the API's root path.
+    public static string ma() => "http://";
+    public static string JB() => ":";
+    public static string mB() => "/" + nameof(mB);
+    // The media type of the JSON bodies the code sends and answers with; HTTP parses it.
+    public static string bZ() => "application/json";
+    // Formats the runtime knows that keep the value: a Guid's 32 digits, a double that parses back the same.
+    public static string Ci() => "N";
+    public static string xW() => "R";
 
     public static string BF() => nameof(BF);
     public static string BH() => nameof(BH);
@@ -76,7 +85,6 @@ internal static class Messages
     public static string Cf() => nameof(Cf);
     public static string Cg() => nameof(Cg);
     public static string Ch() => nameof(Ch);
-    public static string Ci() => nameof(Ci);
     public static string Cj() => nameof(Cj);
     public static string Cl() => nameof(Cl);
     public static string Cm() => nameof(Cm);
@@ -296,7 +304,6 @@ internal static class Messages
     public static string IP() => nameof(IP);
     public static string IT() => nameof(IT);
     public static string Iv() => nameof(Iv);
-    public static string JB() => nameof(JB);
     public static string JC() => nameof(JC);
     public static string JE() => nameof(JE);
     public static string JL() => nameof(JL);
@@ -897,7 +904,6 @@ internal static class Messages
     public static string bV() => nameof(bV);
     public static string bX() => nameof(bX);
     public static string bY() => nameof(bY);
-    public static string bZ() => nameof(bZ);
     public static string ba() => nameof(ba);
     public static string bb() => nameof(bb);
     public static string bd() => nameof(bd);
@@ -1325,7 +1331,6 @@ internal static class Messages
     public static string lx() => nameof(lx);
     public static string ly() => nameof(ly);
     public static string lz() => nameof(lz);
-    public static string mB() => nameof(mB);
     public static string mC() => nameof(mC);
     public static string mD() => nameof(mD);
     public static string mE() => nameof(mE);
@@ -1350,7 +1355,6 @@ internal static class Messages
     public static string mX() => nameof(mX);
     public static string mY() => nameof(mY);
     public static string mZ() => nameof(mZ);
-    public static string ma() => nameof(ma);
     public static string mb() => nameof(mb);
     public static string mc() => nameof(mc);
     public static string md() => nameof(md);
@@ -1642,7 +1646,6 @@ internal static class Messages
     public static string xG() => nameof(xG);
     public static string xJ() => nameof(xJ);
     public static string xK() => nameof(xK);
-    public static string xW() => nameof(xW);
     public static string xX() => nameof(xX);
     public static string xY() => nameof(xY);
     public static string xZ() => nameof(xZ);
