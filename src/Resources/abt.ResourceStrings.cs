@@ -1,8 +1,16 @@
-// The assistant's hidden string table: each member stands for a text and returns its own name.
+// The assistant's hidden string table: each member stands for a text and returns its own name, but for the
+// first few, which share the program table's texts.
 namespace abt;
 
 internal static class ResourceStrings
 {
+    // The same names as in the program's table hold the same texts there.
+    public static string aF() => Resources.Messages.aF();
+    public static string v() => Resources.Messages.v();
+    public static string JB() => Resources.Messages.JB();
+    public static string bZ() => Resources.Messages.bZ();
+    public static string Ci() => Resources.Messages.Ci();
+
     public static string BA() => nameof(BA);
     public static string BB() => nameof(BB);
     public static string BC() => nameof(BC);
@@ -55,11 +63,9 @@ internal static class ResourceStrings
     public static string Bx() => nameof(Bx);
     public static string By() => nameof(By);
     public static string Bz() => nameof(Bz);
-    public static string Ci() => nameof(Ci);
     public static string Dc() => nameof(Dc);
     public static string FF() => nameof(FF);
     public static string Fe() => nameof(Fe);
-    public static string JB() => nameof(JB);
     public static string NO() => nameof(NO);
     public static string Pi() => nameof(Pi);
     public static string SP() => nameof(SP);
@@ -95,7 +101,6 @@ internal static class ResourceStrings
     public static string aC() => nameof(aC);
     public static string aD() => nameof(aD);
     public static string aE() => nameof(aE);
-    public static string aF() => nameof(aF);
     public static string aG() => nameof(aG);
     public static string aH() => nameof(aH);
     public static string aI() => nameof(aI);
@@ -166,7 +171,6 @@ internal static class ResourceStrings
     public static string bV() => nameof(bV);
     public static string bW() => nameof(bW);
     public static string bX() => nameof(bX);
-    public static string bZ() => nameof(bZ);
     public static string ba() => nameof(ba);
     public static string bb() => nameof(bb);
     public static string bc() => nameof(bc);
@@ -221,7 +225,6 @@ internal static class ResourceStrings
     public static string sm() => nameof(sm);
     public static string t() => nameof(t);
     public static string u() => nameof(u);
-    public static string v() => nameof(v);
     public static string w() => nameof(w);
     public static string x() => nameof(x);
     public static string y() => nameof(y);
