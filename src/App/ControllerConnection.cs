@@ -90,13 +90,13 @@ sealed class ControllerConnection : IDisposable
             // name, in request order.
             var types = Encoding.ASCII.GetString(response.body, 1, response.body.Length - 1).Split(',');
 
-            // Drop outputs that don't match the types controller returned.
+            // Drop outputs the controller answered as not found.
             var accepted = new List<string>();
             // Bounded by both lists, so a reply with more or fewer types than names never indexes
             // past either one.
             for (int i = 0; i < types.Length && i < queue.Count; ++i)
             {
-                if (types[i] is "DOUBLE" or "VECTOR6D")
+                if (types[i] is "NOT_FOUND")
                 {
                     accepted.Add(queue[i]);
                 }

@@ -1010,11 +1010,11 @@ internal sealed class RobotSession : IDisposable
                     }
                     _guide = new ServoSession(Id, Host, RtdePort, SecondaryPort, _send);
                     // The target is set before Start, so the session begins with it.
-                    _guide.A(target, hold, speed);
+                    _guide.UpdateTarget(target, hold, speed);
                     _guide.Start();
                     return;
                 }
-                _guide.A(target, hold, speed);
+                _guide.UpdateTarget(target, hold, speed);
             }
         }
         // The old session is disposed off the lock, as in SetForceConfig.
