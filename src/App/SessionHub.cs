@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using Assistant;
 
 namespace App;
 
@@ -213,7 +214,7 @@ internal sealed class SessionHub : IDisposable
         else if (t == Resources.Messages.Vf())              // OPC UA: connect
         {
             if (Notify(Resources.Messages.rB(), req)) return;
-            var opts = new OpcUaClient.ConnectionOptions(
+            var opts = new OpcUaClient.ConnectionSettings(
                 (string)m[Resources.Messages.GY()],
                 (string)m[Resources.Messages.VN()] ?? Resources.Messages.EO(),
                 (string)m[Resources.Messages.Bm()],
@@ -246,8 +247,8 @@ internal sealed class SessionHub : IDisposable
                     // Removal happens only for this request type with a non-empty thumbprint. Both
                     // request types then report the current certificate list.
                     if (t == Resources.Messages.VJ() && !string.IsNullOrEmpty(thumb))
-                        await _opc.RemoveCertificateAsync(thumb);
-                    msg[Resources.Messages.wF()] = await _opc.ListCertificatesAsync();
+                        await _opc.RemoveTrustedCertificateAsync(thumb);
+                    msg[Resources.Messages.wF()] = await _opc.ListTrustedCertificatesAsync();
                     msg[Resources.Messages.aBC()] = !string.IsNullOrWhiteSpace(user) && CredentialStore.Exists(ep, user);
                 }
                 catch (Exception zz)
@@ -267,7 +268,7 @@ internal sealed class SessionHub : IDisposable
         {
             _ = Task.Run(async () =>
             {
-                await _opc.ResetStateAsync();
+                await _opc.ResetConnectionAsync();
                 Reply(req, true, Localizer.Pick(Resources.Messages.Nk(), Resources.Messages.NL()));
             });
         }
@@ -287,7 +288,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.VL())              // OPC UA: signal maps and watched nodes
         {
-            List<OpcUaClient.SignalMap> maps = new();
+            List<OpcUaClient.SignalMapping> maps = new();
             foreach (var item in m[Resources.Messages.VQ()]?.AsArray() ?? new JsonArray())
             {
                 var node = (string)item?[Resources.Messages.Vq()];
@@ -297,7 +298,7 @@ internal sealed class SessionHub : IDisposable
                 var signal = (string)item?[Resources.Messages.VS()];
                 // Entries lacking a node, session id or signal are dropped without any reply.
                 if (!string.IsNullOrEmpty(node) && !string.IsNullOrEmpty(sessionId) && !string.IsNullOrEmpty(signal))
-                    maps.Add(new OpcUaClient.SignalMap(node, idType, sessionId, signal, (bool?)item[Resources.Messages.Vs()] ?? false));
+                    maps.Add(new OpcUaClient.SignalMapping(node, idType, sessionId, signal, (bool?)item[Resources.Messages.Vs()] ?? false));
             }
             var vars = m[Resources.Messages.VT()]?.AsArray() ?? new JsonArray();
             IEnumerable<string> watched = vars.Select(x => (string)x).Where(x => !string.IsNullOrEmpty(x));
@@ -317,7 +318,7 @@ internal sealed class SessionHub : IDisposable
             _ = Task.Run(async () =>
             {
                 string err;
-                try { err = await _opc.WriteNodeAsync(node, value, type); } catch (Exception z) { err = z.Message; }
+                try { err = await _opc.WriteNodeValueAsync(node, value, type); } catch (Exception z) { err = z.Message; }
                 Reply(req, err == null, err ?? Resources.Messages.yH());
             });
         }
@@ -703,7 +704,7 @@ internal sealed class SessionHub : IDisposable
     private void OnSignalsChanged(RobotSession session, List<string> changed)
     {
         RunLinks(session, changed);
-        _opc.NotifyChanged(session.Id, changed);
+        _opc.WriteChangedSignals(session.Id, changed);
     }
 
     // Copy linked source signals to their destinations; with no source, every link is re-applied.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using App;
 using Opc.Ua;
 using Opc.Ua.Client;
 
@@ -136,7 +137,7 @@ internal sealed partial class OpcUaClient : IDisposable
         foreach (var map in maps)
         {
             var robot = _sessionOf(map.RobotId);
-            double? level = robot?.Online == true ? robot.ReadSignal(map.Signal) : null;
+            double? level = robot?.Online == true ? robot.GetSignal(map.Signal) : null;
             if (!level.HasValue) continue;
             object? current;
             lock (_lock) _values.TryGetValue(map.NodeId, out current);

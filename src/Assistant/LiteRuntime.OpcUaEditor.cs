@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using App;
 using Opc.Ua;
 using Opc.Ua.Client;
 
@@ -142,16 +143,16 @@ internal sealed partial class OpcUaClient : IDisposable
             if (map.Signal.StartsWith(ResourceStrings.IndexedSignalPrefix())
                 && int.TryParse(map.Signal.AsSpan(4), out var index))
             {
-                var current = robot.ReadSignal(map.Signal);
+                var current = robot.GetSignal(map.Signal);
                 // The output is sent only when the robot's current reading is unknown or differs,
                 // so an unchanged state is not resent on every pass.
-                if (!current.HasValue || (current.Value != 0) != on) robot.SetOutput(index, on);
+                if (!current.HasValue || (current.Value != 0) != on) robot.WriteRegister(index, on);
             }
             else if (map.Signal.StartsWith(ResourceStrings.SignalPrefix1())
                      || map.Signal.StartsWith(ResourceStrings.SignalPrefix2())
                      || map.Signal.StartsWith(ResourceStrings.SignalPrefix3()))
             {
-                robot.SetSignal(map.Signal, on);
+                robot.SetInputValue(map.Signal, on);
             }
         }
     }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using App;
 using Opc.Ua;
 using Opc.Ua.Configuration;
 
@@ -13,7 +14,7 @@ internal sealed partial class OpcUaClient : IDisposable
 {
     private async Task<ApplicationConfiguration> BuildConfigAsync()
     {
-        var pki = Path.Combine(AppPaths.DataDir, "editor-pki");
+        var pki = Path.Combine(Program.DataDir, "editor-pki");
         // Creates each store directory so the stores exist before validation.
         string P(string s) { var d = Path.Combine(pki, s); Directory.CreateDirectory(d); return d; }
         var cfg = new ApplicationConfiguration

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using App;
 using Opc.Ua;
 using Opc.Ua.Client;
 
@@ -82,7 +83,7 @@ internal sealed partial class OpcUaClient : IDisposable
                     // same endpoint and user, then the vault.
                     var pw = !String.IsNullOrEmpty(settings.Password) ? settings.Password
                         : _pwKey == key && _pw != null ? _pw
-                        : CredentialVault.Get(_endpoint, user);
+                        : CredentialStore.Retrieve(_endpoint, user);
                     if (String.IsNullOrEmpty(pw))
                     { SetState("error_connect", Localizer.Pick($"Пароль для {user} не введён", $"{user} uchun parol kiritilmadi")); return; }
                     cred = (key, pw);
@@ -90,8 +91,8 @@ internal sealed partial class OpcUaClient : IDisposable
                     // stored password is removed.
                     if (!String.IsNullOrEmpty(settings.Password))
                     {
-                        if (settings.Remember) CredentialVault.Set(_endpoint, user, settings.Password);
-                        else CredentialVault.Forget(_endpoint, user);
+                        if (settings.Remember) CredentialStore.Store(_endpoint, user, settings.Password);
+                        else CredentialStore.Remove(_endpoint, user);
                     }
                     identity = new UserIdentity(user, System.Text.Encoding.UTF8.GetBytes(pw));
                 }
