@@ -21,8 +21,8 @@ internal static class ResourceStrings
     public static string DefaultSecurity() => nameof(DefaultSecurity);
     public static string DetailClose() => nameof(DetailClose);
     public static string DetailOpen() => nameof(DetailOpen);
-    public static string DirectionInput() => nameof(DirectionInput);
-    public static string DirectionOutput() => nameof(DirectionOutput);
+    public static string DirectionInput() => Resources.Messages.he();
+    public static string DirectionOutput() => Resources.Messages.VR();
     public static string EndpointKey() => nameof(EndpointKey);
     public static string EndpointScheme() => nameof(EndpointScheme);
     public static string ExpiresKey() => nameof(ExpiresKey);
@@ -36,7 +36,7 @@ internal static class ResourceStrings
     public static string ListSeparator() => nameof(ListSeparator);
     public static string LoginRejected() => nameof(LoginRejected);
     public static string LoginRejectedEn() => nameof(LoginRejectedEn);
-    public static string MessageKey() => nameof(MessageKey);
+    public static string MessageKey() => Resources.Messages.cT();
     public static string ModeNone() => nameof(ModeNone);
     public static string ModeNoneEn() => nameof(ModeNoneEn);
     public static string ModeSign() => nameof(ModeSign);
@@ -50,9 +50,9 @@ internal static class ResourceStrings
     public static string NoMatchingEndpointEnd() => nameof(NoMatchingEndpointEnd);
     public static string NoServerCertificate() => nameof(NoServerCertificate);
     public static string NoServerCertificateEn() => nameof(NoServerCertificateEn);
-    public static string NodeIdKey() => nameof(NodeIdKey);
+    public static string NodeIdKey() => Resources.Messages.Vq();
     public static string NoteSeparator() => nameof(NoteSeparator);
-    public static string OkKey() => nameof(OkKey);
+    public static string OkKey() => Resources.Messages.BT();
     public static string PathKey() => nameof(PathKey);
     public static string PathSeparator() => nameof(PathSeparator);
     public static string PollFailed() => nameof(PollFailed);
@@ -78,13 +78,13 @@ internal static class ResourceStrings
     public static string StateKey() => nameof(StateKey);
     public static string StatusMessageType() => nameof(StatusMessageType);
     public static string SubjectKey() => nameof(SubjectKey);
-    public static string ThumbprintKey() => nameof(ThumbprintKey);
+    public static string ThumbprintKey() => Resources.Messages.Vo();
     public static string TrueText() => nameof(TrueText);
     public static string TrueVariant1() => nameof(TrueVariant1);
     public static string TrueVariant2() => nameof(TrueVariant2);
     public static string TrueVariant3() => nameof(TrueVariant3);
     public static string TruncatedKey() => nameof(TruncatedKey);
-    public static string TypeKey() => nameof(TypeKey);
+    public static string TypeKey() => Resources.Messages.ab();
     public static string UnencryptedFallbackNote() => nameof(UnencryptedFallbackNote);
     public static string UnencryptedFallbackNoteEn() => nameof(UnencryptedFallbackNoteEn);
     public static string UnencryptedLabel() => nameof(UnencryptedLabel);
