@@ -176,7 +176,7 @@ internal sealed class CameraServer : IDisposable
         }
         try
         {
-            web.Dispose();
+            ((IDisposable)web).Dispose();
         }
         catch
         {

@@ -243,7 +243,7 @@ namespace App
                 web.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
                 web.CoreWebView2.NavigationStarting += OnNavigationStarting;
                 web.CoreWebView2.Navigate(_url);
-                ApplyZoom(_settings.Zoom);
+                ApplyZoom(AppSettings.ClampZoom(_settings.UiZoom));
             }
             catch
             {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using App;
 using Buffers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -17,8 +18,8 @@ namespace Assistant;
 /// </summary>
 sealed class CopilotBridge
 {
-    readonly AiBridge _hub;
-    readonly Harness _cli;
+    readonly SessionHub _hub;
+    readonly ToolHost _cli;
     readonly ConcurrentDictionary<string, Process> _running = new();
     readonly ConcurrentDictionary<string, string> _codexThreads = new(); // panel session -> codex thread id.
     readonly ConcurrentDictionary<string, TaskCompletionSource<JsonNode>> _pendingCalls = new();
@@ -45,14 +46,14 @@ sealed class CopilotBridge
     // Status for the panel, cached for 30 seconds.
     JsonObject _status;
     DateTime _statusAt;
-    readonly string _workDir = Path.Combine(AppPaths.DataDir, Res.t());
+    readonly string _workDir = Path.Combine(Program.DataDir, Res.t());
     static readonly object _logLock = new();
 
-    public CopilotBridge(AiBridge hub)
+    public CopilotBridge(SessionHub hub)
     {
         _hub = hub;
         // The harness can clear the status cache through this callback.
-        _cli = new Harness(() => _status = null);
+        _cli = new ToolHost(() => _status = null);
         _hub.OnAiMessage = HandleHubMessage;
         Directory.CreateDirectory(_workDir);
     }
@@ -68,10 +69,10 @@ sealed class CopilotBridge
             return Results.Text(s.ToJsonString(), Res.bZ());
         });
 
-        _cli.A(app);
+        _cli.MapRoutes(app);
 
         // The AI command: message + session + CLI choice.
-        app.MapPost(Res.u(), async ([ContextBinding] HttpContext ctx) =>
+        app.MapPost(Res.u(), async ([ParameterMarker] HttpContext ctx) =>
         {
             var req = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
             // Any value other than the two checked below falls through to Claude.
@@ -90,7 +91,7 @@ sealed class CopilotBridge
             {
                 var denied = new JsonObject
                 {
-                    [Res.BT()] = false, [Res.FF()] = Res.t(), [Res.aw()] = Localizer.A(Res.Sr(), Res.SS()), [Res.BD()] = new JsonArray()
+                    [Res.BT()] = false, [Res.FF()] = Res.t(), [Res.aw()] = Localizer.Pick(Res.Sr(), Res.SS()), [Res.BD()] = new JsonArray()
                 };
                 return Results.Text(denied.ToJsonString(), Res.bZ());
             }
@@ -118,7 +119,7 @@ sealed class CopilotBridge
         });
 
         // The panel aborts an in-flight CLI child of one session with this one.
-        app.MapPost(Res.V(), async ([ContextBinding] HttpContext ctx) =>
+        app.MapPost(Res.V(), async ([ParameterMarker] HttpContext ctx) =>
         {
             var sid = (string)(await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject)?[Res.SP()];
             // Removing the entry before the kill is what makes RunCli report code -2 rather than a
@@ -151,13 +152,13 @@ sealed class CopilotBridge
         await Task.WhenAll(claude, codex, copilot);
 
         var status = new JsonObject { [Res.z()] = claude.Result, [Res.ar()] = codex.Result };
-        var copilotState = Harness.A(copilot.Result);
+        var copilotState = ToolHost.ExtractVersion(copilot.Result);
         status[Res.BF()] = copilotState != null ? copilotState + Res.sM() : null;
         status[Res.bT()] = _tools.Count;
         status[Res.sm()] = Res.v();
         _status = status;
         // Stored on the cached object, so cached replies carry the token too.
-        _status[Res.sN()] = McpServer.McpToken;
+        _status[Res.sN()] = AccessGuard.McpToken;
         _statusAt = DateTime.Now;
         return _status;
     }
@@ -192,7 +193,7 @@ sealed class CopilotBridge
         var raw = RunCli(Res.z(), arguments, input, 300000, out var stderr, out var exitCode, sid);
         if (exitCode == -2)
         {
-            return Failure(Localizer.A(Res.aA(), Res.aa()));
+            return Failure(Localizer.Pick(Res.aA(), Res.aa()));
         }
 
         // A non-zero exit that still printed output is parsed as a normal answer.
@@ -210,7 +211,7 @@ sealed class CopilotBridge
             {
                 if (((bool?)o[Res.ac()]).GetValueOrDefault())
                 {
-                    return Failure(Res.aD() + Truncate((string)o[Res.aC()] ?? (string)o[Res.ad()] ?? Localizer.A(Res.aE(), Res.ae()), 400));
+                    return Failure(Res.aD() + Truncate((string)o[Res.aC()] ?? (string)o[Res.ad()] ?? Localizer.Pick(Res.aE(), Res.ae()), 400));
                 }
 
                 answer = (string)o[Res.aC()] ?? Res.aF();
@@ -243,14 +244,14 @@ sealed class CopilotBridge
         {
             var de = Res.aK() + prompt.Length.ToString(Res.ak()) + Res.aL() + CodexMaxChars.ToString(Res.ak()) + Res.al();
             var en = Res.aM() + prompt.Length.ToString(Res.ak()) + Res.am() + CodexMaxChars.ToString(Res.ak()) + Res.aN();
-            return Failure(Localizer.A(de, en));
+            return Failure(Localizer.Pick(de, en));
         }
 
         _codexThreads.TryGetValue(sid, out var thread);
         // A first message is never refused: it starts a new thread instead of resuming.
         if (!first && _codexResumeBroken)
         {
-            return Failure(Res.an() + Localizer.A(Res.aO(), Res.ao()));
+            return Failure(Res.an() + Localizer.Pick(Res.aO(), Res.ao()));
         }
 
         var files = SaveAttachments(sid, atts);
@@ -286,7 +287,7 @@ sealed class CopilotBridge
 
         if (exitCode == -2)
         {
-            return Failure(Localizer.A(Res.aA(), Res.aa()));
+            return Failure(Localizer.Pick(Res.aA(), Res.aa()));
         }
 
         string answer = null;
@@ -406,7 +407,7 @@ sealed class CopilotBridge
         var raw = RunCli(Res.BF(), arguments, prompt, 300000, out var stderr, out var exitCode, sid);
         if (exitCode == -2)
         {
-            failure = Failure(Localizer.A(Res.aA(), Res.aa()));
+            failure = Failure(Localizer.Pick(Res.aA(), Res.aa()));
             return null;
         }
 
@@ -668,7 +669,7 @@ sealed class CopilotBridge
             StandardErrorEncoding = new UTF8Encoding(false)
         };
         info.Environment[Res.BY()] = Res.By();
-        info.Environment[Res.BZ()] = Harness.a();
+        info.Environment[Res.BZ()] = ToolHost.BuildSearchPath();
 
         using var process = new Process { StartInfo = info };
         var outBuf = new StringBuilder();
@@ -747,8 +748,8 @@ sealed class CopilotBridge
             KillTree(process);
             code = aborted ? -2 : -1;
             err = aborted
-                ? Localizer.A(Res.aA(), Res.aa())
-                : Localizer.A(Res.Bz() + timeoutMs / 1000 + Res.bA(), Res.ba() + timeoutMs / 1000 + Res.bA());
+                ? Localizer.Pick(Res.aA(), Res.aa())
+                : Localizer.Pick(Res.Bz() + timeoutMs / 1000 + Res.bA(), Res.ba() + timeoutMs / 1000 + Res.bA());
             // On timeout or abort, whatever stdout was already collected is still returned.
             return outBuf.ToString();
         }
@@ -782,7 +783,7 @@ sealed class CopilotBridge
         var text = (stderr ?? Res.aF()).Trim();
         if (text.Contains(Res.bc()) || text.Contains(Res.bD()) || text.Contains(Res.bd()))
         {
-            return Localizer.A(label + Res.bE(), label + Res.be());
+            return Localizer.Pick(label + Res.bE(), label + Res.be());
         }
 
         var lower = text.ToLowerInvariant();
@@ -790,20 +791,20 @@ sealed class CopilotBridge
         var cli = label.StartsWith(Res.bF()) ? Res.z() : label.StartsWith(Res.bf()) ? Res.bg() : Res.bG();
         if (lower.Contains(Res.bH()) || lower.Contains(Res.bh()) || lower.Contains(Res.bI()))
         {
-            return Localizer.A(label + Res.bi() + cli + Res.bJ(), label + Res.bj() + cli + Res.bK());
+            return Localizer.Pick(label + Res.bi() + cli + Res.bJ(), label + Res.bj() + cli + Res.bK());
         }
 
         if (label.StartsWith(Res.bf()) && (lower.Contains(Res.bk()) || lower.Contains(Res.bL()) || lower.Contains(Res.bl())))
         {
-            return Localizer.A(label + Res.bM() + Truncate(text, 300), label + Res.bm() + Truncate(text, 300));
+            return Localizer.Pick(label + Res.bM() + Truncate(text, 300), label + Res.bm() + Truncate(text, 300));
         }
 
         if (lower.Contains(Res.bN()))
         {
-            return Localizer.A(label + Res.bn() + Truncate(text, 300), label + Res.bO() + Truncate(text, 300));
+            return Localizer.Pick(label + Res.bn() + Truncate(text, 300), label + Res.bO() + Truncate(text, 300));
         }
 
-        return Localizer.A(label + Res.bo() + code + Res.bP() + Truncate(text, 400),
+        return Localizer.Pick(label + Res.bo() + code + Res.bP() + Truncate(text, 400),
             label + Res.bp() + code + Res.bP() + Truncate(text, 400));
     }
 
@@ -838,7 +839,7 @@ sealed class CopilotBridge
             {
                 // Line breaks are replaced so each entry stays on one line. The lock serializes
                 // appends from concurrent requests.
-                File.AppendAllText(Path.Combine(AppPaths.DataDir, Res.bR()),
+                File.AppendAllText(Path.Combine(Program.DataDir, Res.bR()),
                     DateTime.Now.ToString(Res.br()) + line.Replace(Res.aS(), Res.X()).Replace(Res.BH(), Res.X()) + Environment.NewLine);
             }
         }
@@ -871,7 +872,7 @@ sealed class CopilotBridge
         }
     }
 
-    async Task HandleMcpRequest([ContextBinding] HttpContext ctx)
+    async Task HandleMcpRequest([ParameterMarker] HttpContext ctx)
     {
         JsonNode payload;
         try
@@ -948,7 +949,7 @@ sealed class CopilotBridge
             {
                 [Res.sa()] = (string)request[Res.Dc()]?[Res.sa()] ?? Res.sB(),
                 [Res.sb()] = new JsonObject { [Res.bT()] = new JsonObject { [Res.sC()] = false } },
-                [Res.sc()] = new JsonObject { [Res.Bu()] = Res.Sx(), [Res.eO()] = AppPaths.Version },
+                [Res.sc()] = new JsonObject { [Res.Bu()] = Res.Sx(), [Res.eO()] = Program.Version },
                 [Res.sD()] = Res.sd()
             };
         }
@@ -986,11 +987,11 @@ sealed class CopilotBridge
             // The license is checked again for every tool call, not only for the AI command.
             if (LicenseManager.Current?.IsFeatureAllowed(Res.t()) != true)
             {
-                result = ToolText(Localizer.A(Res.sF(), Res.sf()), true);
+                result = ToolText(Localizer.Pick(Res.sF(), Res.sf()), true);
             }
             else if (_hub.ClientCount == 0)
             {
-                result = ToolText(Localizer.A(Res.sG(), Res.sg()), true);
+                result = ToolText(Localizer.Pick(Res.sG(), Res.sg()), true);
             }
             else
             {
@@ -1001,7 +1002,7 @@ sealed class CopilotBridge
                 // Registered before the call is sent, so a result that comes back at once still
                 // finds its entry.
                 _pendingCalls[callId] = pending;
-                _hub.A(new JsonObject
+                _hub.Broadcast(new JsonObject
                 {
                     [Res.bS()] = Res.sh(), [Res.bU()] = callId, [Res.Bt()] = name, [Res.BV()] = args
                 });
@@ -1011,7 +1012,7 @@ sealed class CopilotBridge
                 _pendingCalls.TryRemove(callId, out _);
                 if (winner != pending.Task)
                 {
-                    result = ToolText(Localizer.A(Res.sI(), Res.si()), true);
+                    result = ToolText(Localizer.Pick(Res.sI(), Res.si()), true);
                 }
                 else
                 {
@@ -1030,7 +1031,7 @@ sealed class CopilotBridge
             {
                 [Res.sK()] = Res.sk(),
                 [Res.Fe()] = id,
-                [Res.aw()] = new JsonObject { [Res.Pi()] = -32601, [Res.aX()] = Localizer.A(Res.sL(), Res.sl()) + method }
+                [Res.aw()] = new JsonObject { [Res.Pi()] = -32601, [Res.aX()] = Localizer.Pick(Res.sL(), Res.sl()) + method }
             };
         }
 

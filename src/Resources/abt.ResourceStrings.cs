@@ -90,8 +90,8 @@ internal static class ResourceStrings
     public static string Sx() => nameof(Sx);
     public static string Sy() => nameof(Sy);
     public static string Sz() => nameof(Sz);
-    public static string U() => nameof(U);
-    public static string V() => nameof(V);
+    public static string U() => Resources.Messages.Route(nameof(U));
+    public static string V() => Resources.Messages.Route(nameof(V));
     public static string W() => nameof(W);
     public static string X() => nameof(X);
     public static string Y() => nameof(Y);
@@ -224,7 +224,7 @@ internal static class ResourceStrings
     public static string sl() => nameof(sl);
     public static string sm() => nameof(sm);
     public static string t() => nameof(t);
-    public static string u() => nameof(u);
+    public static string u() => Resources.Messages.Route(nameof(u));
     public static string w() => nameof(w);
     public static string x() => nameof(x);
     public static string y() => nameof(y);
