@@ -9,9 +9,9 @@ using M = Resources.Messages;
 namespace App.Tests;
 
 /// <summary>
-/// Starts the program as a user does (README's start command: App.dll under xvfb-run, with the data-folder and
-/// port flags) and signs in as its fallback window's browser does: a stand-in xdg-open on PATH records the token
-/// URL that the window opens, and the client follows it to get the session cookie.
+/// Starts the program as a user does (README's start command: the program's executable on an X display of its own, with the
+/// data-folder and port flags) and signs in as its fallback window's browser does: a stand-in xdg-open on PATH
+/// records the token URL that the window opens, and the client follows it to get the session cookie.
 /// </summary>
 public sealed class ProgramHost : IDisposable
 {
@@ -20,22 +20,29 @@ public sealed class ProgramHost : IDisposable
     public string BaseUrl => $"http://127.0.0.1:{Port}";
     public HttpClient Http { get; }
     public CookieContainer Cookies { get; } = new();
-    readonly Process _process;
-    readonly string _root;
+    readonly Process _process, _xvfb;
+    /// <summary>The X display the window is on (for xdotool).</summary>
+    public string Display { get; }
+    readonly string _root, _urlFile;
     public StringBuilder Output { get; } = new();
 
     public ProgramHost(IDictionary<string, string>? env = null, params string[] extraArgs)
     {
         _root = Directory.CreateTempSubdirectory("app-test-").FullName;
         DataDir = Path.Combine(_root, "data");
-        string bin = Path.Combine(_root, "bin"), urlFile = Path.Combine(_root, "opened.txt");
+        string bin = Path.Combine(_root, "bin"), urlFile = _urlFile = Path.Combine(_root, "opened.txt");
         Directory.CreateDirectory(bin);
         // The system browser stand-in: records what the program asks it to open.
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{urlFile}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
         Port = FreePort();
-        var psi = new ProcessStartInfo("xvfb-run", ["-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "App.dll"), M.gJ(), DataDir, M.gj(), Port.ToString(), .. extraArgs])
+        int display = Enumerable.Range(100 + Port % 500, 500).First(n => !File.Exists($"/tmp/.X{n}-lock"));
+        Display = ":" + display;
+        _xvfb = Process.Start(new ProcessStartInfo("Xvfb", [Display, "-screen", "0", "1280x1024x24", "-nolisten", "tcp"]))!;
+        while (!File.Exists($"/tmp/.X11-unix/X{display}") && !_xvfb.HasExited) Thread.Sleep(100);
+        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "App"), [M.gJ(), DataDir, M.gj(), Port.ToString(), .. extraArgs])
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        psi.Environment["DISPLAY"] = Display;
         psi.Environment["MONO_WINFORMS_XIM_STYLE"] = "disabled";
         psi.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.Environment["HOME"] = _root;
@@ -61,6 +68,9 @@ public sealed class ProgramHost : IDisposable
 
     public bool HasExited => _process.HasExited;
 
+    /// <summary>What the program asked the system browser / file manager to open, in order.</summary>
+    public string[] Opened() => File.ReadAllLines(_urlFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+
     static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -83,6 +93,7 @@ public sealed class ProgramHost : IDisposable
     public void Dispose()
     {
         try { _process.Kill(true); _process.WaitForExit(5000); } catch { }
+        try { _xvfb.Kill(); _xvfb.WaitForExit(5000); } catch { }
         Http.Dispose();
         try { Directory.Delete(_root, true); } catch { }
     }
