@@ -203,7 +203,8 @@ internal static class Messages
     public static string Dq() => nameof(Dq);
     public static string Dr() => nameof(Dr);
     public static string Ds() => nameof(Ds);
-    public static string Dt() => nameof(Dt);
+    // A regular expression (ExtractVersion's first match is the version): digits and dots, at least two parts.
+    public static string Dt() => @"\d+(\.\d+)+";
     public static string Du() => nameof(Du);
     public static string Dv() => nameof(Dv);
     public static string Dw() => nameof(Dw);
@@ -331,7 +332,8 @@ internal static class Messages
     public static string Hv() => nameof(Hv);
     public static string Hy() => nameof(Hy);
     public static string Hz() => nameof(Hz);
-    public static string IL() => nameof(IL);
+    // A date format the runtime knows that keeps the value (the job's start time in the status).
+    public static string IL() => "o";
     public static string IM() => nameof(IM);
     public static string IP() => nameof(IP);
     public static string IT() => nameof(IT);
@@ -945,7 +947,8 @@ internal static class Messages
     public static string cC() => nameof(cC);
     public static string cD() => nameof(cD);
     public static string cG() => nameof(cG);
-    public static string cH() => nameof(cH);
+    // BuildSearchPath joins its extra folders with this and splits the whole on ';': the same separator.
+    public static string cH() => ";";
     public static string cI() => nameof(cI);
     public static string cJ() => nameof(cJ);
     public static string cK() => nameof(cK);
@@ -1022,7 +1025,8 @@ internal static class Messages
     public static string dh() => nameof(dh);
     public static string di() => nameof(di);
     public static string dj() => nameof(dj);
-    public static string dk() => nameof(dk);
+    // A regular expression (ParseVersionParts reads each match as a number): a run of digits.
+    public static string dk() => @"\d+";
     public static string dm() => nameof(dm);
     public static string dn() => nameof(dn);
     public static string @do() => nameof(@do);

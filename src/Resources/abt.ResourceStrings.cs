@@ -79,7 +79,8 @@ internal static class ResourceStrings
     public static string SX() => nameof(SX);
     public static string SY() => nameof(SY);
     public static string SZ() => nameof(SZ);
-    public static string Sp() => nameof(Sp);
+    // A Guid format the runtime knows that keeps the value (the session id the AI command reformats).
+    public static string Sp() => "D";
     public static string Sq() => nameof(Sq);
     public static string Sr() => nameof(Sr);
     public static string Ss() => nameof(Ss);
