@@ -210,7 +210,7 @@ internal sealed partial class OpcUaClient : IDisposable
                         changed.Add(id);
                     }
                     if (values.Count > 0)
-                        _send(new JsonObject { ["type"] = "opcua_values", [ResourceStrings.ValuesKey()] = values });
+                        _send(new JsonObject { [Resources.Messages.bS()] = "opcua_values", [ResourceStrings.ValuesKey()] = values });
                     // Every 10th tick all inputs are reapplied. Other ticks apply only nodes whose
                     // value changed.
                     ApplyInputs(tick % 10 == 0 ? null : changed);
@@ -264,7 +264,7 @@ internal sealed partial class OpcUaClient : IDisposable
 
     public JsonObject BuildStatus() => new()
     {
-        ["type"] = ResourceStrings.StatusMessageType(),
+        [Resources.Messages.bS()] = ResourceStrings.StatusMessageType(),
         [ResourceStrings.StateKey()] = _state,
         [ResourceStrings.MessageKey()] = _msg,
         [ResourceStrings.EndpointKey()] = _endpoint,
@@ -274,7 +274,7 @@ internal sealed partial class OpcUaClient : IDisposable
     {
         _send(new JsonObject
         {
-            ["type"] = ResourceStrings.WarningMessageType(),
+            [Resources.Messages.bS()] = ResourceStrings.WarningMessageType(),
             [ResourceStrings.SourceKey()] = ResourceStrings.SourceName(),
             [ResourceStrings.MessageKey()] = ResourceStrings.WarningPrefix() + text,
         });
