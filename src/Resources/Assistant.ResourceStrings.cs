@@ -17,7 +17,8 @@ internal static class ResourceStrings
     public static string CertificateTimeInvalidEn() => nameof(CertificateTimeInvalidEn);
     public static string ConnectedPrefix() => nameof(ConnectedPrefix);
     public static string ConnectedPrefixEn() => nameof(ConnectedPrefixEn);
-    public static string DateFormat() => nameof(DateFormat);
+    // A date format the runtime knows that keeps the value: the bare name prints a garbled date.
+    public static string DateFormat() => "o";
     public static string DefaultSecurity() => nameof(DefaultSecurity);
     public static string DetailClose() => nameof(DetailClose);
     public static string DetailOpen() => nameof(DetailOpen);
@@ -29,7 +30,8 @@ internal static class ResourceStrings
     public static string FalseText() => nameof(FalseText);
     public static string HostNameMismatch() => nameof(HostNameMismatch);
     public static string HostNameMismatchEn() => nameof(HostNameMismatchEn);
-    public static string IndexedSignalPrefix() => nameof(IndexedSignalPrefix);
+    // The signal prefixes ApplyInputs tells apart as SessionHub does with the same members (index after 4 characters).
+    public static string IndexedSignalPrefix() => Resources.Messages.Fi();
     public static string InvalidNodeId() => nameof(InvalidNodeId);
     public static string InvalidNodeIdEn() => nameof(InvalidNodeIdEn);
     public static string ItemsKey() => nameof(ItemsKey);
@@ -68,9 +70,9 @@ internal static class ResourceStrings
     public static string ServerUnreachableEn() => nameof(ServerUnreachableEn);
     public static string SessionLost() => nameof(SessionLost);
     public static string SessionLostEn() => nameof(SessionLostEn);
-    public static string SignalPrefix1() => nameof(SignalPrefix1);
-    public static string SignalPrefix2() => nameof(SignalPrefix2);
-    public static string SignalPrefix3() => nameof(SignalPrefix3);
+    public static string SignalPrefix1() => Resources.Messages.FJ();
+    public static string SignalPrefix2() => Resources.Messages.Fj();
+    public static string SignalPrefix3() => Resources.Messages.FK();
     public static string SourceKey() => nameof(SourceKey);
     public static string SourceName() => nameof(SourceName);
     public static string StateConnecting() => nameof(StateConnecting);
