@@ -767,7 +767,8 @@ internal static class Messages
     public static string Xq() => nameof(Xq);
     public static string Xr() => nameof(Xr);
     public static string Xs() => nameof(Xs);
-    public static string Xt() => nameof(Xt);
+    // CleanupService takes the package name after this key prefix with Substring(4): the prefix is 4 characters.
+    public static string Xt() => nameof(Xt).PadRight(4, '_');
     public static string Xu() => nameof(Xu);
     public static string Xv() => nameof(Xv);
     public static string Xw() => nameof(Xw);
@@ -947,7 +948,8 @@ internal static class Messages
     public static string cG() => nameof(cG);
     public static string cH() => nameof(cH);
     public static string cI() => nameof(cI);
-    public static string cJ() => nameof(cJ);
+    // The picker's last filter entry: Windows Forms takes a filter as "text|pattern" pairs, so the entry carries its pattern.
+    public static string cJ() => nameof(cJ) + "|*";
     public static string cK() => nameof(cK);
     public static string cL() => nameof(cL);
     public static string cM() => nameof(cM);
@@ -971,7 +973,8 @@ internal static class Messages
     public static string cg() => nameof(cg);
     public static string ch() => nameof(ch);
     public static string ci() => nameof(ci);
-    public static string cj() => nameof(cj);
+    // The picker's last filter entry: Windows Forms takes a filter as "text|pattern" pairs, so the entry carries its pattern.
+    public static string cj() => nameof(cj) + "|*";
     public static string ck() => nameof(ck);
     public static string cl() => nameof(cl);
     public static string cm() => nameof(cm);
@@ -1040,7 +1043,8 @@ internal static class Messages
     public static string eA() => nameof(eA);
     public static string eB() => nameof(eB);
     public static string eC() => nameof(eC);
-    public static string eI() => nameof(eI);
+    // MediaJobService reads a progress line's text after this prefix with l[6..]: the prefix is 6 characters.
+    public static string eI() => nameof(eI).PadRight(6, '_');
     public static string eJ() => nameof(eJ);
     public static string eK() => nameof(eK);
     public static string eM() => nameof(eM);
