@@ -21,14 +21,14 @@ public sealed class ProgramHost : IDisposable
     public HttpClient Http { get; }
     public CookieContainer Cookies { get; } = new();
     readonly Process _process;
-    readonly string _root;
+    readonly string _root, _opened;
     public StringBuilder Output { get; } = new();
 
     public ProgramHost(IDictionary<string, string>? env = null, params string[] extraArgs)
     {
         _root = Directory.CreateTempSubdirectory("app-test-").FullName;
         DataDir = Path.Combine(_root, "data");
-        string bin = Path.Combine(_root, "bin"), urlFile = Path.Combine(_root, "opened.txt");
+        string bin = Path.Combine(_root, "bin"), urlFile = _opened = Path.Combine(_root, "opened.txt");
         Directory.CreateDirectory(bin);
         // The system browser stand-in: records what the program asks it to open.
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{urlFile}'\n");
@@ -60,6 +60,30 @@ public sealed class ProgramHost : IDisposable
     public string TokenUrl { get; }
 
     public bool HasExited => _process.HasExited;
+
+    /// <summary>Everything the program asked the system browser stand-in (xdg-open) to open, in order.</summary>
+    public string[] Opened => File.ReadAllLines(_opened);
+
+    /// <summary>Runs xdotool on the program's display, as a user at its keyboard (e.g. to answer a file dialog).</summary>
+    public void Xdotool(params string[] args)
+    {
+        // The display and auth file are those of the Xvfb that xvfb-run started for the program.
+        foreach (var dir in Directory.GetDirectories("/proc").Where(d => char.IsDigit(Path.GetFileName(d)[0])))
+            try
+            {
+                var stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                var cmd = File.ReadAllText(Path.Combine(dir, "cmdline")).Split('\0');
+                if (stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1] != _process.Id.ToString() || Path.GetFileName(cmd[0]) != "Xvfb") continue;
+                var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+                psi.Environment["DISPLAY"] = cmd[1];
+                psi.Environment["XAUTHORITY"] = cmd[Array.IndexOf(cmd, "-auth") + 1];
+                using var p = Process.Start(psi)!;
+                p.WaitForExit();
+                return;
+            }
+            catch (IOException) { }
+        throw new InvalidOperationException("The program's display was not found");
+    }
 
     static int FreePort()
     {
