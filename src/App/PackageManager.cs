@@ -49,6 +49,8 @@ internal sealed class PackageManager(AppSettings settings) : IDisposable
     /// <summary>Stops every running process of that program name, the services this manager started among them.</summary>
     public void StopService(string exe)
     {
+        // An empty name would match every process on Linux.
+        if (string.IsNullOrEmpty(exe)) return;
         foreach (var p in Process.GetProcessesByName(exe))
             using (p) try { p.Kill(true); p.WaitForExit(3000); } catch { }
     }

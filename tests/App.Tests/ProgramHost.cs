@@ -71,6 +71,15 @@ public sealed class ProgramHost : IDisposable
     /// <summary>What the program asked the system browser / file manager to open, in order.</summary>
     public string[] Opened() => File.ReadAllLines(_urlFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
 
+    /// <summary>Runs xdotool on the program's display, as a user at its keyboard (e.g. to answer a file dialog).</summary>
+    public void Xdotool(params string[] args)
+    {
+        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+        psi.Environment["DISPLAY"] = Display;
+        using var p = Process.Start(psi)!;
+        p.WaitForExit(30_000);
+    }
+
     static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

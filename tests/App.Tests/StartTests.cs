@@ -113,7 +113,7 @@ public class StartTests
     {
         using var host = new ProgramHost();
         // The window's button opens the page again.
-        Xdotool(host, "search", "--sync", "--onlyvisible", "--name", "^" + M.ez() + "$", "sleep", "1", "mousemove", "--window", "%1", "20", "10", "click", "1");
+        host.Xdotool("search", "--sync", "--onlyvisible", "--name", "^" + M.ez() + "$", "sleep", "1", "mousemove", "--window", "%1", "20", "10", "click", "1");
         await Wait(() => host.Opened().Length == 2);
         Assert.Equal(host.TokenUrl, host.Opened()[1]);
 
@@ -142,14 +142,6 @@ public class StartTests
         var written = JsonNode.Parse(File.ReadAllText(result))!;
         Assert.Equal(3, (int)written[M.aC()]!);
         Assert.Equal(M.ek(), (string?)written[M.en()]);
-    }
-
-    static void Xdotool(ProgramHost host, params string[] args)
-    {
-        var psi = new ProcessStartInfo("xdotool", args);
-        psi.Environment["DISPLAY"] = host.Display;
-        using var p = Process.Start(psi)!;
-        p.WaitForExit(30_000);
     }
 
     static async Task Wait(Func<bool> done, int ms = 60_000)
