@@ -73,11 +73,11 @@ internal sealed class LibraryServer
         app.MapGet(Msg.FU(), BrowseHandler);
         app.MapGet(Msg.Fu(), PartFileHandler);
         app.MapGet(Msg.FV(), ThumbHandler);
-        app.MapPost(Msg.FU(), SaveHandler);
+        app.MapPost(Msg.FU(), (Delegate)SaveHandler);
         app.MapPost(Msg.FV(), SaveThumbHandler);
-        app.MapPost(Msg.Fv(), UploadHandler);
+        app.MapPost(Msg.Fv(), (Delegate)UploadHandler);
         app.MapPost(Msg.FW(), ImportHandler);
-        app.MapPost(Msg.Fw(), ExportHandler);
+        app.MapPost(Msg.Fw(), (Delegate)ExportHandler);
         app.MapDelete(Msg.FU(), DeleteHandler);
         app.MapPost(Msg.FX(), OpenFolderHandler);
         app.MapPost(Msg.Fx(), FolderPickHandler);
