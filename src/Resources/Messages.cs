@@ -174,7 +174,8 @@ internal static class Messages
     public static string DJ() => nameof(DJ);
     public static string DK() => nameof(DK);
     public static string DL() => nameof(DL);
-    public static string DO() => nameof(DO);
+    // The extension separator: a file name and its extension are joined with it.
+    public static string DO() => ".";
     public static string DP() => nameof(DP);
     public static string DQ() => nameof(DQ);
     public static string DR() => nameof(DR);
@@ -212,26 +213,34 @@ internal static class Messages
     public static string Dz() => nameof(Dz);
     public static string EA() => nameof(EA);
     public static string EB() => nameof(EB);
-    public static string EC() => nameof(EC);
-    public static string ED() => nameof(ED);
-    public static string EE() => nameof(EE);
-    public static string EF() => nameof(EF);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string EC() => nameof(EC) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string ED() => nameof(ED) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string EE() => nameof(EE) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string EF() => nameof(EF) + "|*.*";
     public static string EG() => nameof(EG);
     public static string EH() => nameof(EH);
     public static string EI() => nameof(EI);
-    public static string EJ() => nameof(EJ);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string EJ() => nameof(EJ) + "|*.*";
     public static string EK() => nameof(EK);
     public static string EL() => nameof(EL);
     public static string EM() => nameof(EM);
     public static string EO() => nameof(EO);
-    public static string Ea() => nameof(Ea);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Ea() => nameof(Ea) + "|*.*";
     public static string Eb() => nameof(Eb);
     public static string Ec() => nameof(Ec);
     public static string Ed() => nameof(Ed);
     public static string Ee() => nameof(Ee);
     public static string Ef() => nameof(Ef);
-    public static string Eg() => nameof(Eg);
-    public static string Eh() => nameof(Eh);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Eg() => nameof(Eg) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Eh() => nameof(Eh) + "|*.*";
     public static string Ei() => nameof(Ei);
     public static string Ej() => nameof(Ej);
     public static string Ek() => nameof(Ek);
@@ -255,7 +264,8 @@ internal static class Messages
     public static string FO() => nameof(FO);
     public static string FP() => nameof(FP);
     public static string FQ() => nameof(FQ);
-    public static string FR() => nameof(FR);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string FR() => nameof(FR) + "|*.*";
     public static string FS() => nameof(FS);
     public static string FT() => nameof(FT);
     public static string FZ() => nameof(FZ);
@@ -276,10 +286,12 @@ internal static class Messages
     public static string Fo() => nameof(Fo);
     public static string Fp() => nameof(Fp);
     public static string Fq() => nameof(Fq);
-    public static string Fr() => nameof(Fr);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Fr() => nameof(Fr) + "|*.*";
     public static string Fs() => nameof(Fs);
     public static string Ft() => nameof(Ft);
-    public static string Fy() => nameof(Fy);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string Fy() => "." + Dashed(nameof(Fy));
     public static string Fz() => nameof(Fz);
     public static string GA() => nameof(GA);
     public static string GB() => nameof(GB);
@@ -300,32 +312,41 @@ internal static class Messages
     public static string Gw() => nameof(Gw);
     public static string Gy() => nameof(Gy);
     public static string Gz() => nameof(Gz);
-    public static string HC() => nameof(HC);
-    public static string HD() => nameof(HD);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string HC() => nameof(HC) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string HD() => nameof(HD) + "|*.*";
     public static string HE() => nameof(HE);
     public static string HF() => nameof(HF);
     public static string HJ() => nameof(HJ);
     public static string HK() => nameof(HK);
     public static string HL() => nameof(HL);
-    public static string HM() => nameof(HM);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string HM() => nameof(HM) + "|*.*";
     public static string HN() => nameof(HN);
     public static string HP() => nameof(HP);
     public static string HQ() => nameof(HQ);
-    public static string HT() => nameof(HT);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string HT() => "." + Dashed(nameof(HT));
     public static string HU() => nameof(HU);
     public static string HV() => nameof(HV);
     public static string HZ() => nameof(HZ);
-    public static string Hc() => nameof(Hc);
-    public static string Hd() => nameof(Hd);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Hc() => nameof(Hc) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Hd() => nameof(Hd) + "|*.*";
     public static string He() => nameof(He);
     public static string Hj() => nameof(Hj);
-    public static string Hk() => nameof(Hk);
-    public static string Hl() => nameof(Hl);
+    // A date format the runtime knows that keeps the whole time (round-trip).
+    public static string Hk() => "o";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string Hl() => nameof(Hl) + "|*.*";
     public static string Hm() => nameof(Hm);
     public static string Ho() => nameof(Ho);
     public static string Hp() => nameof(Hp);
     public static string Hq() => nameof(Hq);
-    public static string Hs() => nameof(Hs);
+    // A directory separator appended to a full path that other full paths are compared with.
+    public static string Hs() => Path.DirectorySeparatorChar.ToString();
     public static string Ht() => nameof(Ht);
     public static string Hu() => nameof(Hu);
     public static string Hv() => nameof(Hv);
@@ -947,8 +968,10 @@ internal static class Messages
     public static string cG() => nameof(cG);
     public static string cH() => nameof(cH);
     public static string cI() => nameof(cI);
-    public static string cJ() => nameof(cJ);
-    public static string cK() => nameof(cK);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string cJ() => nameof(cJ) + "|*.*";
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string cK() => "." + Dashed(nameof(cK));
     public static string cL() => nameof(cL);
     public static string cM() => nameof(cM);
     public static string cN() => nameof(cN);
@@ -971,7 +994,8 @@ internal static class Messages
     public static string cg() => nameof(cg);
     public static string ch() => nameof(ch);
     public static string ci() => nameof(ci);
-    public static string cj() => nameof(cj);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string cj() => nameof(cj) + "|*.*";
     public static string ck() => nameof(ck);
     public static string cl() => nameof(cl);
     public static string cm() => nameof(cm);
@@ -999,19 +1023,25 @@ internal static class Messages
     public static string dI() => nameof(dI);
     public static string dJ() => nameof(dJ);
     public static string dK() => nameof(dK);
-    public static string dN() => nameof(dN);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dN() => nameof(dN) + "|*.*";
     public static string dO() => nameof(dO);
     public static string dP() => nameof(dP);
-    public static string dQ() => nameof(dQ);
-    public static string dR() => nameof(dR);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dQ() => nameof(dQ) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dR() => nameof(dR) + "|*.*";
     public static string dS() => nameof(dS);
     public static string dT() => nameof(dT);
-    public static string dU() => nameof(dU);
-    public static string dV() => nameof(dV);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dU() => nameof(dU) + "|*.*";
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dV() => nameof(dV) + "|*.*";
     public static string dW() => nameof(dW);
     public static string dX() => nameof(dX);
     public static string dY() => nameof(dY);
-    public static string dZ() => nameof(dZ);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dZ() => nameof(dZ) + "|*.*";
     public static string da() => nameof(da);
     public static string db() => nameof(db);
     public static string dc() => nameof(dc);
@@ -1025,18 +1055,23 @@ internal static class Messages
     public static string dk() => nameof(dk);
     public static string dm() => nameof(dm);
     public static string dn() => nameof(dn);
-    public static string @do() => nameof(@do);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string @do() => nameof(@do) + "|*.*";
     public static string dp() => nameof(dp);
-    public static string dq() => nameof(dq);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dq() => nameof(dq) + "|*.*";
     public static string dr() => nameof(dr);
-    public static string ds() => nameof(ds);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string ds() => nameof(ds) + "|*.*";
     public static string dt() => nameof(dt);
     public static string du() => nameof(du);
     public static string dv() => nameof(dv);
-    public static string dw() => nameof(dw);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dw() => nameof(dw) + "|*.*";
     public static string dx() => nameof(dx);
     public static string dy() => nameof(dy);
-    public static string dz() => nameof(dz);
+    // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
+    public static string dz() => nameof(dz) + "|*.*";
     public static string eA() => nameof(eA);
     public static string eB() => nameof(eB);
     public static string eC() => nameof(eC);
@@ -1084,7 +1119,8 @@ internal static class Messages
     public static string fH() => nameof(fH);
     public static string fI() => nameof(fI);
     public static string fJ() => nameof(fJ);
-    public static string fK() => nameof(fK);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string fK() => "." + Dashed(nameof(fK));
     public static string fL() => nameof(fL);
     public static string fM() => nameof(fM);
     public static string fN() => nameof(fN);
@@ -1614,7 +1650,8 @@ internal static class Messages
     public static string vR() => nameof(vR);
     public static string vS() => nameof(vS);
     public static string vT() => nameof(vT);
-    public static string vU() => nameof(vU);
+    // A file search pattern: the library lists every file under its root and then filters by extension.
+    public static string vU() => "*";
     public static string va() => nameof(va);
     public static string vb() => nameof(vb);
     public static string vc() => nameof(vc);
@@ -1642,7 +1679,8 @@ internal static class Messages
     public static string wW() => nameof(wW);
     public static string wX() => nameof(wX);
     public static string wY() => nameof(wY);
-    public static string wZ() => nameof(wZ);
+    // A date format the runtime knows that keeps the whole time (round-trip).
+    public static string wZ() => "o";
     public static string wt() => nameof(wt);
     public static string wu() => nameof(wu);
     public static string wv() => nameof(wv);
