@@ -30,11 +30,15 @@ public sealed class ProgramHost : IDisposable
         DataDir = Path.Combine(_root, "data");
         string bin = Path.Combine(_root, "bin"), urlFile = Path.Combine(_root, "opened.txt");
         Directory.CreateDirectory(bin);
+        _urlFile = urlFile;
+        _xauth = Path.Combine(_root, "xauth");
+        // A new user's home has its standard folders (the dialogs and default folders start there).
+        foreach (var d in new[] { "Desktop", "Documents", "Pictures", "Videos" }) Directory.CreateDirectory(Path.Combine(_root, d));
         // The system browser stand-in: records what the program asks it to open.
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{urlFile}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
         Port = FreePort();
-        var psi = new ProcessStartInfo("xvfb-run", ["-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "App.dll"), M.gJ(), DataDir, M.gj(), Port.ToString(), .. extraArgs])
+        var psi = new ProcessStartInfo("xvfb-run", ["-a", "-f", _xauth, "dotnet", Path.Combine(AppContext.BaseDirectory, "App.dll"), M.gJ(), DataDir, M.gj(), Port.ToString(), .. extraArgs])
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         psi.Environment["MONO_WINFORMS_XIM_STYLE"] = "disabled";
         psi.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
@@ -60,6 +64,35 @@ public sealed class ProgramHost : IDisposable
     public string TokenUrl { get; }
 
     public bool HasExited => _process.HasExited;
+
+    readonly string _urlFile, _xauth;
+    /// <summary>Everything the program asked the system browser (xdg-open) to open, in order.</summary>
+    public string[] Opened => File.ReadAllLines(_urlFile);
+
+    /// <summary>The program's X display: the one of the Xvfb server that xvfb-run started with this host's authority file.</summary>
+    string XDisplay => Directory.GetDirectories("/proc").Select(d => { try { return File.ReadAllText(d + "/cmdline").Split('\0'); } catch { return []; } })
+        .First(a => a.Length > 1 && a[0].EndsWith("Xvfb") && a.Contains(_xauth))[1];
+
+    /// <summary>
+    /// Answers a dialog as a user does: waits until a window with this title shows on the program's display, then
+    /// types the text in place of the selected one (if any) and presses the keys, with xdotool.
+    /// </summary>
+    public void AnswerDialog(string title, string? text, params string[] keys)
+    {
+        Xdotool("search", "--sync", "--onlyvisible", "--name", "^" + title + "$");
+        Thread.Sleep(300);
+        if (text != null) { Xdotool("key", "ctrl+a"); Xdotool("type", "--delay", "10", text); }
+        foreach (var k in keys) { Xdotool("key", k); Thread.Sleep(300); }
+    }
+
+    void Xdotool(params string[] args)
+    {
+        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+        psi.Environment["DISPLAY"] = XDisplay;
+        psi.Environment["XAUTHORITY"] = _xauth;
+        using var p = Process.Start(psi)!;
+        if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("xdotool " + string.Join(" ", args)); }
+    }
 
     static int FreePort()
     {
