@@ -74,7 +74,7 @@ public sealed class ProgramHost : IDisposable
         .First(a => a.Length > 1 && a[0].EndsWith("Xvfb") && a.Contains(_xauth))[1];
 
     /// <summary>
-    /// Answers a dialog as a user does: waits until a window with this title shows on the program's display, then
+    /// Answers a dialog as a user does: waits until a window whose whole title matches this pattern shows on the program's display, then
     /// types the text in place of the selected one (if any) and presses the keys, with xdotool.
     /// </summary>
     public void AnswerDialog(string title, string? text, params string[] keys)
