@@ -29,7 +29,7 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
         Assert.Equal(["backup" + M.HT().ToUpperInvariant(), "default"], Directory.GetFileSystemEntries(root).Select(Path.GetFileName).Order());
 
         Assert.Equal(HttpStatusCode.OK, (await _host.Http.PostAsync(M.HS() + Answers.Q("dir", dir), null)).StatusCode);
-        Assert.Equal(M.GC(), _host.Opened.Last());
+        Assert.True(_host.WaitOpened(M.GC()));
         Assert.Equal(HttpStatusCode.NotFound, (await _host.Http.PostAsync(M.HS() + Answers.Q("dir", "other"), null)).StatusCode);
     }
 
@@ -66,7 +66,7 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
             Assert.Equal(Path.Combine(dir, expected), (string)saved["path"]!);
             Assert.Equal(ext, File.ReadAllText(Path.Combine(dir, expected)));
             Assert.Equal(HttpStatusCode.OK, (await _host.Http.PostAsync(M.dM() + Answers.Q("id", (string)saved["id"]!), null)).StatusCode);
-            Assert.Equal(Path.Combine(dir, expected), _host.Opened.Last());
+            Assert.True(_host.WaitOpened(Path.Combine(dir, expected)));
         }
         var cancelled = _host.Http.PostAsync(M.dL() + Answers.Q("ext", M.dW()), new StringContent("x")).Json();
         _host.AnswerDialog(M.dX(), null, "Escape");

@@ -116,7 +116,7 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
         using var host = new ProgramHost();
         string root = (string)JsonNode.Parse(await host.Http.GetStringAsync(M.FU()))![M.fx()]!;
         await host.Http.PostAsync(M.FX(), null);
-        Assert.Equal(M.GC(), host.Opened.Last());
+        Assert.True(host.WaitOpened(M.GC()));
 
         // The folder dialog: make a new folder under the current root, name it, select it and accept.
         var pick = host.Http.PostAsync(M.Fx(), null).Json();

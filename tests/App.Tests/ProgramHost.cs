@@ -69,6 +69,13 @@ public sealed class ProgramHost : IDisposable
     /// <summary>Everything the program asked the system browser (xdg-open) to open, in order.</summary>
     public string[] Opened => File.ReadAllLines(_urlFile);
 
+    /// <summary>Waits up to 10 s until the program has asked xdg-open to open this (xdg-open runs on its own).</summary>
+    public bool WaitOpened(string what)
+    {
+        for (int i = 0; i < 50 && !Opened.Contains(what); i++) Thread.Sleep(200);
+        return Opened.Contains(what);
+    }
+
     /// <summary>The program's X display: the one of the Xvfb server that xvfb-run started with this host's authority file.</summary>
     string XDisplay => Directory.GetDirectories("/proc").Select(d => { try { return File.ReadAllText(d + "/cmdline").Split('\0'); } catch { return []; } })
         .First(a => a.Length > 1 && a[0].EndsWith("Xvfb") && a.Contains(_xauth))[1];
