@@ -132,7 +132,7 @@ public class DocumentTests(SharedProgram shared) : IClassFixture<SharedProgram>
     [Fact]
     public async Task TheStartFileIsInForceUntilExitClosesTheProgram()
     {
-        string start = Path.Combine(Directory.CreateTempSubdirectory("start").FullName, "start." + M.wz());
+        string start = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + M.wz());
         File.WriteAllText(start, "{\"s\":1}");
         using var host = new ProgramHost(null, start);
         Assert.Equal(start, (string)JsonNode.Parse(await host.Http.GetStringAsync(M.Hg()))!["startFile"]!);
@@ -141,5 +141,6 @@ public class DocumentTests(SharedProgram shared) : IClassFixture<SharedProgram>
         Assert.Equal(HttpStatusCode.OK, (await host.Http.PostAsync(M.Hi(), null)).StatusCode);
         for (int i = 0; i < 100 && !host.HasExited; i++) await Task.Delay(200);
         Assert.True(host.HasExited);
+        File.Delete(start);
     }
 }

@@ -16,7 +16,7 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
         _host.AnswerDialog("Browse For Folder", null, "Return");
         var chosen = await pick;
         string dir = (string)chosen["dirId"]!, root = (string)chosen["path"]!;
-        Assert.Equal(Path.GetFullPath(Path.Combine(_host.DataDir, "..", "Documents", M.dO(), M.Hu())), root);
+        Assert.Equal(Path.Combine(_host.Home, "Documents", M.dO(), M.Hu()), root);
 
         foreach (var name in new[] { "default/config" + M.HT(), "backup" + M.HT().ToUpperInvariant() })
         {
@@ -56,7 +56,7 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
     [Fact]
     public async Task ExportsSaveEachFormatWhereTheUserSaysAndOpenIt()
     {
-        string dir = Directory.CreateTempSubdirectory("exports").FullName;
+        string dir = Directory.CreateDirectory(Path.Combine(_host.Home, "exports")).FullName;
         // The user keeps the offered extension, or types another one and the format's is added.
         foreach (var (ext, title, typed, expected) in new[] { (M.dm(), M.dn(), "clip", "clip." + M.dm()), (M.dt(), M.du(), "shot.png", "shot.png." + M.dt()) })
         {
@@ -90,7 +90,7 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
     [Fact]
     public async Task PickedFilesAreHandedOutOncePerToken()
     {
-        string dir = Directory.CreateTempSubdirectory("picked").FullName;
+        string dir = Directory.CreateDirectory(Path.Combine(_host.Home, "picked")).FullName;
         File.WriteAllText(Path.Combine(dir, "mesh" + M.cK()), "mesh");
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "notes");
         var body = new JsonObject { ["title"] = "Pick", ["filter"] = JsonNode.Parse($"[{{\"desc\":\"Meshes\",\"exts\":[\"{M.cK()}\",\"txt\"]}}]") };

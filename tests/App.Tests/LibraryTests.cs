@@ -8,7 +8,7 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
 {
     readonly ProgramHost _host = shared.Host;
     static readonly string Png = Convert.ToBase64String([0x89, 0x50, 0x4E, 0x47]);
-    string Root => Path.Combine(_host.DataDir, "..", "Documents", M.dO(), M.Ft());
+    string Root => Path.Combine(_host.Home, "Documents", M.dO(), M.Ft());
     static string Part(string name, string category, int pages = 1) =>
         new JsonObject { [M.Bh()] = M.fC(), [M.Bu()] = name, [M.FZ()] = category, [M.ff()] = Png, [M.fd()] = new JsonArray(Enumerable.Range(0, pages).Select(_ => (JsonNode)new JsonObject { [M.fE()] = new JsonObject() }).ToArray()) }.ToJsonString();
 
@@ -60,7 +60,7 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
     [Fact]
     public async Task ImportTakesEveryPickedPartFileAndReportsTheOthers()
     {
-        string dir = Directory.CreateTempSubdirectory("import").FullName;
+        string dir = Directory.CreateDirectory(Path.Combine(_host.Home, "import")).FullName;
         File.WriteAllText(Path.Combine(dir, "clamp" + M.Fy()), Part("Clamp", "Holders"));
         File.WriteAllText(Path.Combine(dir, "hook" + M.Fy()), Part("Hook", "Holders"));
         File.WriteAllText(Path.Combine(dir, "empty" + M.Fy()), Part("Empty", "Holders", 0));
@@ -78,7 +78,7 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
     [Fact]
     public async Task ExportWritesTheBuiltInTheUserPartOrTheBodyToTheChosenFile()
     {
-        string dir = Directory.CreateTempSubdirectory("export").FullName;
+        string dir = Directory.CreateDirectory(Path.Combine(_host.Home, "export")).FullName;
         var user = await Uploaded(Part("Plate", "Exported"));
         foreach (var (id, body, name) in new[] { (M.fZ() + "block" + M.Fy(), "", "block"), (user, "", "plate"), ("", "{\"fresh\":1}", "fresh") })
         {

@@ -16,6 +16,8 @@ namespace App.Tests;
 public sealed class ProgramHost : IDisposable
 {
     public string DataDir { get; }
+    /// <summary>The user's home folder (HOME), removed with the host.</summary>
+    public string Home => _root;
     public int Port { get; }
     public string BaseUrl => $"http://127.0.0.1:{Port}";
     public HttpClient Http { get; }

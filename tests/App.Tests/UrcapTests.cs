@@ -53,7 +53,7 @@ public class UrcapTests(SharedProgram shared) : IClassFixture<SharedProgram>
     [Fact]
     public async Task InstallThroughTheDialogTriesThePickedPackage()
     {
-        string file = Path.Combine(Directory.CreateTempSubdirectory("urcap").FullName, "grip.tar.gz");
+        string file = Path.Combine(Directory.CreateDirectory(Path.Combine(_host.Home, "urcap")).FullName, "grip.tar.gz");
         File.WriteAllBytes(file, Package(("urworks.sig", Manifest.Replace("draletix", "acme")), ("web/manifests/a.js", "a")));
         var install = _host.Http.PostAsync("/api/urworks/install", null).Json();
         _host.AnswerDialog("URCap w.+hlen", file, "Return");
