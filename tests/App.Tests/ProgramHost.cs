@@ -16,6 +16,8 @@ namespace App.Tests;
 public sealed class ProgramHost : IDisposable
 {
     public string DataDir { get; }
+    /// <summary>The user's home folder (HOME), removed with the host.</summary>
+    public string Home => _root;
     public int Port { get; }
     public string BaseUrl => $"http://127.0.0.1:{Port}";
     public HttpClient Http { get; }
@@ -32,14 +34,14 @@ public sealed class ProgramHost : IDisposable
         DataDir = Path.Combine(_root, "data");
         string bin = Path.Combine(_root, "bin"), urlFile = _urlFile = Path.Combine(_root, "opened.txt");
         Directory.CreateDirectory(bin);
+        // A new user's home has its standard folders (the dialogs and default folders start there).
+        foreach (var d in new[] { "Desktop", "Documents", "Pictures", "Videos" }) Directory.CreateDirectory(Path.Combine(_root, d));
         // The system browser stand-in: records what the program asks it to open.
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{urlFile}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
         Port = FreePort();
-        int display = Enumerable.Range(100 + Port % 500, 500).First(n => !File.Exists($"/tmp/.X{n}-lock"));
-        Display = ":" + display;
-        _xvfb = Process.Start(new ProcessStartInfo("Xvfb", [Display, "-screen", "0", "1280x1024x24", "-nolisten", "tcp"]))!;
-        while (!File.Exists($"/tmp/.X11-unix/X{display}") && !_xvfb.HasExited) Thread.Sleep(100);
+        _xvfb = StartXvfb(Port, out string display);
+        Display = display;
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "App"), [M.gJ(), DataDir, M.gj(), Port.ToString(), .. extraArgs])
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         psi.Environment["DISPLAY"] = Display;
@@ -71,13 +73,42 @@ public sealed class ProgramHost : IDisposable
     /// <summary>What the program asked the system browser / file manager to open, in order.</summary>
     public string[] Opened() => File.ReadAllLines(_urlFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
 
+    /// <summary>Waits up to 10 s until the program has asked xdg-open to open this (xdg-open runs on its own).</summary>
+    public bool WaitOpened(string what)
+    {
+        for (int i = 0; i < 50 && !Opened().Contains(what); i++) Thread.Sleep(200);
+        return Opened().Contains(what);
+    }
+
+    /// <summary>
+    /// Answers a dialog as a user does: waits until a window whose whole title matches this pattern shows on the program's display, then
+    /// types the text in place of the selected one (if any) and presses the keys, with xdotool.
+    /// </summary>
+    public void AnswerDialog(string title, string? text, params string[] keys)
+    {
+        Xdotool("search", "--sync", "--onlyvisible", "--name", "^" + title + "$");
+        Thread.Sleep(300);
+        if (text != null) { Xdotool("key", "ctrl+a"); Xdotool("type", "--delay", "10", text); }
+        foreach (var k in keys) { Xdotool("key", k); Thread.Sleep(300); }
+    }
+
     /// <summary>Runs xdotool on the program's display, as a user at its keyboard (e.g. to answer a file dialog).</summary>
     public void Xdotool(params string[] args)
     {
         var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
         psi.Environment["DISPLAY"] = Display;
         using var p = Process.Start(psi)!;
-        p.WaitForExit(30_000);
+        if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("xdotool " + string.Join(" ", args)); }
+    }
+
+    /// <summary>An X server of the test's own on a free display (found from the seed).</summary>
+    public static Process StartXvfb(int seed, out string display)
+    {
+        int n = Enumerable.Range(100 + seed % 500, 500).First(n => !File.Exists($"/tmp/.X{n}-lock"));
+        display = ":" + n;
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", [display, "-screen", "0", "1280x1024x24", "-nolisten", "tcp"]))!;
+        while (!File.Exists($"/tmp/.X11-unix/X{n}") && !xvfb.HasExited) Thread.Sleep(100);
+        return xvfb;
     }
 
     static int FreePort()

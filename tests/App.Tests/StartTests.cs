@@ -134,10 +134,13 @@ public class StartTests
     public void TheProbeModeEndsWithItsNoWebViewResult()
     {
         string dir = Directory.CreateTempSubdirectory().FullName, result = Path.Combine(dir, "probe.json");
-        var psi = new ProcessStartInfo("xvfb-run", ["-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "App.dll"), M.gJ(), dir, M.gK(), result, M.eN(), M.ek()]);
+        using var xvfb = ProgramHost.StartXvfb(Environment.ProcessId, out string display);
+        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "App"), [M.gJ(), dir, M.gK(), result, M.eN(), M.ek()]);
+        psi.Environment["DISPLAY"] = display;
         psi.Environment["MONO_WINFORMS_XIM_STYLE"] = "disabled";
         using var p = Process.Start(psi)!;
         Assert.True(p.WaitForExit(120_000));
+        xvfb.Kill();
         Assert.Equal(3, p.ExitCode);
         var written = JsonNode.Parse(File.ReadAllText(result))!;
         Assert.Equal(3, (int)written[M.aC()]!);
