@@ -287,7 +287,8 @@ internal static class Messages
     public static string GD() => nameof(GD);
     public static string GG() => nameof(GG);
     public static string GH() => nameof(GH);
-    public static string GJ() => nameof(GJ);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string GJ() => Dashed(nameof(GJ));
     public static string GW() => nameof(GW);
     public static string GY() => nameof(GY);
     public static string GZ() => nameof(GZ);
@@ -498,7 +499,8 @@ internal static class Messages
     public static string NL() => nameof(NL);
     public static string NM() => nameof(NM);
     public static string NO() => nameof(NO);
-    public static string NU() => nameof(NU);
+    // The data exchange's type names (ControllerConnection sends by them): the guided motion's input types.
+    public static string NU() => "INT32";
     public static string Na() => nameof(Na);
     public static string Nb() => nameof(Nb);
     public static string Nc() => nameof(Nc);
@@ -512,12 +514,14 @@ internal static class Messages
     public static string Nk() => nameof(Nk);
     public static string Nl() => nameof(Nl);
     public static string Nm() => nameof(Nm);
-    public static string Nu() => nameof(Nu);
+    // The data exchange's type names (ControllerConnection sends by them): the guided motion's input types.
+    public static string Nu() => "DOUBLE";
     public static string OA() => nameof(OA);
     public static string OB() => nameof(OB);
     public static string OC() => nameof(OC);
     public static string OD() => nameof(OD);
-    public static string OE() => nameof(OE);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string OE() => Dashed(nameof(OE));
     public static string OF() => nameof(OF);
     public static string OG() => nameof(OG);
     public static string OH() => nameof(OH);
@@ -540,10 +544,12 @@ internal static class Messages
     public static string OY() => nameof(OY);
     public static string OZ() => nameof(OZ);
     public static string Oa() => nameof(Oa);
-    public static string Ob() => nameof(Ob);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string Ob() => Dashed(nameof(Ob));
     public static string Oc() => nameof(Oc);
     public static string Od() => nameof(Od);
-    public static string Oe() => nameof(Oe);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string Oe() => Dashed(nameof(Oe));
     public static string Of() => nameof(Of);
     public static string Og() => nameof(Og);
     public static string Oh() => nameof(Oh);
@@ -1394,8 +1400,10 @@ internal static class Messages
     public static string nI() => nameof(nI);
     public static string nJ() => nameof(nJ);
     public static string nK() => nameof(nK);
-    public static string nL() => nameof(nL);
-    public static string nM() => nameof(nM);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string nL() => Dashed(nameof(nL));
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string nM() => Dashed(nameof(nM));
     public static string nN() => nameof(nN);
     public static string nO() => nameof(nO);
     public static string nP() => nameof(nP);
@@ -1654,12 +1662,14 @@ internal static class Messages
     public static string xJ() => nameof(xJ);
     public static string xK() => nameof(xK);
     public static string xX() => nameof(xX);
-    public static string xY() => nameof(xY);
+    // A path under the controller's API root: the URL needs its "/".
+    public static string xY() => "/" + nameof(xY);
     public static string xZ() => nameof(xZ);
     public static string xi() => nameof(xi);
     public static string xj() => nameof(xj);
     public static string xv() => nameof(xv);
-    public static string xw() => nameof(xw);
+    // A path under the controller's API root: the URL needs its "/".
+    public static string xw() => "/" + nameof(xw);
     public static string xx() => nameof(xx);
     public static string xy() => nameof(xy);
     public static string xz() => nameof(xz);
