@@ -518,18 +518,23 @@ internal static class Messages
     public static string Nu() => "DOUBLE";
     public static string OA() => nameof(OA);
     public static string OB() => nameof(OB);
-    public static string OC() => nameof(OC);
-    public static string OD() => nameof(OD);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Oc() beyond case.
+    public static string OC() => Dashed(nameof(OC));
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Od() beyond case.
+    public static string OD() => Dashed(nameof(OD));
     // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
     public static string OE() => Dashed(nameof(OE));
-    public static string OF() => nameof(OF);
-    public static string OG() => nameof(OG);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Of() beyond case.
+    public static string OF() => Dashed(nameof(OF));
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Og() beyond case.
+    public static string OG() => Dashed(nameof(OG));
     public static string OH() => nameof(OH);
     public static string OI() => nameof(OI);
     public static string OJ() => nameof(OJ);
     public static string OK() => nameof(OK);
     public static string OL() => nameof(OL);
-    public static string OM() => nameof(OM);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Om() beyond case.
+    public static string OM() => Dashed(nameof(OM));
     public static string ON() => nameof(ON);
     public static string OO() => nameof(OO);
     public static string OP() => nameof(OP);
@@ -1398,7 +1403,8 @@ internal static class Messages
     public static string nG() => nameof(nG);
     public static string nH() => nameof(nH);
     public static string nI() => nameof(nI);
-    public static string nJ() => nameof(nJ);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from nj() beyond case.
+    public static string nJ() => Dashed(nameof(nJ));
     public static string nK() => nameof(nK);
     // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
     public static string nL() => Dashed(nameof(nL));
@@ -1417,7 +1423,8 @@ internal static class Messages
     public static string nX() => nameof(nX);
     public static string nY() => nameof(nY);
     public static string nZ() => nameof(nZ);
-    public static string nd() => nameof(nd);
+    // The start of an XML document (ProfileConverter then parses it as XML): "<".
+    public static string nd() => "<";
     public static string ne() => nameof(ne);
     public static string nf() => nameof(nf);
     public static string ng() => nameof(ng);

@@ -80,6 +80,19 @@ public sealed class ProgramHost : IDisposable
         return new HubClient(ws);
     }
 
+    /// <summary>DISPLAY and XAUTHORITY of the X server xvfb-run gave the program, for a test that answers its dialogs.</summary>
+    public Dictionary<string, string> XEnvironment()
+    {
+        foreach (var dir in Directory.GetDirectories("/proc").Where(d => char.IsDigit(Path.GetFileName(d)[0])))
+            try
+            {
+                if (File.ReadAllText(dir + "/stat").Split(' ')[3] == _process.Id.ToString() && File.ReadAllText(dir + "/cmdline").Contains("App.dll"))
+                    return File.ReadAllText(dir + "/environ").Split('\0').Select(e => e.Split('=', 2)).Where(e => e[0] is "DISPLAY" or "XAUTHORITY").ToDictionary(e => e[0], e => e[1]);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        throw new InvalidOperationException("The program's X server was not found.");
+    }
+
     public void Dispose()
     {
         try { _process.Kill(true); _process.WaitForExit(5000); } catch { }
