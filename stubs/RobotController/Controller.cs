@@ -84,8 +84,8 @@ sealed class Controller
             return new JsonObject { [ToolSignal(0)] = (OutputBits >> 16 & 1) == 1, [ToolSignal(1)] = (OutputBits >> 17 & 1) == 1 };
     }
 
-    /// <summary>The key the program gives a tool output bit (RegisterKeys' output bank, bits 16 and 17).</summary>
-    public static string ToolSignal(int index) => M.Zn() + M.ZM() + M.X() + index;
+    /// <summary>The flange's name for a tool output (bits 16 and 17 of the output bits).</summary>
+    public static string ToolSignal(int index) => "flange-out-" + index;
 
     /// <summary>Advances the clock, the joints and a running script by <paramref name="wall"/> seconds of wall time.</summary>
     public void Tick(double wall)

@@ -133,5 +133,8 @@ public sealed class SshHost : IDisposable
     {
         try { _process.Kill(); _process.WaitForExit(5000); } catch { }
         try { Directory.Delete(_dir, true); } catch { }
+        // What the tests left in the login's home: safety files and simulator step files.
+        foreach (var file in Directory.GetFiles(Home, "*.installation").Concat(Directory.GetFiles(Home, ".simulator-step-*")))
+            File.Delete(file);
     }
 }

@@ -46,6 +46,10 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
             Assert.Equal(0, (double)signals[M.FM()]![M.ZR() + 64]!);
             Assert.InRange((double)(await hub.WaitForAsync(m => Is(m, M.FQ(), id)))[M.iQ()]!, 0.85, 1.15);
         }
+        // A script on the controller switches a tool output; the flange signal follows.
+        using (var script = new System.Net.Sockets.TcpClient(a.Host, a.Secondary))
+            script.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(M.Ze() + M.ZD() + M.ZF() + 1 + M.cG() + M.Gw() + M.ZG()));
+        await hub.WaitForAsync(m => Is(m, M.Fk(), "a1") && (double?)m[M.FM()]!["flange-out-1"] == 1);
         // Keeping b1 retires a1; a page that syncs afterwards is told of b1 alone.
         await hub.SendAsync(new JsonObject { [M.bS()] = M.VE(), [M.GA()] = new JsonArray("b1") });
         await hub.WaitForAsync(m => Is(m, M.Ni(), "a1") && (string?)m[M.Ni()] == M.cm());
@@ -187,19 +191,25 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     // The confirmation is a message box on the window's display: focus it, then Yes (left of the default No) or No.
     void Answer(bool yes)
     {
-        string Xdotool(params string[] args)
+        (int, string) Xdotool(params string[] args)
         {
-            var psi = new ProcessStartInfo("timeout", ["30", "xdotool", .. args]) { RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("timeout", ["30", "xdotool", .. args]) { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var (k, v) in _host.XEnvironment()) psi.Environment[k] = v;
             using var p = Process.Start(psi)!;
-            string output = p.StandardOutput.ReadToEnd();
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
             p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-            return output;
+            return (p.ExitCode, output);
         }
-        string window = Xdotool("search", "--sync", "--name", $"^({M.wT()}|{M.wt()})$").Split('\n')[0];
-        Xdotool("windowfocus", "--sync", window);
-        Xdotool(["key", "--clearmodifiers", .. yes ? new[] { "Left", "Return" } : ["Return"]]);
+        // A box just shown may not take the focus yet.
+        for (int attempt = 0; ; attempt++)
+        {
+            string window = Xdotool("search", "--sync", "--onlyvisible", "--name", $"^({M.wT()}|{M.wt()})$").Item2.Split('\n')[0];
+            var (focused, error) = Xdotool("windowfocus", "--sync", window);
+            if (focused == 0) break;
+            Assert.True(attempt < 10, error);
+            Thread.Sleep(200);
+        }
+        Assert.Equal(0, Xdotool(["key", "--clearmodifiers", .. yes ? new[] { "Left", "Return" } : ["Return"]]).Item1);
     }
 
     [Fact]
