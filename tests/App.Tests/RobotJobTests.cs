@@ -17,6 +17,14 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
 {
     readonly ProgramHost _host = program.Host;
 
+    // A page's hub; sessions of an earlier test are retired first, so none finds a later stand-in on a reused port.
+    async Task<HubClient> HubAsync()
+    {
+        var hub = await _host.ConnectHubAsync();
+        await hub.SendAsync(new JsonObject { [M.bS()] = M.VE() });
+        return hub;
+    }
+
     static bool Is(JsonObject m, string type, string id) => (string?)m[M.bS()] == type && (string?)m[M.Fe()] == id;
     static Func<JsonObject, bool> Reply(string req) => m => (string?)m[M.bU()] == req && m[M.bS()]?.ToString() is string t && t == M.aC();
     static double[] Numbers(JsonNode? node) => node!.AsArray().Select(n => (double)n!).ToArray();
@@ -26,7 +34,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     {
         using var a = new StandIn();
         using var b = new StandIn();
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         await hub.SendAsync(a.Connect("a1"));
         await hub.SendAsync(b.Connect("b1"));
         var empty = a.Connect("e1");
@@ -76,7 +84,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
         File.WriteAllText(Path.Combine(ssh.Home, "b.installation"), $"[{M.nG()}]\n[{M.Og()}]\n{M.nQ()}=other");
         using var older = new StandIn(version: "5.11.1", api: false);
         using var arm = new StandIn();
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         foreach (var (id, port) in new[] { ("o1", ssh.Port), ("o2", StandIn.FreePort()) })
         {
             var connect = older.Connect(id);
@@ -112,7 +120,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     public async Task GuidedMotionMovesTheJointsTowardTheTargetsSent()
     {
         using var arm = new StandIn();
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         await hub.SendAsync(arm.Connect("g1"));
         await hub.WaitForAsync(m => Is(m, M.FN(), "g1") && m[M.NC()] != null);
         await hub.WaitForAsync(m => Is(m, M.Ni(), "g1") && (string?)m[M.Ni()] == M.mR());
@@ -140,7 +148,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     public async Task ProgramStateIsReadAndMovesAreUploadedOnceTheWindowConfirms()
     {
         using var arm = new StandIn();
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         JsonObject Request(string type, string req, string? name) => new()
         {
             [M.bS()] = type, [M.bU()] = req, [M.NJ()] = arm.Host, [M.Nj()] = arm.Api, [M.Vt()] = arm.Dashboard, [M.hC()] = name,
@@ -216,7 +224,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     public async Task ScanningAHostFindsTheControllerServicesThatAnswer()
     {
         using var arm = new StandIn("127.0.0.2", standardPorts: true);
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         foreach (var (req, host) in new[] { ("sc1", "127.0.0.2"), ("sc2", "127.0.0.3"), ("sc3", " ") })
             await hub.SendAsync(new JsonObject { [M.bS()] = M.Vm(), [M.bU()] = req, [M.NJ()] = host });
         JsonObject Found(string req) => hub.WaitForAsync(m => (string?)m[M.bU()] == req).GetAwaiter().GetResult()[M.aBj()]!.AsObject();
@@ -234,7 +242,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     {
         using var ssh = new SshHost();
         using var sim = new StandIn(stepFile: rtde => Path.Combine(ssh.Home, SimulatorControl.StepFile(rtde)));
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         await hub.SendAsync(sim.Connect("t1"));
         JsonObject Step(string req, string host, double factor) => new()
         {
@@ -252,7 +260,6 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
             await hub.WaitForAsync(m => Is(m, M.FQ(), "t1") && Math.Abs((double)m[M.iQ()]! - factor) < 0.1 * factor, 30000);
             await hub.WaitForAsync(m => (string?)m[M.bS()] == M.Fq() && Math.Abs((double)m[M.iQ()]! - factor) < 0.1 * factor, 10000);
         }
-        await hub.SendAsync(new JsonObject { [M.bS()] = M.VG(), [M.Fe()] = "t1" });
     }
 
     [Fact]
@@ -260,7 +267,7 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     {
         using var arm = new StandIn();
         using var older = new StandIn(version: "5.11.1", api: false);
-        using var hub = await _host.ConnectHubAsync();
+        using var hub = await HubAsync();
         await hub.SendAsync(arm.Connect("l1"));
         await hub.SendAsync(older.Connect("l2"));
         await hub.WaitForAsync(m => Is(m, M.Ni(), "l1") && (string?)m[M.Ni()] == M.mR());
@@ -283,6 +290,5 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
         await Task.Delay(1500);
         Assert.DoesNotContain(hub.Received, m => Is(m, M.FO(), "l1") || Is(m, M.Fo(), "l1") || Is(m, M.FP(), "l1")
             || Is(m, M.Fk(), "l1") && m[M.FM()]!.AsObject().Any(s => s.Key.StartsWith(M.ZR()) && (double)s.Value! != 0));
-        await hub.SendAsync(new JsonObject { [M.bS()] = M.VE(), [M.GA()] = new JsonArray() });
     }
 }
