@@ -34,7 +34,8 @@ sealed class Rtde(Controller controller, TcpClient client)
                 Handle(head[2], body);
             }
         }
-        catch (Exception e) when (e is IOException or ObjectDisposedException or SocketException) { }
+        // A closed connection or a packet it can't read ends this client, not the controller.
+        catch (Exception) { }
         finally { _streaming = false; }
     }
 
