@@ -300,7 +300,8 @@ internal static class Messages
     public static string GD() => nameof(GD);
     public static string GG() => nameof(GG);
     public static string GH() => nameof(GH);
-    public static string GJ() => nameof(GJ);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string GJ() => Dashed(nameof(GJ));
     public static string GW() => nameof(GW);
     public static string GY() => nameof(GY);
     public static string GZ() => nameof(GZ);
@@ -521,7 +522,8 @@ internal static class Messages
     public static string NL() => nameof(NL);
     public static string NM() => nameof(NM);
     public static string NO() => nameof(NO);
-    public static string NU() => nameof(NU);
+    // The data exchange's type names (ControllerConnection sends by them): the guided motion's input types.
+    public static string NU() => "INT32";
     public static string Na() => nameof(Na);
     public static string Nb() => nameof(Nb);
     public static string Nc() => nameof(Nc);
@@ -535,20 +537,27 @@ internal static class Messages
     public static string Nk() => nameof(Nk);
     public static string Nl() => nameof(Nl);
     public static string Nm() => nameof(Nm);
-    public static string Nu() => nameof(Nu);
+    // The data exchange's type names (ControllerConnection sends by them): the guided motion's input types.
+    public static string Nu() => "DOUBLE";
     public static string OA() => nameof(OA);
     public static string OB() => nameof(OB);
-    public static string OC() => nameof(OC);
-    public static string OD() => nameof(OD);
-    public static string OE() => nameof(OE);
-    public static string OF() => nameof(OF);
-    public static string OG() => nameof(OG);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Oc() beyond case.
+    public static string OC() => Dashed(nameof(OC));
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Od() beyond case.
+    public static string OD() => Dashed(nameof(OD));
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string OE() => Dashed(nameof(OE));
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Of() beyond case.
+    public static string OF() => Dashed(nameof(OF));
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Og() beyond case.
+    public static string OG() => Dashed(nameof(OG));
     public static string OH() => nameof(OH);
     public static string OI() => nameof(OI);
     public static string OJ() => nameof(OJ);
     public static string OK() => nameof(OK);
     public static string OL() => nameof(OL);
-    public static string OM() => nameof(OM);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from Om() beyond case.
+    public static string OM() => Dashed(nameof(OM));
     public static string ON() => nameof(ON);
     public static string OO() => nameof(OO);
     public static string OP() => nameof(OP);
@@ -563,10 +572,12 @@ internal static class Messages
     public static string OY() => nameof(OY);
     public static string OZ() => nameof(OZ);
     public static string Oa() => nameof(Oa);
-    public static string Ob() => nameof(Ob);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string Ob() => Dashed(nameof(Ob));
     public static string Oc() => nameof(Oc);
     public static string Od() => nameof(Od);
-    public static string Oe() => nameof(Oe);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string Oe() => Dashed(nameof(Oe));
     public static string Of() => nameof(Of);
     public static string Og() => nameof(Og);
     public static string Oh() => nameof(Oh);
@@ -1434,10 +1445,13 @@ internal static class Messages
     public static string nG() => nameof(nG);
     public static string nH() => nameof(nH);
     public static string nI() => nameof(nI);
-    public static string nJ() => nameof(nJ);
+    // The safety file's sections and keys are matched ignoring case: this one must differ from nj() beyond case.
+    public static string nJ() => Dashed(nameof(nJ));
     public static string nK() => nameof(nK);
-    public static string nL() => nameof(nL);
-    public static string nM() => nameof(nM);
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string nL() => Dashed(nameof(nL));
+    // The safety scene's kinds are lowercased and searched for markers: lowercase, distinct, none inside another.
+    public static string nM() => Dashed(nameof(nM));
     public static string nN() => nameof(nN);
     public static string nO() => nameof(nO);
     public static string nP() => nameof(nP);
@@ -1451,7 +1465,8 @@ internal static class Messages
     public static string nX() => nameof(nX);
     public static string nY() => nameof(nY);
     public static string nZ() => nameof(nZ);
-    public static string nd() => nameof(nd);
+    // The start of an XML document (ProfileConverter then parses it as XML): "<".
+    public static string nd() => "<";
     public static string ne() => nameof(ne);
     public static string nf() => nameof(nf);
     public static string ng() => nameof(ng);
@@ -1698,12 +1713,14 @@ internal static class Messages
     public static string xJ() => nameof(xJ);
     public static string xK() => nameof(xK);
     public static string xX() => nameof(xX);
-    public static string xY() => nameof(xY);
+    // A path under the controller's API root: the URL needs its "/".
+    public static string xY() => "/" + nameof(xY);
     public static string xZ() => nameof(xZ);
     public static string xi() => nameof(xi);
     public static string xj() => nameof(xj);
     public static string xv() => nameof(xv);
-    public static string xw() => nameof(xw);
+    // A path under the controller's API root: the URL needs its "/".
+    public static string xw() => "/" + nameof(xw);
     public static string xx() => nameof(xx);
     public static string xy() => nameof(xy);
     public static string xz() => nameof(xz);

@@ -130,6 +130,9 @@ public sealed class ProgramHost : IDisposable
         return new HubClient(ws);
     }
 
+    /// <summary>The environment that puts a tool on the program's X display.</summary>
+    public Dictionary<string, string> XEnvironment() => new() { ["DISPLAY"] = Display };
+
     public void Dispose()
     {
         try { _process.Kill(true); _process.WaitForExit(5000); } catch { }
