@@ -21,7 +21,7 @@ public class OpcUaClientTests
     static string NewDataDir()
     {
         var dir = Directory.CreateTempSubdirectory("opc").FullName;
-        typeof(Program).GetProperty(nameof(Program.DataDir))!.SetValue(null, dir);
+        typeof(App.Program).GetProperty(nameof(App.Program.DataDir))!.SetValue(null, dir);
         return dir;
     }
 
