@@ -86,6 +86,8 @@ public class StartTests
     public async Task TheHubSyncsInOrderAndTheCameraIsRefusedOnceUntilTurnedOff()
     {
         using var host = new ProgramHost();
+        // The start page the token URL opens connects to this same hub route.
+        Assert.Contains($"'{M.gX()}'", await host.Http.GetStringAsync("/"));
         using var first = await host.ConnectHubAsync();
         using var second = await host.ConnectHubAsync();
         await first.SendAsync(new JsonObject { [M.bS()] = M.VD() });
