@@ -123,18 +123,14 @@ internal sealed class TcpCommandClient : IDisposable
         return payload.Length > 0 ? payload : null;
     }
 
-    /// <summary>Connects once, asks for the version and returns it with the welcome line; (null, null) when the port doesn't answer.</summary>
-    public static async Task<(string Version, string Welcome)> FetchServerDetailsAsync(string host, int port, int timeoutMs)
+    /// <summary>Connects once, asks for the version and returns it with the whole reply; (null, null) when the port doesn't answer.</summary>
+    public static async Task<(string Version, string Reply)> FetchServerDetailsAsync(string host, int port, int timeoutMs)
     {
         try
         {
-            using var cts = new CancellationTokenSource(timeoutMs);
-            using var tcp = new TcpClient { NoDelay = true };
-            await tcp.ConnectAsync(host, port, cts.Token);
-            using var reader = new StreamReader(tcp.GetStream(), Encoding.UTF8);
-            string welcome = await reader.ReadLineAsync(cts.Token);
-            await tcp.GetStream().WriteAsync(Encoding.UTF8.GetBytes(Resources.Messages.xi() + "\n"), cts.Token);
-            return (NormalizeAddress(await reader.ReadLineAsync(cts.Token)), welcome);
+            using var client = new TcpCommandClient(host, port);
+            string reply = await client.SendCommandAsync(Resources.Messages.xi(), timeoutMs, CancellationToken.None);
+            return (NormalizeAddress(reply), reply);
         }
         catch
         {

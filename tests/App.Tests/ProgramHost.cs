@@ -92,13 +92,16 @@ public sealed class ProgramHost : IDisposable
         foreach (var k in keys) { Xdotool("key", k); Thread.Sleep(300); }
     }
 
-    /// <summary>Runs xdotool on the program's display, as a user at its keyboard (e.g. to answer a file dialog).</summary>
-    public void Xdotool(params string[] args)
+    /// <summary>Runs xdotool on the program's display, as a user at its keyboard (e.g. to answer a file dialog); gives its exit code and output.</summary>
+    public (int ExitCode, string Output) Xdotool(params string[] args)
     {
-        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.Environment["DISPLAY"] = Display;
         using var p = Process.Start(psi)!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        var error = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("xdotool " + string.Join(" ", args)); }
+        return (p.ExitCode, output.Result + error.Result);
     }
 
     /// <summary>An X server of the test's own on a free display (found from the seed).</summary>
@@ -129,9 +132,6 @@ public sealed class ProgramHost : IDisposable
         await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/{M.gX().TrimStart('/')}"), CancellationToken.None);
         return new HubClient(ws);
     }
-
-    /// <summary>The environment that puts a tool on the program's X display.</summary>
-    public Dictionary<string, string> XEnvironment() => new() { ["DISPLAY"] = Display };
 
     public void Dispose()
     {

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using App;
 using App.Tests;
@@ -199,25 +198,16 @@ public class RobotJobTests(RobotProgram program) : IClassFixture<RobotProgram>
     // The confirmation is a message box on the window's display: focus it, then Yes (left of the default No) or No.
     void Answer(bool yes)
     {
-        (int, string) Xdotool(params string[] args)
-        {
-            var psi = new ProcessStartInfo("timeout", ["30", "xdotool", .. args]) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var (k, v) in _host.XEnvironment()) psi.Environment[k] = v;
-            using var p = Process.Start(psi)!;
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return (p.ExitCode, output);
-        }
         // A box just shown may not take the focus yet.
         for (int attempt = 0; ; attempt++)
         {
-            string window = Xdotool("search", "--sync", "--onlyvisible", "--name", $"^({M.wT()}|{M.wt()})$").Item2.Split('\n')[0];
-            var (focused, error) = Xdotool("windowfocus", "--sync", window);
+            string window = _host.Xdotool("search", "--sync", "--onlyvisible", "--name", $"^({M.wT()}|{M.wt()})$").Item2.Split('\n')[0];
+            var (focused, error) = _host.Xdotool("windowfocus", "--sync", window);
             if (focused == 0) break;
             Assert.True(attempt < 10, error);
             Thread.Sleep(200);
         }
-        Assert.Equal(0, Xdotool(["key", "--clearmodifiers", .. yes ? new[] { "Left", "Return" } : ["Return"]]).Item1);
+        Assert.Equal(0, _host.Xdotool(["key", "--clearmodifiers", .. yes ? new[] { "Left", "Return" } : ["Return"]]).Item1);
     }
 
     [Fact]
