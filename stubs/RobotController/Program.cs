@@ -4,7 +4,7 @@
 //   --dashboard PORT  the dashboard text port: a welcome line, then one reply line per command line
 //   --secondary PORT  the secondary script port: each connection sends one script, run as it closes
 //   --api PORT        the HTTP API: robot identity, version, program state, loaded program, program list, program
-//                     documents and uploads, cabinet and flange status, robot model, flange signals
+//                     documents and uploads, cabinet and flange status, robot model, flange signals, the info probe
 //   --host ADDRESS    the address to listen on (127.0.0.1); --version X.Y.Z the controller version (10.1.0);
 //   --step-file PATH  the simulator step file: its factor scales the controller clock
 // A port left out is not served. Runs until it is stopped.
@@ -25,6 +25,7 @@ for (int i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = a
 var host = IPAddress.Parse(options.GetValueOrDefault("host", "127.0.0.1"));
 int Port(string name) => options.TryGetValue(name, out var p) ? int.Parse(p) : 0;
 var controller = new Controller(options.GetValueOrDefault("version", "10.1.0"), options.GetValueOrDefault("step-file"));
+var robotName = "stand-in " + M.Nd();
 
 Listen(Port("rtde"), client => new Rtde(controller, client).Run());
 Listen(Port("dashboard"), Dashboard);
@@ -116,7 +117,8 @@ async Task<(int, JsonNode)> ApiAsync(HttpRequest request)
         if (get && path == "/tool/signals") return (200, controller.ToolSignals());
         if (get && path == M.xw()) return (200, new JsonObject { [M.xX()] = M.jN(), [M.xx()] = M.jK() });
         if (get && path == M.xY()) return (200, new JsonObject { [M.Bu()] = "stand-in arm", [M.xy()] = "six revolute joints" });
-        if (get && path == api + M.Vc()) return (200, new JsonObject { [M.hb()] = "20260001", [M.yL()] = "stand-in " + M.Nd() });
+        if (get && path == api + M.Vc()) return (200, new JsonObject { [M.hb()] = "20260001", [M.yL()] = robotName });
+        if (get && path == api + "info") return (200, new JsonObject { ["version"] = controller.Version, ["robotName"] = robotName });
         if (get && path == api + M.yk()) return (200, new JsonObject { [M.yl()] = controller.Version });
         if (get && path == api + M.YA()) return (200, new JsonObject { [M.cS()] = "STOPPED" });
         if (get && path == api + M.YY()) return (200, new JsonObject { [M.Bu()] = controller.Loaded });

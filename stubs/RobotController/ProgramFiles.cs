@@ -1,6 +1,7 @@
 // Stand-in for a robot controller: the program documents it starts with, shaped as the program's ProgramBuilder
 // and SceneConverter read them (a main sequence, variables, the installation's tool frames, motion profiles,
-// safety scene and label groups). Keys and kinds are the program's string-table members.
+// safety scene and label groups), with the name, description and source that the URCap service reads. Keys and
+// kinds are the program's string-table members, but for those three, which that service names itself.
 using System.Text.Json.Nodes;
 using M = Resources.Messages;
 
@@ -10,6 +11,12 @@ static class ProgramFiles
 {
     public static JsonObject Create(string name) => new()
     {
+        ["name"] = name,
+        ["program"] = new JsonObject
+        {
+            ["header"] = new JsonObject { ["description"] = name + "-description" },
+            ["meta"] = new JsonObject { ["source"] = name + "-source" },
+        },
         [M.hC()] = new JsonObject
         {
             [M.kp()] = new JsonObject

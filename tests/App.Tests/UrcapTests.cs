@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using App.Tests;
 using Xunit;
+using M = Resources.Messages;
 
 public class UrcapTests(SharedProgram shared) : IClassFixture<SharedProgram>
 {
@@ -96,6 +97,26 @@ public class UrcapTests(SharedProgram shared) : IClassFixture<SharedProgram>
             var answer = await _host.Http.PostAsync("/api/urworks/instances", new StringContent(body)).Json();
             Assert.False((bool)answer["ok"]!);
             Assert.Contains(error, (string)answer["error"]!);
+        }
+    }
+
+    [Fact]
+    public async Task ProgramInstancesTakeTheAskedProgramElseTheCurrentOne()
+    {
+        using var robot = new StandIn(version: "10.2.3");
+        foreach (var (asked, taken) in new[] { ("pick", "pick"), (null, "demo") })
+        {
+            var body = new JsonObject { ["host"] = robot.Host, ["port"] = robot.Api, ["name"] = asked };
+            var answer = await _host.Http.PostAsync("/api/urworks/instances", new StringContent(body.ToJsonString())).Json();
+            Assert.True((bool)answer["ok"]!);
+            Assert.Equal(["demo", "pick"], answer["names"]!.AsArray().Select(n => (string)n!));
+            Assert.Equal("demo", (string)answer["current"]!);
+            Assert.Equal("10.2.3", (string)answer["version"]!);
+            Assert.Equal("stand-in " + M.Nd(), (string)answer["robot"]!);
+            Assert.Equal(taken, (string)answer["name"]!);
+            Assert.Equal(taken, (string)answer["title"]!);
+            Assert.Equal(taken + "-description", (string)answer["program"]!);
+            Assert.Equal(taken + "-source", (string)answer["programSource"]!);
         }
     }
 }
