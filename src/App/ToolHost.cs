@@ -44,7 +44,7 @@ internal sealed class ToolHost
         app.MapGet(Messages.Dl(), GetStatusAsync);
         app.MapPost(Messages.DM(), InstallTool);
         app.MapPost(Messages.Dm(), StartUpdate);
-        app.MapPost(Messages.DN(), ([FromQuery(Name = "tool")] string tool) =>
+        app.MapPost(Messages.DN(), ([FromQuery(Name = "tool")] string? tool) =>
         {
             var command = tool switch
             {

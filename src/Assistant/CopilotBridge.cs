@@ -61,7 +61,7 @@ sealed class CopilotBridge
     public void MapRoutes(WebApplication app)
     {
         // Current AI state for the panel; "fresh" drops the status cache.
-        app.MapGet(Res.U(), async ([FromQuery(Name = "fresh")] string fresh) =>
+        app.MapGet(Res.U(), async ([FromQuery(Name = "fresh")] string? fresh) =>
         {
             if (fresh == Res.By())
                 _status = null;

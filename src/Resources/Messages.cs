@@ -31,6 +31,10 @@ internal static class Messages
     // Formats the runtime knows that keep the value: a Guid's 32 digits, a double that parses back the same.
     public static string Ci() => "N";
     public static string xW() => "R";
+    // Opening a folder: the program that opens the folder given as its argument on this platform (the runtime finds no
+    // program by the bare name), and the double quote that keeps a path with spaces one argument.
+    public static string GC() => "xdg-open";
+    public static string bQ() => "\"";
     // Command-line flags: eu() is the prefix that marks an argument as a flag, and the data-folder flag is compared
     // ignoring case, so each flag is its name in lowercase with a "-" before each capital ("--g-j" and "--gj").
     public static string eu() => "--";
@@ -96,8 +100,10 @@ internal static class Messages
     public static string BF() => nameof(BF);
     public static string BH() => nameof(BH);
     public static string BJ() => nameof(BJ);
-    public static string BQ() => nameof(BQ);
-    public static string BS() => nameof(BS);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string BQ() => "." + Dashed(nameof(BQ));
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string BS() => "." + Dashed(nameof(BS));
     public static string BT() => nameof(BT);
     public static string BX() => nameof(BX);
     public static string BY() => nameof(BY);
@@ -296,7 +302,6 @@ internal static class Messages
     public static string Fz() => nameof(Fz);
     public static string GA() => nameof(GA);
     public static string GB() => nameof(GB);
-    public static string GC() => nameof(GC);
     public static string GD() => nameof(GD);
     public static string GG() => nameof(GG);
     public static string GH() => nameof(GH);
@@ -349,7 +354,8 @@ internal static class Messages
     public static string Hq() => nameof(Hq);
     // A directory separator appended to a full path that other full paths are compared with.
     public static string Hs() => Path.DirectorySeparatorChar.ToString();
-    public static string Ht() => nameof(Ht);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string Ht() => "." + Dashed(nameof(Ht));
     public static string Hu() => nameof(Hu);
     public static string Hv() => nameof(Hv);
     public static string Hy() => nameof(Hy);
@@ -961,7 +967,6 @@ internal static class Messages
     public static string bF() => nameof(bF);
     public static string bG() => nameof(bG);
     public static string bP() => nameof(bP);
-    public static string bQ() => nameof(bQ);
     public static string bS() => nameof(bS);
     public static string bU() => nameof(bU);
     public static string bV() => nameof(bV);
@@ -987,7 +992,8 @@ internal static class Messages
     public static string cJ() => nameof(cJ) + "|*.*";
     // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
     public static string cK() => "." + Dashed(nameof(cK));
-    public static string cL() => nameof(cL);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string cL() => "." + Dashed(nameof(cL));
     public static string cM() => nameof(cM);
     public static string cN() => nameof(cN);
     public static string cO() => nameof(cO);
@@ -1011,8 +1017,10 @@ internal static class Messages
     public static string ci() => nameof(ci);
     // A file dialog filter: Windows Forms takes only "description|pattern" pairs.
     public static string cj() => nameof(cj) + "|*.*";
-    public static string ck() => nameof(ck);
-    public static string cl() => nameof(cl);
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string ck() => "." + Dashed(nameof(ck));
+    // A file extension compared with lowercased Path.GetExtension results: "." and the name in lowercase with "-" before each capital.
+    public static string cl() => "." + Dashed(nameof(cl));
     public static string cm() => nameof(cm);
     public static string cn() => nameof(cn);
     public static string co() => nameof(co);

@@ -10,6 +10,9 @@ internal static class ResourceStrings
     public static string JB() => Resources.Messages.JB();
     public static string bZ() => Resources.Messages.bZ();
     public static string Ci() => Resources.Messages.Ci();
+    public static string BQ() => Resources.Messages.BQ();
+    public static string BS() => Resources.Messages.BS();
+    public static string bQ() => Resources.Messages.bQ();
 
     public static string BA() => nameof(BA);
     public static string BB() => nameof(BB);
@@ -27,9 +30,7 @@ internal static class ResourceStrings
     public static string BN() => nameof(BN);
     public static string BO() => nameof(BO);
     public static string BP() => nameof(BP);
-    public static string BQ() => nameof(BQ);
     public static string BR() => nameof(BR);
-    public static string BS() => nameof(BS);
     public static string BT() => nameof(BT);
     public static string BU() => nameof(BU);
     public static string BV() => nameof(BV);
@@ -164,7 +165,6 @@ internal static class ResourceStrings
     public static string bN() => nameof(bN);
     public static string bO() => nameof(bO);
     public static string bP() => nameof(bP);
-    public static string bQ() => nameof(bQ);
     public static string bR() => nameof(bR);
     public static string bS() => nameof(bS);
     public static string bT() => nameof(bT);

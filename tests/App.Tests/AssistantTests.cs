@@ -55,7 +55,7 @@ public class AssistantJobTests(AssistantHost host) : IClassFixture<AssistantHost
         Assert.Equal(File.ReadAllText(Path.Combine(P.DataDir, M.Gh())).Trim(), (string)status[R.sN()]!);
 
         await SendToolsAsync();
-        Assert.Equal(2, (int)(await Get(R.U() + "?fresh=0"))[R.bT()]!);
+        Assert.Equal(2, (int)(await Get(R.U()))[R.bT()]!);
 
         // A session id that is no Guid, then a well-formed one: both refused before any CLI starts.
         foreach (var sid in new[] { "not-a-guid", Guid.NewGuid().ToString() })
@@ -145,11 +145,11 @@ public class AssistantJobTests(AssistantHost host) : IClassFixture<AssistantHost
         Assert.True((bool)job[M.BT()]!);
         Assert.EndsWith(M.DO(), (string)job[M.aC()]!);
 
-        // The login terminal (cmd) can't be started here; an unknown tool is refused first.
+        // The login terminal (cmd) can't be started here; a missing (so unknown) tool is refused first.
         var login = await Post(M.DN() + "?tool=" + M.ar());
         Assert.False((bool)login[M.BT()]!);
         Assert.Contains(M.BX(), (string)login[M.cT()]!);
-        Assert.Equal(M.dA(), (string)(await Post(M.DN() + "?tool=nope"))[M.cT()]!, ignoreCase: true);
+        Assert.Equal(M.dA(), (string)(await Post(M.DN()))[M.cT()]!, ignoreCase: true);
 
         Assert.Contains(M.aaz() + M.tw() + M.tZ(), File.ReadAllText(Path.Combine(P.DataDir, M.t(), M.Dy())));
     }

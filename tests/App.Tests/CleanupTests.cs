@@ -51,10 +51,10 @@ public class CleanupTests
         foreach (var key in new[] { M.cB(), "unknown" })
             Assert.False((bool)(await PostAsync(host, M.hj(), key))["ok"]!);
 
-        // The folder is opened through the shell's open, which on Linux is xdg-open.
+        // The folder opens in the file manager (xdg-open on Linux).
         Assert.True((bool)(await PostAsync(host, M.hK(), M.Xt() + M.PV()))["ok"]!);
-        for (var until = DateTime.UtcNow.AddSeconds(10); host.Opened().Last() != M.GC() && DateTime.UtcNow < until;) await Task.Delay(100);
-        Assert.Equal(M.GC(), host.Opened().Last());
+        for (var until = DateTime.UtcNow.AddSeconds(10); host.Opened().Last() != pkg && DateTime.UtcNow < until;) await Task.Delay(100);
+        Assert.Equal(pkg, host.Opened().Last());
         Assert.False((bool)(await PostAsync(host, M.hK(), M.Xs()))["ok"]!);
     }
 

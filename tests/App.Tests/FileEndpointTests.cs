@@ -18,7 +18,8 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
         string dir = (string)chosen["dirId"]!, root = (string)chosen["path"]!;
         Assert.Equal(Path.Combine(_host.Home, "Documents", M.dO(), M.Hu()), root);
 
-        foreach (var name in new[] { "default/config" + M.HT(), "backup" + M.HT().ToUpperInvariant() })
+        string[] names = ["default/config" + M.HT(), "backup" + M.HT().ToUpperInvariant(), "safety" + M.BS(), "io" + M.Ht(), "view" + M.BQ()];
+        foreach (var name in names)
         {
             var saved = await _host.Http.PostAsync(M.Hr() + Answers.Q("dir", dir, "name", name), new StringContent(name)).Json();
             Assert.Equal(name, File.ReadAllText((string)saved["path"]!));
@@ -26,10 +27,10 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
         // Out of the folder, too deep, another extension, or a folder never chosen.
         foreach (var (d, name) in new[] { (dir, "../x" + M.HT()), (dir, "a/b/c" + M.HT()), (dir, "x.txt"), (dir, " .. "), ("other", "x" + M.HT()) })
             Assert.Equal(HttpStatusCode.BadRequest, (await _host.Http.PostAsync(M.Hr() + Answers.Q("dir", d, "name", name), new StringContent("x"))).StatusCode);
-        Assert.Equal(["backup" + M.HT().ToUpperInvariant(), "default"], Directory.GetFileSystemEntries(root).Select(Path.GetFileName).Order());
+        Assert.Equal(names.Select(n => n.Split('/')[0]).Order(), Directory.GetFileSystemEntries(root).Select(Path.GetFileName).Order());
 
         Assert.Equal(HttpStatusCode.OK, (await _host.Http.PostAsync(M.HS() + Answers.Q("dir", dir), null)).StatusCode);
-        Assert.True(_host.WaitOpened(M.GC()));
+        Assert.True(_host.WaitOpened(root));
         Assert.Equal(HttpStatusCode.NotFound, (await _host.Http.PostAsync(M.HS() + Answers.Q("dir", "other"), null)).StatusCode);
     }
 
@@ -91,16 +92,18 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
     public async Task PickedFilesAreHandedOutOncePerToken()
     {
         string dir = Directory.CreateDirectory(Path.Combine(_host.Home, "picked")).FullName;
-        File.WriteAllText(Path.Combine(dir, "mesh" + M.cK()), "mesh");
+        string[] meshes = [M.cK(), M.ck(), M.cL(), M.cl()];
+        foreach (var ext in meshes) File.WriteAllText(Path.Combine(dir, "mesh" + ext), "mesh");
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "notes");
         var body = new JsonObject { ["title"] = "Pick", ["filter"] = JsonNode.Parse($"[{{\"desc\":\"Meshes\",\"exts\":[\"{M.cK()}\",\"txt\"]}}]") };
         var pick = _host.Http.PostAsync("/file/просей", new StringContent(body.ToJsonString())).Json();
-        _host.AnswerDialog("Pick", $"\"{dir}/mesh{M.cK()}\" \"{dir}/notes.txt\"", "Return");
+        _host.AnswerDialog("Pick", string.Concat(meshes.Select(e => $"\"{dir}/mesh{e}\" ")) + $"\"{dir}/notes.txt\"", "Return");
         var files = (await pick)["files"]!.AsArray();
-        Assert.Equal(["mesh" + M.cK(), "notes.txt"], files.Select(f => (string)f!["name"]!));
-        Assert.Null(files[1]!["tokenAlt"]);
+        Assert.Equal([.. meshes.Select(e => "mesh" + e), "notes.txt"], files.Select(f => (string)f!["name"]!));
+        Assert.Null(files[^1]!["tokenAlt"]);
 
-        foreach (var token in new[] { (string)files[0]!["token"]!, (string)files[0]!["tokenAlt"]!, (string)files[1]!["token"]! })
+        // Each mesh has its alternate token; every token is handed out once.
+        foreach (var token in files.SkipLast(1).SelectMany(f => new[] { (string)f!["token"]!, (string)f!["tokenAlt"]! }).Append((string)files[^1]!["token"]!))
         {
             Assert.NotEmpty(await _host.Http.GetStringAsync("/file/bytes?id=" + token));
             Assert.Equal(HttpStatusCode.NotFound, (await _host.Http.GetAsync("/file/bytes?id=" + token)).StatusCode);

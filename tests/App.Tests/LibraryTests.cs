@@ -115,16 +115,18 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
     {
         using var host = new ProgramHost();
         string root = (string)JsonNode.Parse(await host.Http.GetStringAsync(M.FU()))![M.fx()]!;
-        await host.Http.PostAsync(M.FX(), null);
-        Assert.True(host.WaitOpened(M.GC()));
 
         // The folder dialog: make a new folder under the current root, name it, select it and accept.
         var pick = host.Http.PostAsync(M.Fx(), null).Json();
         host.AnswerDialog("Browse For Folder", null, "shift+Tab", "Return");
-        host.AnswerDialog("Browse For Folder", "Shared", "Return", "Down", "Return");
-        Assert.Equal(Path.Combine(root, "Shared"), (string)(await pick)["dir"]!);
+        host.AnswerDialog("Browse For Folder", "Shared parts", "Return", "Down", "Return");
+        string shared = Path.Combine(root, "Shared parts");
+        Assert.Equal(shared, (string)(await pick)["dir"]!);
         await host.Http.PostAsync(M.FU(), new StringContent(new JsonObject { [M.Bu()] = "Rail", [M.Bi()] = Png }.ToJsonString()));
-        Assert.True(File.Exists(Path.Combine(root, "Shared", M.fH(), "Rail" + M.fK())));
+        Assert.True(File.Exists(Path.Combine(shared, M.fH(), "Rail" + M.fK())));
+        // It opens in the file manager, its whole path (with a space) one argument.
+        await host.Http.PostAsync(M.FX(), null);
+        Assert.True(host.WaitOpened(shared));
 
         Assert.Equal(root, (string)(await host.Http.PostAsync(M.FY(), null).Json())["dir"]!);
         Assert.Equal(root, (string)JsonNode.Parse(await host.Http.GetStringAsync(M.FU()))![M.fx()]!);
