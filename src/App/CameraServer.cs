@@ -116,6 +116,7 @@ internal sealed class CameraServer : IDisposable
         // ConfigureListener binds _port, so it must be set before the builder runs.
         _port = Port;
 
+        WebApplication app = null;
         try
         {
             WebApplicationOptions ropts = new()
@@ -128,7 +129,7 @@ internal sealed class CameraServer : IDisposable
             b.Logging.ClearProviders();
             b.WebHost.ConfigureKestrel(ConfigureListener);
 
-            WebApplication app = b.Build();
+            app = b.Build();
             app.Run(HandleHttpAsync);
 
             // Bind failures surface here, synchronously and under the lock.
@@ -141,8 +142,10 @@ internal sealed class CameraServer : IDisposable
         }
         catch (Exception ex)
         {
-            // With _web left null, a later SetEnabled(true) or SetPort will try again.
+            // With _web left null, a later SetEnabled(true) or SetPort will try again, with a host
+            // of its own: this one is released.
             _web = null;
+            try { ((IDisposable)app)?.Dispose(); } catch { }
             _state = Resources.Messages.aw();
             // Socket and IO errors get a localized message naming the port; other errors show
             // their own text.

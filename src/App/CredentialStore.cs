@@ -89,12 +89,13 @@ namespace App
         {
             try
             {
-                // A missing file, unparsable text or non-object JSON all give an empty store.
+                // A missing file, unparsable text or non-object JSON all give an empty store. A
+                // file that can't be read throws, so Store and Remove never write over it.
                 return File.Exists(FilePath)
                     ? (JsonNode.Parse(File.ReadAllText(FilePath)) as JsonObject ?? new JsonObject())
                     : new JsonObject();
             }
-            catch
+            catch (JsonException)
             {
                 return new JsonObject();
             }

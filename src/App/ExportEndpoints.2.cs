@@ -107,9 +107,16 @@ namespace App
                 if (picked == null)
                     return Results.Json(new FlagResult<bool, bool>(false, true));
 
-                // The extension is appended if the user removed or changed it in the dialog.
+                // The extension is appended if the user removed or changed it in the dialog. The
+                // dialog asked about the name without it, so a file at the new path is asked about
+                // here, and a No cancels.
                 if (!string.Equals(Path.GetExtension(picked), Messages.DO() + ext, StringComparison.OrdinalIgnoreCase))
+                {
                     picked += Messages.DO() + ext;
+                    if (File.Exists(picked) && !OnUiThread(() => MessageBox.Show(Owner, picked + Localizer.Pick(Messages.XH(), Messages.Xh()),
+                            Localizer.Pick(kind.What, kind.WhatAlt), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))
+                        return Results.Json(new FlagResult<bool, bool>(false, true));
+                }
 
                 _lastDir[kind.What] = Path.GetDirectoryName(picked)!;
                 path = picked;

@@ -43,7 +43,7 @@ internal sealed class FilePickerService
         app.MapPost("/file/просей", async (HttpContext ctx) =>
         {
             var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
-            if (Owner is null || Owner.IsDisposed) return Results.Json(new { ok = true });
+            if (Owner is null || Owner.IsDisposed) return Results.Json(new { ok = false, files = Array.Empty<object>() });
             var filter = ИмяФильтра(body);
             var title = (string?)body?["title"] ?? Localizer.Pick(Resources.Messages.tC(), Resources.Messages.tc());
             // The dialog must run on the form's UI thread. The request thread waits here until the

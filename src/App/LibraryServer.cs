@@ -138,7 +138,8 @@ internal sealed class LibraryServer
             try
             {
                 if (File.Exists(path + Msg.fb()))
-                    meta = JsonNode.Parse(File.ReadAllText(path + Msg.fb())) as JsonObject;
+                    meta = JsonNode.Parse(File.ReadAllText(path + Msg.fb()),
+                        documentOptions: new JsonDocumentOptions { MaxDepth = 256 }) as JsonObject;
             }
             catch { }
             // The sidecar is rebuilt when it is missing, unparsable, or older than the part file.
@@ -252,7 +253,7 @@ internal sealed class LibraryServer
     {
         using var fs = File.OpenRead(file);
         // MaxDepth is raised from the default of 64 so that deeply nested part content still
-        // parses.
+        // parses; the nodes taken from it and the sidecar written from them keep the same limit.
         using var doc = JsonDocument.Parse(fs, new JsonDocumentOptions { MaxDepth = 256 });
         var root = doc.RootElement;
         if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(Msg.Bh(), out var kind)
@@ -300,7 +301,7 @@ internal sealed class LibraryServer
         // object or array node unchanged, otherwise null
         JsonNode? Node(string key) =>
             root.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.Object or JsonValueKind.Array
-                ? JsonNode.Parse(v.GetRawText())
+                ? JsonNode.Parse(v.GetRawText(), documentOptions: new JsonDocumentOptions { MaxDepth = 256 })
                 : null;
     }
 
@@ -310,7 +311,7 @@ internal sealed class LibraryServer
         string? thumb = null;
         var part = ReadPart(file, t => thumb = t);
         if (!string.IsNullOrEmpty(category)) part[Msg.FZ()] = category;
-        File.WriteAllText(file + Msg.fb(), part.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(file + Msg.fb(), part.ToJsonString(new JsonSerializerOptions { WriteIndented = true, MaxDepth = 256 }));
         if (thumb != null) WriteThumb(file, thumb);
         else
         {

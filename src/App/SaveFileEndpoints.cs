@@ -165,9 +165,18 @@ internal sealed class SaveFileEndpoints
             {
                 return Results.Json(new { success = false, cancelled = true });
             }
-            // Example: the user types "plan", and spec.Ext is appended to it.
+            // Example: the user types "plan", and spec.Ext is appended to it. The dialog asked
+            // about the name without it, so a file at the new path is asked about here.
             if (!string.Equals(Path.GetExtension(path), spec.Ext, StringComparison.OrdinalIgnoreCase))
-            { path += spec.Ext; }   // When the dialog keeps the user input without adding an extension
+            {
+                path += spec.Ext;   // When the dialog keeps the user input without adding an extension
+                if (File.Exists(path) && !Ui(() => MessageBox.Show(Owner, path + Localizer.Pick(Messages.XH(), Messages.Xh()),
+                        kind == Messages.Cb() ? Localizer.Pick(Messages.XF(), Messages.Xf()) : Localizer.Pick(Messages.XE(), Messages.Xe()),
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))
+                {
+                    return Results.Json(new { success = false, cancelled = true });
+                }
+            }
             // Save the directory as the last location for next time.
             _settings.QuoteDir = Path.GetDirectoryName(path);
             _settings.Save();

@@ -68,7 +68,7 @@ internal sealed class ToolHost
                     UseShellExecute = false, CreateNoWindow = false,
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     Environment = { [Messages.BZ()] = BuildSearchPath() }
-                });
+                })?.Dispose();
                 return JsonResult(new JsonObject { [Messages.BT()] = true });
             }
             catch (Exception ex)

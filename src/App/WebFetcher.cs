@@ -74,13 +74,26 @@ internal sealed class WebFetcher
 
     private static HttpClient MakeClient()
     {
-        var handler = new HttpClientHandler
+        var handler = new SocketsHttpHandler
         {
             AllowAutoRedirect = false, // manual loop so every hop is SSRF-validated
             AutomaticDecompression = DecompressionMethods.All,
             UseProxy = true, // current system proxy (VPN-aware), read at client creation
             DefaultProxyCredentials = CredentialCache.DefaultCredentials,
-            UseCookies = true
+            UseCookies = true,
+            // A direct connection goes to the addresses checked here, so a name that resolves anew
+            // after SafeUrl can't reach a local one. A proxy's own address is not the request's.
+            ConnectCallback = async (context, ct) =>
+            {
+                var addrs = await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, ct);
+                if (context.DnsEndPoint.Host == context.InitialRequestMessage.RequestUri?.IdnHost.Trim('[', ']'))
+                    foreach (var a in addrs)
+                        if (await SafeUrl(new UriBuilder(Uri.UriSchemeHttp, a.ToString()).Uri) is { } r)
+                            throw new HttpRequestException(r);
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                try { await socket.ConnectAsync(addrs, context.DnsEndPoint.Port, ct); return new NetworkStream(socket, true); }
+                catch { socket.Dispose(); throw; }
+            }
         };
         var c = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(TimeoutSec) };
         c.DefaultRequestHeaders.UserAgent.ParseAdd(Messages.bz() + Program.Version);
@@ -114,7 +127,8 @@ internal sealed class WebFetcher
             }
             catch (SocketException)
             {
-                return null;
+                // A name only a proxy resolves may stand for a local host.
+                return Localizer.Pick(Messages.sR(), Messages.sr());
             }
         }
         else
@@ -417,11 +431,11 @@ internal sealed class WebFetcher
                 if (r != null)
                     return Err(r);
 
-                resp?.Dispose();
                 resp = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
                 var code = (int)resp.StatusCode;
                 if (code is >= 300 and < 400 && resp.Headers.Location is { } loc)
                 {
+                    resp.Dispose();
                     if (hop >= MaxRedirects)
                         return Err(Localizer.Pick(Messages.TA(), Messages.Ta()));
                     uri = loc.IsAbsoluteUri ? loc : new Uri(uri, loc);

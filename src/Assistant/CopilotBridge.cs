@@ -140,10 +140,12 @@ sealed class CopilotBridge
 
     async Task<JsonObject> LoadStatus()
     {
-        // Cached for 30 s, because each refresh starts all three CLIs.
-        if (_status != null && DateTime.Now - _statusAt < TimeSpan.FromSeconds(30))
+        // Cached for 30 s, because each refresh starts all three CLIs. Read once, as another
+        // request may clear the cache meanwhile.
+        var cached = _status;
+        if (cached != null && DateTime.Now - _statusAt < TimeSpan.FromSeconds(30))
         {
-            return _status;
+            return cached;
         }
 
         var claude = Task.Run(() => GetCliVersion(Res.z()));
@@ -158,9 +160,9 @@ sealed class CopilotBridge
         status[Res.sm()] = Res.v();
         _status = status;
         // Stored on the cached object, so cached replies carry the token too.
-        _status[Res.sN()] = AccessGuard.McpToken;
+        status[Res.sN()] = AccessGuard.McpToken;
         _statusAt = DateTime.Now;
-        return _status;
+        return status;
     }
 
     #region External coding CLI
@@ -740,7 +742,8 @@ sealed class CopilotBridge
         aborted = sid != null && !_running.ContainsKey(sid); // the stop endpoint removed the entry
         if (sid != null)
         {
-            _running.TryRemove(sid, out _);
+            // Only this run's own entry: a newer run under the same session id keeps its own.
+            _running.TryRemove(new KeyValuePair<string, Process>(sid, process));
         }
 
         if (!done | aborted)
@@ -767,11 +770,12 @@ sealed class CopilotBridge
         {
             // The tree is ended through an external command. It waits at most 3 s and ignores all
             // errors.
-            Process.Start(new ProcessStartInfo(Res.bB(), Res.bb() + p.Id + Res.bC())
+            using var kill = Process.Start(new ProcessStartInfo(Res.bB(), Res.bb() + p.Id + Res.bC())
             {
                 CreateNoWindow = true,
                 UseShellExecute = false
-            })?.WaitForExit(3000);
+            });
+            kill?.WaitForExit(3000);
         }
         catch
         {

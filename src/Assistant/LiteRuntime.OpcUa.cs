@@ -280,7 +280,7 @@ internal sealed partial class OpcUaClient : IDisposable
                 var text = s.Trim();
                 return text == ResourceStrings.TrueText() || text == ResourceStrings.TrueVariant1()
                        || text == ResourceStrings.TrueVariant2() || text == ResourceStrings.TrueVariant3();
-            case IConvertible c:
+            case IConvertible c when c is not DateTime:
                 return Convert.ToDouble(c, CultureInfo.InvariantCulture) != 0;
             default:
                 return null;

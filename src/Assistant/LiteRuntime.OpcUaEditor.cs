@@ -200,11 +200,11 @@ internal sealed partial class OpcUaClient : IDisposable
                             if (Equals(prev, value) && tick % 50 != 0) continue;
                             _values[id] = value;
                         }
-                        // Values other than bool and string are sent as double, for example Int16
-                        // 7 becomes 7.0.
+                        // Numbers are sent as double, for example Int16 7 becomes 7.0. Other values,
+                        // such as dates, byte strings and arrays, are sent as JSON writes them.
                         values[id] = value == null
                             ? null
-                            : JsonValue.Create<object>(value is bool || value is string
+                            : JsonValue.Create<object>(value is bool || value is string || value is DateTime || value is not IConvertible
                                 ? value
                                 : Convert.ToDouble(value, CultureInfo.InvariantCulture));
                         changed.Add(id);

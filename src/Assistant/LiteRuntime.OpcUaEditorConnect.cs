@@ -34,8 +34,7 @@ internal sealed partial class OpcUaClient : IDisposable
                 // thumbprints.
                 if (_config == null) _config = await BuildConfigAsync(); // cert + trust
 
-                String serverUrl = Regex.Replace(_endpoint, @"^opc\.tcp://[^\s/:]+",
-                    "opc.tcp://" + "127.0.0.1", RegexOptions.IgnoreCase);
+                String serverUrl = _endpoint;
                 EndpointDescriptionCollection eps;
                 // One 8 s token covers both creating the discovery client and listing its
                 // endpoints.

@@ -28,6 +28,8 @@ internal static class Messages
     public static string mB() => "/" + nameof(mB);
     // The media type of the JSON bodies the code sends and answers with; HTTP parses it.
     public static string bZ() => "application/json";
+    // The web fetcher's Accept header: HTTP parses it as a media range.
+    public static string CA() => "*/*";
     // Formats the runtime knows that keep the value: a Guid's 32 digits, a double that parses back the same.
     public static string Ci() => "N";
     public static string xW() => "R";
@@ -118,7 +120,6 @@ internal static class Messages
     public static string Bx() => nameof(Bx);
     public static string By() => nameof(By);
     public static string Bz() => nameof(Bz);
-    public static string CA() => nameof(CA);
     public static string CB() => nameof(CB);
     public static string CC() => nameof(CC);
     public static string CD() => nameof(CD);
@@ -781,6 +782,7 @@ internal static class Messages
     public static string XE() => nameof(XE);
     public static string XF() => nameof(XF);
     public static string XG() => nameof(XG);
+    public static string XH() => nameof(XH);
     public static string XN() => nameof(XN);
     public static string XO() => nameof(XO);
     public static string XP() => nameof(XP);
@@ -801,6 +803,7 @@ internal static class Messages
     public static string Xe() => nameof(Xe);
     public static string Xf() => nameof(Xf);
     public static string Xg() => nameof(Xg);
+    public static string Xh() => nameof(Xh);
     public static string Xm() => nameof(Xm);
     public static string Xn() => nameof(Xn);
     public static string Xo() => nameof(Xo);

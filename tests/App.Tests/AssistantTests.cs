@@ -239,6 +239,8 @@ public class AssistantRuleTests
             ("http://127.0.0.1:9/", [M.sS(), M.ss()]), ("http://0.0.0.0/", [M.sS(), M.ss()]),
             ("http://169.254.169.254/latest", [M.sT(), M.st()]), ("http://10.1.2.3/", [M.sU(), M.su()]), ("http://172.20.0.1/", [M.sU(), M.su()]),
             ("http://[::ffff:192.168.1.1]/", [M.sU(), M.su()]), ("http://224.0.0.1/", [M.sU(), M.su()]), ("http://[fe80::1]/", [M.sV(), M.sv()]),
+            // A name that doesn't resolve here is not sent on for a proxy to resolve.
+            ("http://intranet.invalid/", [M.sR(), M.sr()]),
         ];
         foreach (var (url, error) in cases)
         {
@@ -246,6 +248,10 @@ public class AssistantRuleTests
             Assert.False((bool)reply[M.BT()]!);
             Assert.Contains((string)reply[M.aw()]!, error);
         }
+        // The fetcher's client checks the address it connects to, so a name that resolves to a local one after the check is refused.
+        var http = (HttpClient)typeof(WebFetcher).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("http://localhost:9/"));
+        Assert.Contains(refused.Message.Split(' ')[0], new[] { M.sS(), M.ss() });
         Assert.Contains((string)(await Call(fetcher, "Search", "   ", 8))[M.aw()]!, new[] { M.Tq(), M.TR() });
     }
 

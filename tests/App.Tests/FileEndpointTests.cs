@@ -69,6 +69,13 @@ public class FileEndpointTests(SharedProgram shared) : IClassFixture<SharedProgr
             Assert.Equal(HttpStatusCode.OK, (await _host.Http.PostAsync(M.dM() + Answers.Q("id", (string)saved["id"]!), null)).StatusCode);
             Assert.True(_host.WaitOpened(Path.Combine(dir, expected)));
         }
+        // The name the dialog gave lacked the extension: a file at the path with it is asked about, and No keeps it.
+        var again = _host.Http.PostAsync(M.dL() + Answers.Q("ext", M.dt()), new StringContent("again")).Json();
+        _host.AnswerDialog(M.du(), Path.Combine(dir, "shot.png"), "Return");
+        _host.AnswerDialog(M.du(), null, "Return");
+        Assert.True((bool)(await again)["cancelled"]!);
+        Assert.Equal(M.dt(), File.ReadAllText(Path.Combine(dir, "shot.png." + M.dt())));
+
         var cancelled = _host.Http.PostAsync(M.dL() + Answers.Q("ext", M.dW()), new StringContent("x")).Json();
         _host.AnswerDialog(M.dX(), null, "Escape");
         Assert.True((bool)(await cancelled)["cancelled"]!);

@@ -12,7 +12,7 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
     static string Part(string name, string category, int pages = 1) =>
         new JsonObject { [M.Bh()] = M.fC(), [M.Bu()] = name, [M.FZ()] = category, [M.ff()] = Png, [M.fd()] = new JsonArray(Enumerable.Range(0, pages).Select(_ => (JsonNode)new JsonObject { [M.fE()] = new JsonObject() }).ToArray()) }.ToJsonString();
 
-    async Task<JsonArray> Browse() => JsonNode.Parse(await _host.Http.GetStringAsync(M.FU()))![M.fY()]!.AsArray();
+    async Task<JsonArray> Browse() => JsonNode.Parse(await _host.Http.GetStringAsync(M.FU()), documentOptions: new() { MaxDepth = 256 })![M.fY()]!.AsArray();
     Task<JsonNode> Save(JsonObject body) => _host.Http.PostAsync(M.FU(), new StringContent(body.ToJsonString())).Json();
     Task<HttpResponseMessage> Upload(string part, string source = "") => _host.Http.PostAsync(M.Fv() + Answers.Q(M.vp(), source), new StringContent(part));
     async Task<string> Uploaded(string part, string source = "") => (string)(await Upload(part, source).Json())["file"]!;
@@ -51,6 +51,11 @@ public class LibraryTests(SharedProgram shared) : IClassFixture<SharedProgram>
         var listed = (await Browse()).Single(p => (string)p![M.Fe()]! == moved)!;
         Assert.Equal(2, (int)listed[M.fd()]!);
         Assert.Equal(2, (int)listed[M.fJ()]!);
+
+        // Part content nested deeper than JSON's default limit of 64 is imported and listed whole.
+        var nested = new string('[', 100) + new string(']', 100);
+        var deep = await Uploaded("{\"" + M.fI() + "\":" + nested + "," + Part("Deep", "Mounts")[1..]);
+        Assert.Equal(nested, (await Browse()).Single(p => (string)p![M.Fe()]! == deep)![M.fI()]!.ToJsonString());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await Upload("{\"" + M.Bh() + "\":\"other\"}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Upload(Part("Empty", "Mounts", 0))).StatusCode);

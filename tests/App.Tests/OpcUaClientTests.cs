@@ -145,18 +145,26 @@ public class OpcUaClientTests
     {
         using var client = NewClient();
         using var stop = new CancellationTokenSource();
-        var session = new FakeSession(id => id.ToString() switch { "ns=2;s=Temp" => (short)7, "ns=2;s=Start" => true, _ => "on" }) { StopAfterRead = stop };
+        var session = new FakeSession(id => id.ToString() switch
+        {
+            "ns=2;s=Temp" => (short)7, "ns=2;s=Start" => true, "ns=2;s=Since" => new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc),
+            "ns=2;s=Raw" => new byte[] { 1, 2 }, _ => "on"
+        }) { StopAfterRead = stop };
         Attach(client, session);
         client.SetSignalMaps(
             [new("ns=2;s=Start", R.DirectionInput(), "robot1", M.FJ() + "0", false),
              new("ns=2;s=Busy", R.DirectionOutput(), "robot1", M.Fi() + "64", true),
-             new("not a node", R.DirectionInput(), "robot1", M.FJ() + "1", false)],
-            ["ns=2;s=Temp", "", " ", "ns=2;s=Start"]);
+             new("not a node", R.DirectionInput(), "robot1", M.FJ() + "1", false),
+             new("ns=2;s=Since", R.DirectionInput(), "robot1", M.FJ() + "2", false)],
+            ["ns=2;s=Temp", "", " ", "ns=2;s=Start", "ns=2;s=Raw"]);
 
         await (Task)typeof(OpcUaClient).GetMethod("LoopAsync", Private)!.Invoke(client, [stop.Token])!;
 
-        Assert.Equal(new[] { "ns=2;s=Busy", "ns=2;s=Start", "ns=2;s=Temp" }, session.Reads.Select(n => n.ToString()).Order());
+        Assert.Equal(new[] { "ns=2;s=Busy", "ns=2;s=Raw", "ns=2;s=Since", "ns=2;s=Start", "ns=2;s=Temp" }, session.Reads.Select(n => n.ToString()).Order());
         var values = Assert.Single(_sent, m => (string?)m[M.bS()] == "opcua_values")[R.ValuesKey()]!.AsObject();
-        Assert.Equal(new[] { "7", "true", "\"on\"" }, new[] { "ns=2;s=Temp", "ns=2;s=Start", "ns=2;s=Busy" }.Select(n => values[n]!.ToJsonString()));
+        Assert.Equal(new[] { "7", "true", "\"on\"", "\"2026-01-02T03:04:05Z\"", "\"AQI=\"" },
+            new[] { "ns=2;s=Temp", "ns=2;s=Start", "ns=2;s=Busy", "ns=2;s=Since", "ns=2;s=Raw" }.Select(n => values[n]!.ToJsonString()));
+        // A date mapped as an input is no signal state, and the poll goes on.
+        Assert.DoesNotContain(_sent, m => (string?)m[R.StateKey()] == "error_connect");
     }
 }
