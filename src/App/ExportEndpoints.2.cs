@@ -113,8 +113,7 @@ namespace App
                 if (!string.Equals(Path.GetExtension(picked), Messages.DO() + ext, StringComparison.OrdinalIgnoreCase))
                 {
                     picked += Messages.DO() + ext;
-                    if (File.Exists(picked) && !OnUiThread(() => MessageBox.Show(Owner, picked + Localizer.Pick(Messages.XH(), Messages.Xh()),
-                            Localizer.Pick(kind.What, kind.WhatAlt), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))
+                    if (File.Exists(picked) && !OnUiThread(() => SaveFileEndpoints.ConfirmReplace(Owner, picked, Localizer.Pick(kind.What, kind.WhatAlt))))
                         return Results.Json(new FlagResult<bool, bool>(false, true));
                 }
 

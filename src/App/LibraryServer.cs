@@ -18,6 +18,11 @@ internal sealed class LibraryServer
 {
     public const string PartExt = ".urpart";
     private const string BuiltinDir = "assets/library/";
+    /// <summary>
+    /// Part files, the nodes taken from them and their sidecars are read with this depth limit,
+    /// raised from the default of 64 so that deeply nested part content still parses.
+    /// </summary>
+    private static readonly JsonDocumentOptions PartDepth = new() { MaxDepth = 256 };
     private readonly AppSettings _settings;
 
     public LibraryServer(AppSettings settings)
@@ -138,8 +143,7 @@ internal sealed class LibraryServer
             try
             {
                 if (File.Exists(path + Msg.fb()))
-                    meta = JsonNode.Parse(File.ReadAllText(path + Msg.fb()),
-                        documentOptions: new JsonDocumentOptions { MaxDepth = 256 }) as JsonObject;
+                    meta = JsonNode.Parse(File.ReadAllText(path + Msg.fb()), documentOptions: PartDepth) as JsonObject;
             }
             catch { }
             // The sidecar is rebuilt when it is missing, unparsable, or older than the part file.
@@ -252,9 +256,7 @@ internal sealed class LibraryServer
     private static JsonObject ReadPart(string file, Action<string>? onThumb)
     {
         using var fs = File.OpenRead(file);
-        // MaxDepth is raised from the default of 64 so that deeply nested part content still
-        // parses; the nodes taken from it and the sidecar written from them keep the same limit.
-        using var doc = JsonDocument.Parse(fs, new JsonDocumentOptions { MaxDepth = 256 });
+        using var doc = JsonDocument.Parse(fs, PartDepth);
         var root = doc.RootElement;
         if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(Msg.Bh(), out var kind)
             || kind.ValueKind != JsonValueKind.String || kind.GetString() != Msg.fC())
@@ -301,7 +303,7 @@ internal sealed class LibraryServer
         // object or array node unchanged, otherwise null
         JsonNode? Node(string key) =>
             root.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.Object or JsonValueKind.Array
-                ? JsonNode.Parse(v.GetRawText(), documentOptions: new JsonDocumentOptions { MaxDepth = 256 })
+                ? JsonNode.Parse(v.GetRawText(), documentOptions: PartDepth)
                 : null;
     }
 
@@ -311,7 +313,7 @@ internal sealed class LibraryServer
         string? thumb = null;
         var part = ReadPart(file, t => thumb = t);
         if (!string.IsNullOrEmpty(category)) part[Msg.FZ()] = category;
-        File.WriteAllText(file + Msg.fb(), part.ToJsonString(new JsonSerializerOptions { WriteIndented = true, MaxDepth = 256 }));
+        File.WriteAllText(file + Msg.fb(), part.ToJsonString(new JsonSerializerOptions { WriteIndented = true, MaxDepth = PartDepth.MaxDepth }));
         if (thumb != null) WriteThumb(file, thumb);
         else
         {

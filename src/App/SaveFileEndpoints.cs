@@ -89,6 +89,14 @@ internal sealed class SaveFileEndpoints
         return name.Length == 0 ? Localizer.Pick(Messages.Ho(), Messages.HP()) : name;
     }
 
+    /// <summary>
+    /// Asks before a save replaces a file at a path the dialog did not ask about (its extension
+    /// was added after). No is the default. Run on the UI thread.
+    /// </summary>
+    internal static bool ConfirmReplace(IWin32Window owner, string path, string title)
+        => MessageBox.Show(owner, path + Localizer.Pick(Messages.XH(), Messages.Xh()), title,
+            MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+
     /// <summary>Run on the UI thread. Invokes the Owner form if available and not disposed.</summary>
     T Ui<T>(Func<T> f)
         => Owner is not null && !Owner.IsDisposed ? (T)Owner.Invoke(f) : f();
@@ -143,6 +151,9 @@ internal sealed class SaveFileEndpoints
             // A creation failure is ignored because the dialog can still open somewhere else.
             try { Directory.CreateDirectory(start); } catch { }
 
+            var title = kind == Messages.Cb()
+                ? Localizer.Pick(Messages.XF(), Messages.Xf())
+                : Localizer.Pick(Messages.XE(), Messages.Xe());
             // Invoke blocks this request until the dialog closes.
             path = Ui(() =>
             {
@@ -153,9 +164,7 @@ internal sealed class SaveFileEndpoints
                     AddExtension = true,
                     FileName = fileName,
                     InitialDirectory = start,
-                    Title = kind == Messages.Cb()
-                        ? Localizer.Pick(Messages.XF(), Messages.Xf())
-                        : Localizer.Pick(Messages.XE(), Messages.Xe()),
+                    Title = title,
                     OverwritePrompt = true,
                 };
                 return dlg.ShowDialog(Owner) == DialogResult.OK ? dlg.FileName : null;
@@ -170,9 +179,7 @@ internal sealed class SaveFileEndpoints
             if (!string.Equals(Path.GetExtension(path), spec.Ext, StringComparison.OrdinalIgnoreCase))
             {
                 path += spec.Ext;   // When the dialog keeps the user input without adding an extension
-                if (File.Exists(path) && !Ui(() => MessageBox.Show(Owner, path + Localizer.Pick(Messages.XH(), Messages.Xh()),
-                        kind == Messages.Cb() ? Localizer.Pick(Messages.XF(), Messages.Xf()) : Localizer.Pick(Messages.XE(), Messages.Xe()),
-                        MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes))
+                if (File.Exists(path) && !Ui(() => ConfirmReplace(Owner, path, title)))
                 {
                     return Results.Json(new { success = false, cancelled = true });
                 }
