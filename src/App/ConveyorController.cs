@@ -26,7 +26,7 @@ internal sealed class ConveyorController : IDisposable
     { _id = id; _host = host; _rtdePort = rtdePort; _cfg = config; _send = send; }
 
     /// <summary>The config in a hub message: speed in m/s (default 0.1) and the register number 0-47 (default 24); null when the register is out of range.</summary>
-    public static ConveyorConfig A(JsonObject m)
+    public static ConveyorConfig ParseConfig(JsonObject m)
     {
         double speed = (double?)m[Resources.Messages.Ke()] ?? 0.1;
         int register = (int?)m[Resources.Messages.nr()] ?? 24;
@@ -34,10 +34,10 @@ internal sealed class ConveyorController : IDisposable
     }
 
     /// <summary>Takes a new config; a new register makes the controller set up its input again.</summary>
-    public void A(ConveyorConfig config) => _cfg = config;
+    public void UpdateConfig(ConveyorConfig config) => _cfg = config;
 
     /// <summary>Starts the simulation thread.</summary>
-    public void A()
+    public void Start()
     {
         _thread = new Thread(Run) { IsBackground = true, Name = Resources.Messages.mv() + _host };
         _thread.Start();

@@ -963,12 +963,12 @@ internal sealed class RobotSession : IDisposable
             }
             else if (_conveyor != null)
             {
-                _conveyor.A(config);
+                _conveyor.UpdateConfig(config);
             }
             else
             {
                 _conveyor = new ConveyorController(Id, Host, RtdePort, config, _send);
-                _conveyor.A();
+                _conveyor.Start();
             }
         }
         // The old controller is disposed off the lock, as in SetForceConfig.

@@ -491,7 +491,7 @@ internal sealed class SessionHub : IDisposable
             else
             {
                 _conveyorLockedSent.Remove(id);
-                ssc.SetConveyorConfig(lock_d ? ConveyorController.A(m) : null);
+                ssc.SetConveyorConfig(lock_d ? ConveyorController.ParseConfig(m) : null);
             }
         }
         else if (t == Resources.Messages.Fp())              // Guided motion target
