@@ -8,12 +8,12 @@ namespace App
         /// uploaded script, so they must agree with the channel names built in Run. MaxJump is 90°
         /// in radians.
         /// </summary>
-        public const int FirBase = 42, IirSeq = 46, CmdRegister = 47, IorState = 47; const double Hz = 125; const int StaleCycles = 40; const long WindowTimeoutMs = 1500; const double MaxJump = Math.PI / 2;
+        public const int FirstTargetRegister = 42, SequenceRegister = 46, CommandRegister = 47, StateRegister = 47; const double Hz = 125; const int StaleCycles = 40; const long WatchdogTimeoutMs = 1500; const double MaxJump = Math.PI / 2;
         readonly string _id,_host; readonly int _rtdePort,_secPort; readonly Action<JsonObject> _send; readonly object _lock=new();
         /// <summary>
         /// _end is read by the worker loop without taking _lock.
         /// </summary>
-        double[] _desired; double _speed=0.5; bool _hold; volatile bool _end; long _lastWindow=Environment.TickCount64; System.Threading.Thread _thread;
+        double[] _desired; double _speed=0.5; bool _hold; volatile bool _end; long _lastUpdate=Environment.TickCount64; System.Threading.Thread _thread;
         public const double VMax=1.0,AMax=2.0;
         public JsonObject Last {get;private set;} public bool Finished {get;private set;}
         public ServoSession(string id,string host,int rtdePort,int secPort,Action<JsonObject> send){_id=id;_host=host;_rtdePort=rtdePort;_secPort=secPort;_send=send;}
@@ -26,7 +26,7 @@ namespace App
         /// only when it has six finite values and hold is false, and it is copied. While holding,
         /// the previous _desired is kept. Speed is clamped to 0.05–1.0.
         /// </summary>
-        public void UpdateTarget(double[] target, bool hold, double? speed) { lock (_lock) { _lastWindow = Environment.TickCount64; if (speed.HasValue) { _speed = Math.Clamp(speed.Value, 0.05, 1.0); } _hold = hold; if (target != null && target.Length == 6 && target.All(double.IsFinite) && !hold) _desired = target.ToArray(); } }
+        public void UpdateTarget(double[] target, bool hold, double? speed) { lock (_lock) { _lastUpdate = Environment.TickCount64; if (speed.HasValue) { _speed = Math.Clamp(speed.Value, 0.05, 1.0); } _hold = hold; if (target != null && target.Length == 6 && target.All(double.IsFinite) && !hold) _desired = target.ToArray(); } }
 
         /// <summary>
         /// The sent message is a deep clone, so the receiver cannot alter Last. A passed extra
@@ -37,78 +37,78 @@ namespace App
         {
             try
             {
-                using var c = new ControllerConnection(); c.Connect(_host, _rtdePort, 3000);
+                using var rtde = new ControllerConnection(); rtde.Connect(_host, _rtdePort, 3000);
                 // Six joint names, then the sequence name, then the command name. This order must
                 // match the values appended in SendCommand.
-                var iirIn = Enumerable.Range(FirBase, 6).Select(i => Resources.Messages.mQ() + i).Concat(new[] { Resources.Messages.jo() + IirSeq, Resources.Messages.jo() + CmdRegister }).ToArray();
-                var (inId, inTypes) = c.RequestChannelTypes(iirIn);
+                var inputNames = Enumerable.Range(FirstTargetRegister, 6).Select(i => Resources.Messages.mQ() + i).Concat(new[] { Resources.Messages.jo() + SequenceRegister, Resources.Messages.jo() + CommandRegister }).ToArray();
+                var (inId, inTypes) = rtde.RequestChannelTypes(inputNames);
                 // A name counts as missing if no type was returned for it or its type is not one
                 // of the two accepted types.
-                var missing = iirIn.Where((name, i) => i >= inTypes.Length || inTypes[i] != Resources.Messages.Nu() && inTypes[i] != Resources.Messages.NU()).ToList();
+                var missing = inputNames.Where((name, i) => i >= inTypes.Length || inTypes[i] != Resources.Messages.Nu() && inTypes[i] != Resources.Messages.NU()).ToList();
                 if (inId==0 || missing.Count>0) {Report(Resources.Messages.aw(),Localizer.Pick(Resources.Messages.iX() + string.Join(Resources.Messages.cG(),missing) + Resources.Messages.jP(), Resources.Messages.iY() + string.Join(Resources.Messages.cG(),missing) + Resources.Messages.jp()));return;}
-                var outNames = c.SubscribeChannels(Hz,new[] {Resources.Messages.iZ(),Resources.Messages.jQ(),Resources.Messages.Jt(),Resources.Messages.jq(),Resources.Messages.jR(),Resources.Messages.jr() + IorState});
+                var notAccepted = rtde.SubscribeChannels(Hz,new[] {Resources.Messages.iZ(),Resources.Messages.jQ(),Resources.Messages.Jt(),Resources.Messages.jq(),Resources.Messages.jR(),Resources.Messages.jr() + StateRegister});
                 // Any returned name is treated as a failure and listed in the report.
-                if (outNames.Length>0) {Report(Resources.Messages.aw(),Localizer.Pick(Resources.Messages.jS(),Resources.Messages.js()) + string.Join(Resources.Messages.cG(),outNames));return;}
-                c.StartStreaming(); var s0=c.ReadValues(); var e0=CheckControllable(s0); if (e0!=null) {Report(Resources.Messages.jT(),e0);return;}
+                if (notAccepted.Length>0) {Report(Resources.Messages.aw(),Localizer.Pick(Resources.Messages.jS(),Resources.Messages.js()) + string.Join(Resources.Messages.cG(),notAccepted));return;}
+                rtde.StartStreaming(); var state=rtde.ReadValues(); var error=CheckControllable(state); if (error!=null) {Report(Resources.Messages.jT(),error);return;}
                 // Commands start at the measured position, so the first command causes no jump.
-                var start=(double[])s0[Resources.Messages.jQ()]; var cmd=start.ToArray(); var vel=new double[6];
+                var start=(double[])state[Resources.Messages.jQ()]; var cmd=start.ToArray(); var vel=new double[6];
                 lock(_lock) _desired=start.ToArray();
                 int seq=1;
                 // seq is incremented before each send and wraps from int.MaxValue back to 1. The
                 // first value sent is 2.
-                void SendCommand(int value) => c.SendValues(inId, inTypes, cmd.Cast<object>().Concat(new object[] { seq = seq == int.MaxValue ? 1 : seq + 1, value }).ToArray());
+                void SendCommand(int value) => rtde.SendValues(inId, inTypes, cmd.Cast<object>().Concat(new object[] { seq = seq == int.MaxValue ? 1 : seq + 1, value }).ToArray());
                 // Five cycles with value 1 fill the input registers before the script is uploaded.
-                for (int i=0;i<5;i++) { SendCommand(1); s0 = c.ReadValues(); }
+                for (int i=0;i<5;i++) { SendCommand(1); state = rtde.ReadValues(); }
                 Report(Resources.Messages.JU(), Localizer.Pick(Resources.Messages.jt(), Resources.Messages.jU()));
-                var relEr=SendServoProgram();
-                if (relEr!=null) {Report(Resources.Messages.aw(),relEr);return;}
+                var uploadError=SendServoProgram();
+                if (uploadError!=null) {Report(Resources.Messages.aw(),uploadError);return;}
                 long t0=Environment.TickCount64; bool ready=false;
                 // Commands keep going out while waiting. Readiness needs mode 2 and state 1, with
                 // a 4 s limit.
-                do { s0=c.ReadValues(); SendCommand(1);
-                    if (GetMode(s0)==2 && GetInt(s0,Resources.Messages.jr() + IorState)==1) { ready=true; break; }
-                    if (Environment.TickCount64-t0>4000) { Report(Resources.Messages.aw(), Localizer.Pick(Resources.Messages.ju() + GetMode(s0) + Resources.Messages.jV(), Resources.Messages.jv() + GetMode(s0) + Resources.Messages.jW()));DrainUntilStopped(c,SendCommand);return; }
+                do { state=rtde.ReadValues(); SendCommand(1);
+                    if (GetMode(state)==2 && GetInt(state,Resources.Messages.jr() + StateRegister)==1) { ready=true; break; }
+                    if (Environment.TickCount64-t0>4000) { Report(Resources.Messages.aw(), Localizer.Pick(Resources.Messages.ju() + GetMode(state) + Resources.Messages.jV(), Resources.Messages.jv() + GetMode(state) + Resources.Messages.jW()));DrainUntilStopped(rtde,SendCommand);return; }
                 } while (!_end);
-                if (!ready) { DrainUntilStopped(c,SendCommand); return; }
+                if (!ready) { DrainUntilStopped(rtde,SendCommand); return; }
                 // Resets the watchdog, so time spent waiting does not count against
-                // WindowTimeoutMs.
-                lock(_lock) _lastWindow=Environment.TickCount64;
+                // WatchdogTimeoutMs.
+                lock(_lock) _lastUpdate=Environment.TickCount64;
                 Report(Resources.Messages.jw(),Localizer.Pick(Resources.Messages.jX(),Resources.Messages.jx()));
-                double lastPos=(double)s0[Resources.Messages.iZ()]; long lastLog=0;
-                string end=Localizer.Pick(Resources.Messages.jY(),Resources.Messages.jy());
+                double lastTime=(double)state[Resources.Messages.iZ()]; long lastLog=0;
+                string endText=Localizer.Pick(Resources.Messages.jY(),Resources.Messages.jy());
                 for(;;)
                 {
                     // dt comes from the sample timestamp and is clamped to 0.5–50 ms, so a
                     // repeated or late sample neither freezes nor jumps the profile.
-                    var s=c.ReadValues(); var pos=(double)s[Resources.Messages.iZ()]; var dt=Math.Clamp(pos-lastPos,0.0005,0.05); lastPos=pos; long now=Environment.TickCount64;
-                    double[] tg; bool hold; double speed; long lw;
+                    var sample=rtde.ReadValues(); var time=(double)sample[Resources.Messages.iZ()]; var dt=Math.Clamp(time-lastTime,0.0005,0.05); lastTime=time; long now=Environment.TickCount64;
+                    double[] desired; bool hold; double speed; long lastUpdate;
                     // UpdateTarget and the rejection path both replace _desired rather than
-                    // mutating it, so tg can be read outside the lock.
-                    lock(_lock) { tg=_desired; hold=_hold; speed=_speed; lw=_lastWindow; }
-                    if (_end) {end=Localizer.Pick(Resources.Messages.jY(),Resources.Messages.jy());break;}
-                    if (now-lw>WindowTimeoutMs) {end=Localizer.Pick(Resources.Messages.jZ(),Resources.Messages.jz());break;}
-                    if (GetMode(s)!=2) {end=Localizer.Pick(Resources.Messages.KA(),Resources.Messages.Ka());break;}
-                    if (GetInt(s,Resources.Messages.jr() + IorState)==3) {end=Localizer.Pick(Resources.Messages.KB(),Resources.Messages.Kb());break;}
+                    // mutating it, so desired can be read outside the lock.
+                    lock(_lock) { desired=_desired; hold=_hold; speed=_speed; lastUpdate=_lastUpdate; }
+                    if (_end) {endText=Localizer.Pick(Resources.Messages.jY(),Resources.Messages.jy());break;}
+                    if (now-lastUpdate>WatchdogTimeoutMs) {endText=Localizer.Pick(Resources.Messages.jZ(),Resources.Messages.jz());break;}
+                    if (GetMode(sample)!=2) {endText=Localizer.Pick(Resources.Messages.KA(),Resources.Messages.Ka());break;}
+                    if (GetInt(sample,Resources.Messages.jr() + StateRegister)==3) {endText=Localizer.Pick(Resources.Messages.KB(),Resources.Messages.Kb());break;}
                     // When holding, the target is the current command, so the velocity ramps down
                     // to zero.
-                    var ttarget=hold ? cmd : tg;
-                    bool desContrib=false;
-                    for (int k=0;k<6;k++) if (Math.Abs(ttarget[k]-cmd[k])>MaxJump) desContrib=true;
+                    var target=hold ? cmd : desired;
+                    bool targetDropped=false;
+                    for (int k=0;k<6;k++) if (Math.Abs(target[k]-cmd[k])>MaxJump) targetDropped=true;
                     // If any joint is more than 90° away, the whole target is dropped. _desired is
                     // reset so it is not retried.
-                    if (desContrib) { ttarget=cmd; lock(_lock) _desired=cmd.ToArray(); }
+                    if (targetDropped) { target=cmd; lock(_lock) _desired=cmd.ToArray(); }
                     // speed scales only the velocity limit. At speed 0.5 the limit is 0.5 rad/s,
                     // and acceleration stays at 2.0.
-                    MoveTowards(cmd,vel,ttarget,dt,VMax*speed,AMax);
+                    MoveTowards(cmd,vel,target,dt,VMax*speed,AMax);
                     SendCommand(1);
                     // Reports go out at most every 100 ms, or at once on a rejection. The error is
                     // the largest gap between target and measured position, in degrees.
-                    if (now-lastLog>=100 || desContrib) { lastLog=now; var cur=(double[])s[Resources.Messages.jQ()]; double er=0; for(int j=0;j<6;j++) er=Math.Max(er,Math.Abs(ttarget[j]-cur[j]));
-                        Report(Resources.Messages.jw(), desContrib?Localizer.Pick(Resources.Messages.KD(),Resources.Messages.Kd()):hold?Localizer.Pick(Resources.Messages.KC(),Resources.Messages.Kc()):Localizer.Pick(Resources.Messages.jX(),Resources.Messages.jx()), new() {[Resources.Messages.KE()] = Math.Round(er * 180 / Math.PI, 2),[Resources.Messages.Ke()]=Math.Round(speed,2),[Resources.Messages.KF()]=vel.Any(v => Math.Abs(v) > 0.001),[Resources.Messages.Kf()]=desContrib}); }
+                    if (now-lastLog>=100 || targetDropped) { lastLog=now; var cur=(double[])sample[Resources.Messages.jQ()]; double maxError=0; for(int j=0;j<6;j++) maxError=Math.Max(maxError,Math.Abs(target[j]-cur[j]));
+                        Report(Resources.Messages.jw(), targetDropped?Localizer.Pick(Resources.Messages.KD(),Resources.Messages.Kd()):hold?Localizer.Pick(Resources.Messages.KC(),Resources.Messages.Kc()):Localizer.Pick(Resources.Messages.jX(),Resources.Messages.jx()), new() {[Resources.Messages.KE()] = Math.Round(maxError * 180 / Math.PI, 2),[Resources.Messages.Ke()]=Math.Round(speed,2),[Resources.Messages.KF()]=vel.Any(v => Math.Abs(v) > 0.001),[Resources.Messages.Kf()]=targetDropped}); }
                 }
                 Report(Resources.Messages.KG(), Localizer.Pick(Resources.Messages.Kg(), Resources.Messages.KH()));
-                DrainUntilStopped(c,SendCommand);
-                Report(Resources.Messages.cm(),end);
+                DrainUntilStopped(rtde,SendCommand);
+                Report(Resources.Messages.cm(),endText);
             }
             catch(Exception e){Report(Resources.Messages.aw(),Localizer.Pick(Resources.Messages.jO()+_host+Resources.Messages.JB()+_rtdePort+Resources.Messages.Dq()+e.Message, Resources.Messages.Kh()+_host+Resources.Messages.JB()+_rtdePort+Resources.Messages.Dq()+e.Message));}
             finally { Finished=true; }
@@ -117,11 +117,11 @@ namespace App
         {
             // A missing key reads as -1, so it fails this check.
             if (GetInt(state,Resources.Messages.jq())!=7) return Localizer.Pick(Resources.Messages.KI(),Resources.Messages.Ki());
-            int wo=GetMode(state);
+            int mode=GetMode(state);
             // Mode 1 passes only when bit 0 or bit 1 is set and none of bits 2–10 are (mask 2044).
             // A missing value counts as 0 and fails.
-            if (wo==1) { uint bits=state.TryGetValue(Resources.Messages.jR(),out var rv)?Convert.ToUInt32(rv):0; return (bits & 3)==0 || (bits & 2044u)!=0 ? Localizer.Pick(Resources.Messages.KL(),Resources.Messages.Kl()) : null; }
-            if (wo!=4 && wo!=3) return Localizer.Pick(Resources.Messages.KJ(),Resources.Messages.Kj());
+            if (mode==1) { uint bits=state.TryGetValue(Resources.Messages.jR(),out var rv)?Convert.ToUInt32(rv):0; return (bits & 3)==0 || (bits & 2044u)!=0 ? Localizer.Pick(Resources.Messages.KL(),Resources.Messages.Kl()) : null; }
+            if (mode!=4 && mode!=3) return Localizer.Pick(Resources.Messages.KJ(),Resources.Messages.Kj());
             return Localizer.Pick(Resources.Messages.KK(),Resources.Messages.Kk());
         }
         /// <summary>
@@ -134,14 +134,14 @@ namespace App
 
         string SendServoProgram()
         {
-            var rel=string.Join(Resources.Messages.cG(),Enumerable.Range(FirBase,6).Select(i=>Resources.Messages.xZ()+i+Resources.Messages.cg()));
-            var rsp=new System.Text.StringBuilder().Append(Resources.Messages.KM()+Resources.Messages.Km()).Append(Resources.Messages.KN()+CmdRegister+Resources.Messages.Kn()).Append(Resources.Messages.KO()+IirSeq+Resources.Messages.Ko()).Append(Resources.Messages.KP()+Resources.Messages.Kp()+Resources.Messages.KQ()).Append(Resources.Messages.Kq()+IirSeq+Resources.Messages.Ko()).Append(Resources.Messages.KR()).Append(Resources.Messages.Kr()+StaleCycles+Resources.Messages.KS()+CmdRegister+Resources.Messages.Ks()).Append(Resources.Messages.KT()+CmdRegister+Resources.Messages.Kt()).Append(Resources.Messages.KU()).Append(Resources.Messages.Ku()+rel+Resources.Messages.KV()).Append(Resources.Messages.Kv()+Resources.Messages.KW()+Resources.Messages.Kw()).Append(Resources.Messages.KX()+CmdRegister+Resources.Messages.Kx()+CmdRegister+Resources.Messages.KY()).Append(Resources.Messages.Ky()).ToString(); 
+            var targetReads=string.Join(Resources.Messages.cG(),Enumerable.Range(FirstTargetRegister,6).Select(i=>Resources.Messages.xZ()+i+Resources.Messages.cg()));
+            var script=new System.Text.StringBuilder().Append(Resources.Messages.KM()+Resources.Messages.Km()).Append(Resources.Messages.KN()+CommandRegister+Resources.Messages.Kn()).Append(Resources.Messages.KO()+SequenceRegister+Resources.Messages.Ko()).Append(Resources.Messages.KP()+Resources.Messages.Kp()+Resources.Messages.KQ()).Append(Resources.Messages.Kq()+SequenceRegister+Resources.Messages.Ko()).Append(Resources.Messages.KR()).Append(Resources.Messages.Kr()+StaleCycles+Resources.Messages.KS()+CommandRegister+Resources.Messages.Ks()).Append(Resources.Messages.KT()+CommandRegister+Resources.Messages.Kt()).Append(Resources.Messages.KU()).Append(Resources.Messages.Ku()+targetReads+Resources.Messages.KV()).Append(Resources.Messages.Kv()+Resources.Messages.KW()+Resources.Messages.Kw()).Append(Resources.Messages.KX()+CommandRegister+Resources.Messages.Kx()+CommandRegister+Resources.Messages.KY()).Append(Resources.Messages.Ky()).ToString(); 
             try
             {
                 using var tcp = new TcpClient();
                 using var cts = new CancellationTokenSource(3000);
                 tcp.ConnectAsync(_host, _secPort, cts.Token).AsTask().Wait(cts.Token);
-                var bytes = System.Text.Encoding.ASCII.GetBytes(rsp);
+                var bytes = System.Text.Encoding.ASCII.GetBytes(script);
                 tcp.GetStream().Write(bytes);
                 tcp.GetStream().Flush();
                 // The client is disposed on return, so this delays its close for 150 ms after the
