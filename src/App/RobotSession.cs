@@ -18,7 +18,7 @@ internal sealed class RobotSession : IDisposable
     public const int Registers = 32;
     const double RtdeHz = 125;
     const double PoseMinMs = 1000.0 / 60;
-    int _ps5SafetyBusy;
+    int _safetySyncBusy;
     readonly Action<JsonObject> _send;
     readonly Action<RobotSession, List<string>> _signalsChanged;
     readonly ApiClient _api;
@@ -28,7 +28,7 @@ internal sealed class RobotSession : IDisposable
     ConveyorController _conveyor;
     ServoSession _guide;
     SignalWatcher _tool;
-    RobotStatus _hw;
+    RobotStatus _status;
     readonly TcpCommandClient _dash;
     JsonObject _lastState;
     JsonObject _lastInfo;
@@ -40,7 +40,7 @@ internal sealed class RobotSession : IDisposable
     bool _disposed;
     string _lastInfoText;
     JsonObject _lastConn;
-    DateTime _ps5SafetyAt = DateTime.MinValue;
+    DateTime _safetyRefreshedAt = DateTime.MinValue;
     readonly CancellationTokenSource _stop = new();
     readonly object _lock = new();
     readonly Dictionary<string, double> _signals = new();
@@ -141,11 +141,11 @@ internal sealed class RobotSession : IDisposable
                 return;
             if (Flavor == Messages.mC())
             {
-                _hw = new RobotStatus();
+                _status = new RobotStatus();
                 lock (_lock)
                 {
                     _info[Messages.VV()] = Messages.mC();
-                    _info[Messages.yn()] = _hw.ToJson();
+                    _info[Messages.yn()] = _status.ToJson();
                 }
                 PublishInfo();
                 _rtdeThread = new Thread(RtdeLoop) { IsBackground = true, Name = Messages.mv() + Host + Messages.JB() + RtdePort };
@@ -156,11 +156,11 @@ internal sealed class RobotSession : IDisposable
             }
             lock (_lock)
                 _info[Messages.VV()] = Messages.mb();
-            _hw = await RobotStatus.FetchAsync(_api, _stop.Token);
+            _status = await RobotStatus.FetchAsync(_api, _stop.Token);
             lock (_lock)
-                _info[Messages.yn()] = _hw.ToJson();
+                _info[Messages.yn()] = _status.ToJson();
             PublishInfo();
-            if (_hw.IsFlanschActive)
+            if (_status.IsFlanschActive)
             {
                 _tool = new SignalWatcher(_api.Root, SetSignal);
                 _tool.Start();
@@ -172,7 +172,7 @@ internal sealed class RobotSession : IDisposable
         }
         catch
         {
-            _hw = new RobotStatus();
+            _status = new RobotStatus();
         }
         _rtdeThread = new Thread(RtdeLoop) { IsBackground = true, Name = Messages.mv() + Host + Messages.JB() + RtdePort };
         _rtdeThread.Start();
@@ -181,15 +181,15 @@ internal sealed class RobotSession : IDisposable
 
     async Task<string> DetectFlavorAsync()
     {
-        // A successful API answer within 2.5 s settles the flavor. Otherwise the dashboard model
+        // A successful API answer within 2.5 s settles the flavor. Otherwise the dashboard version
         // is asked for, and a major version below 10 selects Messages.mC(). Null means undecided.
         // Errors are ignored unless the session is stopping.
         if ((await RequestPathAsync(Messages.Vc(), 2500))?.Ok ?? false)
             return Messages.mb();
         try
         {
-            string model = TcpCommandClient.NormalizeAddress(await _dash.SendCommandAsync(Messages.xi(), 2000, _stop.Token));
-            if (model != null && TcpCommandClient.ParseMajorVersion(model) < 10)
+            string version = TcpCommandClient.ParseVersion(await _dash.SendCommandAsync(Messages.xi(), 2000, _stop.Token));
+            if (version != null && TcpCommandClient.ParseMajorVersion(version) < 10)
                 return Messages.mC();
         }
         catch when (!_stop.IsCancellationRequested) { }
@@ -222,14 +222,14 @@ internal sealed class RobotSession : IDisposable
         {
             try
             {
-                using var r = new ControllerConnection();
-                r.Connect(Host, RtdePort, 3000);
-                r.SubscribeChannels(RtdeHz, wanted);
-                r.StartStreaming();
+                using var rtde = new ControllerConnection();
+                rtde.Connect(Host, RtdePort, 3000);
+                rtde.SubscribeChannels(RtdeHz, wanted);
+                rtde.StartStreaming();
                 Online = true;
                 lock (_lock)
-                    _info[Messages.mq()] = r.ControllerVersion;
-                SetConnection(Messages.mR(), Localizer.Pick(Messages.mr(), Messages.mS()) + (r.ControllerVersion.Length > 0 ? Messages.ms() + r.ControllerVersion : Messages.aF()));
+                    _info[Messages.mq()] = rtde.ControllerVersion;
+                SetConnection(Messages.mR(), Localizer.Pick(Messages.mr(), Messages.mS()) + (rtde.ControllerVersion.Length > 0 ? Messages.ms() + rtde.ControllerVersion : Messages.aF()));
                 // These values belong to one connection. After a reconnect, the first read resends
                 // every signal, and the next pose and state go out again.
                 double[] lastPose = null, lastSpeed = null, lastForce = null;
@@ -244,7 +244,7 @@ internal sealed class RobotSession : IDisposable
                 int tempoSkip = 0;
                 while (!_stop.IsCancellationRequested)
                 {
-                    Dictionary<string, object> values = r.ReadValues();
+                    Dictionary<string, object> values = rtde.ReadValues();
                     if (values.TryGetValue(Messages.iZ(), out object controllerTime))
                         UpdateTempo((double)controllerTime, clock.Elapsed.TotalSeconds, ref tempoWindowStart, ref tempoTimeAtStart, ref tempoSkip);
                     var changed = new List<string>();
@@ -254,7 +254,7 @@ internal sealed class RobotSession : IDisposable
                         // Keys with the special prefix ignore changes up to 0.0005 and are rounded
                         // to four places. All other keys are sent on any change. On the first read
                         // after a connect, every key is sent with the first flag set.
-                        foreach (var (key, value) in RegisterKeys.EnumerateRegisterBits(values, _hw?.IsSchrankActive ?? false, Registers))
+                        foreach (var (key, value) in RegisterKeys.EnumerateRegisterBits(values, _status?.IsSchrankActive ?? false, Registers))
                         {
                             bool special = RegisterKeys.HasSpecialPrefix(key);
                             if (!first && _signals.TryGetValue(key, out double old) && Math.Abs(old - value) <= (special ? 0.0005 : 0))
@@ -543,39 +543,39 @@ internal sealed class RobotSession : IDisposable
             {
                 if (!identified)
                 {
-                    string model = TcpCommandClient.NormalizeAddress(await _dash.SendCommandAsync(Messages.xi(), 3000, _stop.Token));
+                    string version = TcpCommandClient.ParseVersion(await _dash.SendCommandAsync(Messages.xi(), 3000, _stop.Token));
                     string serial = null;
-                    string version = null;
-                    try { serial = TcpCommandClient.NormalizeServerTag(await _dash.SendCommandAsync(Messages.xJ(), 3000, _stop.Token), model); }
+                    string model = null;
+                    try { serial = TcpCommandClient.NormalizeSerialNumber(await _dash.SendCommandAsync(Messages.xJ(), 3000, _stop.Token), version); }
                     catch when (!_stop.IsCancellationRequested) { }
-                    try { version = await _dash.SendCommandAsync(Messages.xj(), 3000, _stop.Token); }
+                    try { model = await _dash.SendCommandAsync(Messages.xj(), 3000, _stop.Token); }
                     catch when (!_stop.IsCancellationRequested) { }
                     lock (_lock)
                     {
-                        _info[Messages.eO()] = model;
+                        _info[Messages.eO()] = version;
                         _info[Messages.hb()] = serial;
-                        _info[Messages.NC()] = version;
+                        _info[Messages.NC()] = model;
                         // A major version of 3 sets Schrank on the status before the status is
                         // republished.
-                        if (TcpCommandClient.ParseMajorVersion(model) == 3)
+                        if (TcpCommandClient.ParseMajorVersion(version) == 3)
                         {
-                            _hw.Schrank = Messages.yN();
-                            _info[Messages.yn()] = _hw.ToJson();
+                            _status.Schrank = Messages.yN();
+                            _info[Messages.yn()] = _status.ToJson();
                         }
                     }
-                    // Identification repeats each round until a model is returned. A failure in
+                    // Identification repeats each round until a version is returned. A failure in
                     // any later round resets it.
-                    identified = model != null;
+                    identified = version != null;
                 }
-                // _ps5SafetyAt starts at MinValue, so the first round refreshes at once. Later
+                // _safetyRefreshedAt starts at MinValue, so the first round refreshes at once. Later
                 // refreshes run every 30 s in the background, and SyncSafetyAsync drops any that
                 // overlap.
-                if (DateTime.UtcNow - _ps5SafetyAt > TimeSpan.FromSeconds(30))
+                if (DateTime.UtcNow - _safetyRefreshedAt > TimeSpan.FromSeconds(30))
                 {
-                    _ps5SafetyAt = DateTime.UtcNow;
+                    _safetyRefreshedAt = DateTime.UtcNow;
                     _ = Task.Run(() => RefreshLabelsAsync(null, false));
                 }
-                string mode = TcpCommandClient.ParseCommandName(await _dash.SendCommandAsync(Messages.lK(), 3000, _stop.Token));
+                string mode = TcpCommandClient.ParseReplyValue(await _dash.SendCommandAsync(Messages.lK(), 3000, _stop.Token));
                 string program = TcpCommandClient.ExtractPayload(await _dash.SendCommandAsync(Messages.xK(), 3000, _stop.Token));
                 string remote = null;
                 try { remote = await _dash.SendCommandAsync(Messages.yO(), 2000, _stop.Token); }
@@ -645,7 +645,7 @@ internal sealed class RobotSession : IDisposable
     {
         // Overlapping calls return immediately instead of waiting. The flag is cleared in finally,
         // so an exception cannot leave it set.
-        if (Interlocked.Exchange(ref _ps5SafetyBusy, 1) == 1)
+        if (Interlocked.Exchange(ref _safetySyncBusy, 1) == 1)
             return;
         try
         {
@@ -692,7 +692,7 @@ internal sealed class RobotSession : IDisposable
             }
             catch (OperationCanceledException) { }
         }
-        finally { Interlocked.Exchange(ref _ps5SafetyBusy, 0); }
+        finally { Interlocked.Exchange(ref _safetySyncBusy, 0); }
     }
 
     void PublishInfo()
@@ -825,7 +825,7 @@ internal sealed class RobotSession : IDisposable
         // When Schrank is active, inputs with the Messages.FJ() prefix and an index from 0 to 15
         // are moved to the Messages.Fj() prefix. The index is read from the fourth character on.
         // Index 7 becomes Messages.Fj() + 7, while 16 and above pass through unchanged.
-        if ((_hw?.IsSchrankActive ?? false) && key != null && key.StartsWith(Messages.FJ()) && int.TryParse(key.AsSpan(3), out int index) && index >= 0 && index < 16)
+        if ((_status?.IsSchrankActive ?? false) && key != null && key.StartsWith(Messages.FJ()) && int.TryParse(key.AsSpan(3), out int index) && index >= 0 && index < 16)
             return Messages.Fj() + index;
         return key;
     }

@@ -82,7 +82,7 @@ internal sealed class TcpCommandClient : IDisposable
     }
 
     /// <summary>The dotted version number in a version reply ("URSoftware 5.11.1 (...)" gives "5.11.1"); null when it has none.</summary>
-    public static string NormalizeAddress(string reply)
+    public static string ParseVersion(string reply)
     {
         Match match = Regex.Match(reply ?? "", @"\d+(\.\d+)+");
         return match.Success ? match.Value : null;
@@ -96,16 +96,16 @@ internal sealed class TcpCommandClient : IDisposable
     }
 
     /// <summary>The serial number reply, trimmed; null when it is empty, holds no digit, or repeats the version.</summary>
-    public static string NormalizeServerTag(string reply, string model)
+    public static string NormalizeSerialNumber(string reply, string version)
     {
-        string tag = reply?.Trim();
-        if (string.IsNullOrEmpty(tag) || !tag.Any(char.IsDigit) || tag == model)
+        string serial = reply?.Trim();
+        if (string.IsNullOrEmpty(serial) || !serial.Any(char.IsDigit) || serial == version)
             return null;
-        return tag;
+        return serial;
     }
 
     /// <summary>The value of a "Name: VALUE" reply ("Robotmode: RUNNING" gives "RUNNING"); a reply without a colon is returned whole.</summary>
-    public static string ParseCommandName(string reply)
+    public static string ParseReplyValue(string reply)
     {
         if (reply == null)
             return null;
@@ -130,7 +130,7 @@ internal sealed class TcpCommandClient : IDisposable
         {
             using var client = new TcpCommandClient(host, port);
             string reply = await client.SendCommandAsync(Resources.Messages.xi(), timeoutMs, CancellationToken.None);
-            return (NormalizeAddress(reply), reply);
+            return (ParseVersion(reply), reply);
         }
         catch
         {
