@@ -43,12 +43,12 @@ internal sealed class ConveyorController : IDisposable
         _thread.Start();
     }
 
-    void Rep(string state, string detail, JsonObject extra = null)
+    void Report(string state, string detail, JsonObject extra = null)
     {
-        var o = extra ?? new JsonObject();
-        o[Resources.Messages.bS()] = Resources.Messages.FP(); o[Resources.Messages.Fe()] = _id; o[Resources.Messages.cS()] = state; o[Resources.Messages.cT()] = detail;
-        Last = o;
-        _send(o.DeepClone().AsObject());
+        var message = extra ?? new JsonObject();
+        message[Resources.Messages.bS()] = Resources.Messages.FP(); message[Resources.Messages.Fe()] = _id; message[Resources.Messages.cS()] = state; message[Resources.Messages.cT()] = detail;
+        Last = message;
+        _send(message.DeepClone().AsObject());
     }
 
     void Run()
@@ -65,7 +65,7 @@ internal sealed class ConveyorController : IDisposable
                 var (setupId, types) = rc.RequestChannelTypes(new[] { name });
                 if (setupId == 0 || types.Length != 1 || types[0] != "DOUBLE")
                 {
-                    Rep(Resources.Messages.iw(), $"RTDE {_host}:{_rtdePort}: {name} unavailable ({string.Join(",", types)})");
+                    Report(Resources.Messages.iw(), $"RTDE {_host}:{_rtdePort}: {name} unavailable ({string.Join(",", types)})");
                     Pause(5000);
                     continue;
                 }
@@ -85,19 +85,19 @@ internal sealed class ConveyorController : IDisposable
                     if (Environment.TickCount64 - lastReport >= 100)
                     {
                         lastReport = Environment.TickCount64;
-                        Rep(Resources.Messages.BT(), $"{name} = {position:0.000} m",
+                        Report(Resources.Messages.BT(), $"{name} = {position:0.000} m",
                             new JsonObject { [Resources.Messages.jF()] = Math.Round(position, 4), [Resources.Messages.Ke()] = cfg.Speed, [Resources.Messages.nr()] = cfg.Register });
                     }
                 }
             }
             catch (Exception ex) when (!_end)
             {
-                Rep(Resources.Messages.eR(), $"RTDE {_host}:{_rtdePort}: {ex.Message}");
+                Report(Resources.Messages.eR(), $"RTDE {_host}:{_rtdePort}: {ex.Message}");
                 Pause(2000);
             }
             catch { break; }
         }
-        Rep(Resources.Messages.cm(), "Conveyor stopped");
+        Report(Resources.Messages.cm(), "Conveyor stopped");
     }
 
     void Pause(int ms) { for (int i = 0; i < ms / 50 && !_end; i++) Thread.Sleep(50); }

@@ -23,10 +23,10 @@ namespace App
             // Values outside the accepted set are ignored, so the defaults stay. Only a
             // cancellation of ct propagates. Other failures are swallowed, so a partial status is
             // still returned.
-            try { var resp = await api.GetFromRootAsync(Resources.Messages.xw(), ct); if (resp.Ok && resp.Json is JsonObject je) { var schrank = (string)je[Resources.Messages.xX()]; var flansch = (string)je[Resources.Messages.xx()]; if (schrank == Resources.Messages.jN() || schrank == Resources.Messages.jj()) { status.Schrank = schrank; status.Gemeldet = true; } if (flansch == Resources.Messages.jn() || flansch == Resources.Messages.jK()) status.Flansch = flansch; } } catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; } catch { }
+            try { var resp = await api.GetFromRootAsync(Resources.Messages.xw(), ct); if (resp.Ok && resp.Json is JsonObject statusJson) { var schrank = (string)statusJson[Resources.Messages.xX()]; var flansch = (string)statusJson[Resources.Messages.xx()]; if (schrank == Resources.Messages.jN() || schrank == Resources.Messages.jj()) { status.Schrank = schrank; status.Gemeldet = true; } if (flansch == Resources.Messages.jn() || flansch == Resources.Messages.jK()) status.Flansch = flansch; } } catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; } catch { }
             // This is independent of the first request, so a failure there does not skip it.
             try
-            { var info = await api.GetFromRootAsync(Resources.Messages.xY(), ct); if (info.Ok && info.Json is JsonObject jm) { status.Modell = (string)jm[Resources.Messages.Bu()] ?? Resources.Messages.aF(); status.Kinematik = (string)jm[Resources.Messages.xy()] ?? Resources.Messages.aF(); } }
+            { var info = await api.GetFromRootAsync(Resources.Messages.xY(), ct); if (info.Ok && info.Json is JsonObject infoJson) { status.Modell = (string)infoJson[Resources.Messages.Bu()] ?? Resources.Messages.aF(); status.Kinematik = (string)infoJson[Resources.Messages.xy()] ?? Resources.Messages.aF(); } }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { }
             return status;
