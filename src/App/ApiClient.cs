@@ -99,20 +99,20 @@ namespace App
     public async Task<JsonObject> GetObjectAsync(string name, CancellationToken ct = default(CancellationToken))
     {
       // The name is escaped so that characters like slashes stay inside one path segment.
-      var R = await this.GetAsync(Resources.Messages.yg() + Uri.EscapeDataString(name), ct).ConfigureAwait(false);
-      if (!R.Ok) return null;
+      var response = await this.GetAsync(Resources.Messages.yg() + Uri.EscapeDataString(name), ct).ConfigureAwait(false);
+      if (!response.Ok) return null;
       // Valid JSON that is not an object also yields null.
-      try { return JsonNode.Parse(R.Text) as JsonObject; } catch { return null; }
+      try { return JsonNode.Parse(response.Text) as JsonObject; } catch { return null; }
     }
 
     // Namensliste der vorhandenen Knoten; nur benannte, sortiert; leere Liste bei Fehler.
     public async Task<List<string>> GetNamesAsync(CancellationToken ct = default(CancellationToken))
     {
-      var R = await this.GetAsync(Resources.Messages.yg(), ct).ConfigureAwait(false);
+      var response = await this.GetAsync(Resources.Messages.yg(), ct).ConfigureAwait(false);
       var liste = new List<string>();
-      if (!R.Ok) return liste;
+      if (!response.Ok) return liste;
       // Entries with a missing or empty name are skipped; a missing array gives an empty list.
-      foreach (var n in R.Json?[Resources.Messages.Ya()]?.AsArray() ?? new JsonArray()) { string s = (string)n?[Resources.Messages.Bu()]; if (!string.IsNullOrEmpty(s)) liste.Add(s); }
+      foreach (var n in response.Json?[Resources.Messages.Ya()]?.AsArray() ?? new JsonArray()) { string s = (string)n?[Resources.Messages.Bu()]; if (!string.IsNullOrEmpty(s)) liste.Add(s); }
       liste.Sort(StringComparer.OrdinalIgnoreCase);
       return liste;
     }
@@ -120,8 +120,8 @@ namespace App
     // Namensfeld aus der Antwort des Servers; null bei Fehler.
     public async Task<string> GetFirstNameAsync(CancellationToken ct = default(CancellationToken))
     {
-      var R = await this.GetAsync(Resources.Messages.YY(), ct).ConfigureAwait(false);
-      return R.Ok ? (string)R.Json?[Resources.Messages.Bu()] : null;
+      var response = await this.GetAsync(Resources.Messages.YY(), ct).ConfigureAwait(false);
+      return response.Ok ? (string)response.Json?[Resources.Messages.Bu()] : null;
     }
 
     public void Dispose()
