@@ -34,7 +34,7 @@ sealed class ControllerConnection : IDisposable
         // This timeout applies to every blocking read, including ReadValues waiting for the next
         // data packet. A read that waits longer than 3000 ms throws IOException.
         _tcp.ReceiveTimeout = 3000;
-        _s = _tcp.GetStream();
+        _stream = _tcp.GetStream();
 
         // Protocol version.
         byte[] body = new byte[2];
@@ -91,28 +91,28 @@ sealed class ControllerConnection : IDisposable
             var types = Encoding.ASCII.GetString(response.body, 1, response.body.Length - 1).Split(',');
 
             // Drop outputs the controller answered as not found.
-            var accepted = new List<string>();
+            var rejected = new List<string>();
             // Bounded by both lists, so a reply with more or fewer types than names never indexes
             // past either one.
             for (int i = 0; i < types.Length && i < queue.Count; ++i)
             {
                 if (types[i] is "NOT_FOUND")
                 {
-                    accepted.Add(queue[i]);
+                    rejected.Add(queue[i]);
                 }
             }
 
             // log and try again without rejected outputs, until all are accepted or out of tries
-            if (accepted.Count == 0)
+            if (rejected.Count == 0)
             {
                 // ReadValues decodes incoming data packets by these names and types, position by
                 // position.
                 _names = queue.ToArray();
                 _types = types;
-                return [.. accepted];
+                return [.. rejected];
             }
-            Log?.Invoke("Controller did not accept these outputs, trying again without them: " + string.Join(",", accepted));
-            queue.RemoveAll(accepted.Contains);
+            Log?.Invoke("Controller did not accept these outputs, trying again without them: " + string.Join(",", rejected));
+            queue.RemoveAll(rejected.Contains);
         }
         throw new InvalidOperationException("Controller did not accept any outputs; script execution control is unavailable.");
     }
@@ -123,8 +123,7 @@ sealed class ControllerConnection : IDisposable
     /// </summary>
     public (byte, string[]) RequestChannelTypes(IEnumerable<string> inputs)
     {
-        string text = string.Join(',', inputs);
-        SendPacket(0x49, Encoding.ASCII.GetBytes(text));
+        SendPacket(0x49, Encoding.ASCII.GetBytes(string.Join(',', inputs)));
         var response = ReceivePacket();
         if (response.id != 0x49 || response.body.Length < 1)
             throw new InvalidOperationException("Reply does not match controller protocol.");
@@ -141,7 +140,7 @@ sealed class ControllerConnection : IDisposable
         // A data packet body starts with the id byte, followed by the values in the same order as
         // the types.
         var data = new List<byte>() { id };
-        byte[] bytes4 = new byte[8];
+        byte[] scratch = new byte[8];
 
         // Append data.
         for (int i = 0; i < names.Length; ++i)
@@ -157,18 +156,18 @@ sealed class ControllerConnection : IDisposable
                     data.Add(Convert.ToByte(values[i]));
                     break;
                 case "UINT32":
-                    BinaryPrimitives.WriteUInt32BigEndian(bytes4, Convert.ToUInt32(values[i]));
+                    BinaryPrimitives.WriteUInt32BigEndian(scratch, Convert.ToUInt32(values[i]));
                     // Only the first 4 bytes of the 8-byte scratch buffer are sent for 32-bit
                     // values.
-                    data.AddRange(bytes4.Take(4));
+                    data.AddRange(scratch.Take(4));
                     break;
                 case "INT32":
-                    BinaryPrimitives.WriteInt32BigEndian(bytes4, Convert.ToInt32(values[i]));
-                    data.AddRange(bytes4.Take(4));
+                    BinaryPrimitives.WriteInt32BigEndian(scratch, Convert.ToInt32(values[i]));
+                    data.AddRange(scratch.Take(4));
                     break;
                 case "DOUBLE":
-                    BinaryPrimitives.WriteDoubleBigEndian(bytes4, Convert.ToDouble(values[i]));
-                    data.AddRange(bytes4);
+                    BinaryPrimitives.WriteDoubleBigEndian(scratch, Convert.ToDouble(values[i]));
+                    data.AddRange(scratch);
                     break;
                 case "VECTOR6D":
                     // Every double in the array is written, 8 bytes each, so 6 doubles add 48
@@ -176,8 +175,8 @@ sealed class ControllerConnection : IDisposable
                     var doubles = (double[])values[i];
                     foreach (var d in doubles)
                     {
-                        BinaryPrimitives.WriteDoubleBigEndian(bytes4, d);
-                        data.AddRange(bytes4);
+                        BinaryPrimitives.WriteDoubleBigEndian(scratch, d);
+                        data.AddRange(scratch);
                     }
                     break;
                 default:
@@ -302,8 +301,7 @@ sealed class ControllerConnection : IDisposable
             // The first byte is the text length. If it overruns the body, the fallback decodes the
             // whole body including that byte. An empty body lands in the fallback and yields an
             // empty string.
-            int n = body[0];
-            return Encoding.ASCII.GetString(body, 1, n);
+            return Encoding.ASCII.GetString(body, 1, body[0]);
         }
         catch
         {
@@ -323,7 +321,7 @@ sealed class ControllerConnection : IDisposable
         BinaryPrimitives.WriteUInt16BigEndian(buffer, (ushort)buffer.Length);
         buffer[2] = id;
         data.CopyTo(buffer, 3);
-        _s!.Write(buffer, 0, buffer.Length);
+        _stream!.Write(buffer, 0, buffer.Length);
     }
 
     /// <summary>
@@ -384,7 +382,7 @@ sealed class ControllerConnection : IDisposable
         {
             // Read may return fewer bytes than asked for, so keep reading until n bytes arrive. A
             // return of 0 means the controller closed the socket.
-            int count = _s!.Read(buffer, offset, n - offset);
+            int count = _stream!.Read(buffer, offset, n - offset);
             if (count <= 0)
                 throw new IOException("Connection to controller closed.");
             offset += count;
@@ -400,7 +398,7 @@ sealed class ControllerConnection : IDisposable
         {
             // Pause is sent only if the stream was opened. Any failure is swallowed so the socket
             // is still closed.
-            if (_s != null)
+            if (_stream != null)
                 SendPacket(Pause, []);
         }
         catch
@@ -416,7 +414,7 @@ sealed class ControllerConnection : IDisposable
     }
 
     readonly TcpClient _tcp = new();
-    NetworkStream? _s;
+    NetworkStream? _stream;
     string[] _names = [];
     string[] _types = [];
     const byte RequestProtocolVersion = 0x56;               // 'V'
