@@ -74,7 +74,7 @@ internal sealed class UrcapService {
                 ? Results.NotFound()
                 : Results.Bytes(bytes, contentType: Mime(path!));
         });
-        app.MapPost("/api/urworks/instances", new Func<HttpContext, Task<IResult>>(GetPackageInfo));
+        app.MapPost("/api/urworks/instances", new Func<HttpContext, Task<IResult>>(QueryRobot));
     }
 
     // Dateiauswahl für ein URCap-Archiv (tar.gz)
@@ -122,7 +122,7 @@ internal sealed class UrcapService {
         var found = new Dictionary<string, Dictionary<string, byte[]>>();
         PackageManifest? manifest = null;
         long total = 0;
-        int n = 0;
+        int fileCount = 0;
         using (var stream = File.OpenRead(localPath))
         using (var gz = new GZipStream(stream, CompressionMode.Decompress))
         using (var tar = new TarReader(gz)) {
@@ -145,7 +145,7 @@ internal sealed class UrcapService {
                 if (i <= 0 || name.IndexOf("/manifests/", StringComparison.Ordinal) != i) {
                     continue;
                 }
-                string ext = name[..i], rest = name[(i + "/manifests/".Length)..];
+                string archive = name[..i], rest = name[(i + "/manifests/".Length)..];
                 if (!SafePath.IsMatch(rest)) {
                     continue;
                 }
@@ -155,15 +155,15 @@ internal sealed class UrcapService {
                         $"{rest} ({entry.Length >> 20} MB) exceeds the limit (32 MB)"));
                 }
                 total += entry.Length;
-                if (total > MaxTotal || ++n > MaxFiles) {
+                if (total > MaxTotal || ++fileCount > MaxFiles) {
                     throw new UrcapException(Localizer.Pick(
                         $"{Vendor}: URCap über dem Vorspann-Limit (64 MB/500 Dateien gesamt) — bitte aufräumen",
                         $"{Vendor}: URCap exceeds the limit (64 MB/500 files in total) — please clean up"));
                 }
-                if (!found.TryGetValue(ext, out var set)) {
-                    found[ext] = set = new Dictionary<string, byte[]>();
+                if (!found.TryGetValue(archive, out var files)) {
+                    found[archive] = files = new Dictionary<string, byte[]>();
                 }
-                set[rest] = ReadAll(entry.DataStream, entry.Length);
+                files[rest] = ReadAll(entry.DataStream, entry.Length);
             }
         }
         if (manifest is null) {
@@ -171,30 +171,30 @@ internal sealed class UrcapService {
                 $"{Vendor}: keine {SigFile} im Tarball — kein signiertes URCap",
                 $"{Vendor}: no {SigFile} in the tarball — not a signed URCap"));
         }
-        string pprint = manifest.UrcapName ?? manifest.UrcapID!;
+        string displayName = manifest.UrcapName ?? manifest.UrcapID!;
         if (manifest.VendorID != Vendor) {
-            string vendorName = manifest.VendorName is { } n3 ? $" ({n3})" : "";
+            string vendorName = manifest.VendorName is { } declaredName ? $" ({declaredName})" : "";
             throw new UrcapException(Localizer.Pick(
-                $"{pprint}: signiert für URCap-Anbieter „{manifest.VendorID}”{vendorName} — nicht {Vendor}, kein Blick auf fremde Anbieter",
-                $"{pprint}: signed for URCap vendor \"{manifest.VendorID}\"{vendorName} — not {Vendor}, other vendors are not accepted"));
+                $"{displayName}: signiert für URCap-Anbieter „{manifest.VendorID}”{vendorName} — nicht {Vendor}, kein Blick auf fremde Anbieter",
+                $"{displayName}: signed for URCap vendor \"{manifest.VendorID}\"{vendorName} — not {Vendor}, other vendors are not accepted"));
         }
-        var first = manifest.WebArchives.Where(found.ContainsKey).Select(a => found[a]).FirstOrDefault();
-        if (first is null || first.Count == 0) {
+        var archiveFiles = manifest.WebArchives.Where(found.ContainsKey).Select(a => found[a]).FirstOrDefault();
+        if (archiveFiles is null || archiveFiles.Count == 0) {
             throw new UrcapException(Localizer.Pick(
-                $"{pprint}: signiert, enthält aber keine Plugin-Datei >web.archives< — nichts zu sehen",
-                $"{pprint}: signed, but contains no plug-in file >web.archives< — nothing to show"));
+                $"{displayName}: signiert, enthält aber keine Plugin-Datei >web.archives< — nichts zu sehen",
+                $"{displayName}: signed, but contains no plug-in file >web.archives< — nothing to show"));
         }
-        if (!first.TryGetValue(SigFile, out var sigBytes)) {
-            throw new UrcapException(Localizer.Pick($"{pprint}: {SigFile} fehlt im Paket", $"{pprint}: {SigFile} missing in the package"));
+        if (!archiveFiles.TryGetValue(SigFile, out var sigBytes)) {
+            throw new UrcapException(Localizer.Pick($"{displayName}: {SigFile} fehlt im Paket", $"{displayName}: {SigFile} missing in the package"));
         }
-        var doc = VerifySignature(sigBytes, file => first.TryGetValue(file, out var bb) ? bb : null);
+        var doc = VerifySignature(sigBytes, file => archiveFiles.TryGetValue(file, out var bytes) ? bytes : null);
         if ((string?)doc["vendorID"] != manifest.VendorID || (string?)doc["urcapID"] != manifest.UrcapID || (string?)doc["Version"] != manifest.Version) {
             throw new UrcapException(Localizer.Pick(
-                $"{pprint}: {SigFile} nennt {(string?)doc["urcapID"]}/{(string?)doc["Version"]} statt {manifest.UrcapID}/{manifest.Version}",
-                $"{pprint}: {SigFile} names {(string?)doc["urcapID"]}/{(string?)doc["Version"]} instead of {manifest.UrcapID}/{manifest.Version}"));
+                $"{displayName}: {SigFile} nennt {(string?)doc["urcapID"]}/{(string?)doc["Version"]} statt {manifest.UrcapID}/{manifest.Version}",
+                $"{displayName}: {SigFile} names {(string?)doc["urcapID"]}/{(string?)doc["Version"]} instead of {manifest.UrcapID}/{manifest.Version}"));
         }
-        CheckCompatibility(JsonNode.Parse(first[".manifest.json"]) as JsonObject
-            ?? throw new UrcapException(Localizer.Pick(".manifest.json unlesbar", ".manifest.json unreadable")), pprint);
+        CheckCompatibility(JsonNode.Parse(archiveFiles[".manifest.json"]) as JsonObject
+            ?? throw new UrcapException(Localizer.Pick(".manifest.json unlesbar", ".manifest.json unreadable")), displayName);
         string id = $"{manifest.VendorID}~{manifest.UrcapID}";
         if (!SafeId.IsMatch(id)) {
             throw new UrcapException(Localizer.Pick("verweigert: ungültige Plugin-ID ", "refused: invalid plug-in ID ") + id);
@@ -204,11 +204,11 @@ internal sealed class UrcapService {
         string target = Path.Combine(Root, id);
         string? prevVersion = null;
         try {
-            string sub = Path.Combine(staging, "ui");
+            string uiDir = Path.Combine(staging, "ui");
             foreach (string file in ListedFiles(doc).Append(SigFile)) {
-                string to = Path.Combine(sub, file.Replace('/', Path.DirectorySeparatorChar));
+                string to = Path.Combine(uiDir, file.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-                File.WriteAllBytes(to, first[file]);
+                File.WriteAllBytes(to, archiveFiles[file]);
             }
             if (Directory.Exists(target)) {
                 string sidecar = Path.Combine(Root, id, ".instance.json");
@@ -218,7 +218,7 @@ internal sealed class UrcapService {
                     /* Update ohne Vorgänger zu erkennen — nur das Etikett */
                 }
             }
-            var sidecar0 = new JsonObject {
+            var sidecarJson = new JsonObject {
                 ["vendorID"] = manifest.VendorID,
                 ["urcapID"] = manifest.UrcapID,
                 ["vendorName"] = manifest.VendorName,
@@ -227,7 +227,7 @@ internal sealed class UrcapService {
                 ["source"] = source,
                 ["installed"] = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm")
             };
-            File.WriteAllText(Path.Combine(staging, ".instance.json"), sidecar0.ToJsonString(new JsonSerializerOptions {
+            File.WriteAllText(Path.Combine(staging, ".instance.json"), sidecarJson.ToJsonString(new JsonSerializerOptions {
                 WriteIndented = true
             }));
             if (Directory.Exists(target)) {
@@ -248,17 +248,17 @@ internal sealed class UrcapService {
         return result;
     }
 
-    private static void CheckCompatibility(JsonObject doc, string pprint) {
+    private static void CheckCompatibility(JsonObject doc, string displayName) {
         if (((int?)doc["version"]) != 1) {
             throw new UrcapException(Localizer.Pick(
-                $"{pprint}: unbekanntes UR-Signaturformat (erwartet v1)",
-                $"{pprint}: unknown UR signature format (expected v1)"));
+                $"{displayName}: unbekanntes UR-Signaturformat (erwartet v1)",
+                $"{displayName}: unknown UR signature format (expected v1)"));
         }
         var min = (string?)doc["minimumVersion"];
         if (min is not null && Version.TryParse(min, out var minV) && Version.TryParse(Program.Version, out var cur) && cur < minV) {
             throw new UrcapException(Localizer.Pick(
-                $"{pprint}: erfordert >= {min}, diese Installation: {Program.Version} — nichts installiert",
-                $"{pprint}: requires >= {min}, this installation: {Program.Version} — nothing installed"));
+                $"{displayName}: erfordert >= {min}, diese Installation: {Program.Version} — nichts installiert",
+                $"{displayName}: requires >= {min}, this installation: {Program.Version} — nothing installed"));
         }
     }
 
@@ -272,93 +272,93 @@ internal sealed class UrcapService {
         if (doc == null || ((int?)doc["version"]) != 1) {
             throw new UrcapException(Localizer.Pick("signature.json unlesbar oder nicht v1", "signature.json unreadable or not v1"));
         }
-        if (!PublicKeys.TryGetValue((string?)doc["Certificate"] ?? "", out var pub)) {
+        if (!PublicKeys.TryGetValue((string?)doc["Certificate"] ?? "", out var publicKey)) {
             throw new UrcapException(Localizer.Pick("Zertifikat unbekannt — sigs_allow nicht prüfbar", "Unknown certificate — sigs_allow cannot be checked"));
         }
-        byte[] manifestSha, sign;
+        byte[] manifestBytes, signature;
         try {
-            manifestSha = Convert.FromBase64String((string?)doc["sigsAllowManifestSha256"] ?? "");
-            sign = Convert.FromBase64String((string?)doc["sigsAllowSignature"] ?? "");
+            manifestBytes = Convert.FromBase64String((string?)doc["sigsAllowManifestSha256"] ?? "");
+            signature = Convert.FromBase64String((string?)doc["sigsAllowSignature"] ?? "");
         } catch {
             throw new UrcapException(Localizer.Pick("signature.json unlesbar oder nicht v1", "signature.json unreadable or not v1"));
         }
         using var ec = ECDsa.Create();
-        ec.ImportSubjectPublicKeyInfo(Convert.FromBase64String(pub), out _);
-        if (!ec.VerifyData(manifestSha, sign, HashAlgorithmName.SHA256)) {
+        ec.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+        if (!ec.VerifyData(manifestBytes, signature, HashAlgorithmName.SHA256)) {
             throw new UrcapException(Localizer.Pick(
                 "sigs_allow ist nicht gültig signiert (ECDSA_SHA256)",
                 "sigs_allow is not validly signed (ECDSA_SHA256)"));
         }
         // sigs_allow — SHA256 jeder Datei im Archiv muss hier stehen
-        var proof = JsonNode.Parse(manifestSha) as JsonObject;
-        if (proof is null || (string?)proof["VERSION"] != "V1" || proof["sigs_allow"] is not JsonObject acc) {
+        var signedManifest = JsonNode.Parse(manifestBytes) as JsonObject;
+        if (signedManifest is null || (string?)signedManifest["VERSION"] != "V1" || signedManifest["sigs_allow"] is not JsonObject allowed) {
             throw new UrcapException(Localizer.Pick("signature.json unlesbar oder nicht v1", "signature.json unreadable or not v1"));
         }
-        if (acc[".manifest.json"] == null) {
+        if (allowed[".manifest.json"] == null) {
             throw new UrcapException(Localizer.Pick("sigs_allow nennt keine .manifest.json", "sigs_allow does not list .manifest.json"));
         }
-        foreach (var (file, hashN) in acc) {
+        foreach (var (file, expectedHash) in allowed) {
             if (!SafePath.IsMatch(file) || file == SigFile) {
                 throw new UrcapException(Localizer.Pick("sigs_allow listet verbogenen Pfad ", "sigs_allow lists an invalid path ") + file);
             }
             var got = SHA256.HashData(read(file) ?? throw new UrcapException(Localizer.Pick(
                 $"sigs_allow nennt {file} — nicht im Tarball",
                 $"sigs_allow names {file} — not in the tarball")));
-            if (!Convert.ToHexString(got).Equals((string?)hashN, StringComparison.OrdinalIgnoreCase)) {
+            if (!Convert.ToHexString(got).Equals((string?)expectedHash, StringComparison.OrdinalIgnoreCase)) {
                 throw new UrcapException(Localizer.Pick(
                     $"{file} hat nicht den SHA256 aus sigs_allow — Manipulation",
                     $"{file} does not have the SHA256 from sigs_allow — tampered"));
             }
         }
-        return proof;
+        return signedManifest;
     }
 
     private static IEnumerable<string> ListedFiles(JsonObject doc) => ((JsonObject)doc["sigs_allow"]!).Select(e => e.Key);
 
-    private static byte[]? Piece(string dir, string file) {
-        string pa = Path.Combine(dir, "ui", file.Replace('/', Path.DirectorySeparatorChar));
-        return File.Exists(pa) ? File.ReadAllBytes(pa) : null;
+    private static byte[]? ReadUiFile(string dir, string file) {
+        string path = Path.Combine(dir, "ui", file.Replace('/', Path.DirectorySeparatorChar));
+        return File.Exists(path) ? File.ReadAllBytes(path) : null;
     }
 
     private static JsonObject Describe(string dir) {
         string id = Path.GetFileName(dir);
-        JsonObject m;
+        JsonObject entry;
         try {
-            m = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, ".instance.json"))) as JsonObject ?? [];
+            entry = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, ".instance.json"))) as JsonObject ?? [];
         } catch {
-            m = [];
+            entry = [];
         }
-        m["id"] = id;
+        entry["id"] = id;
         try {
-            var sig0 = VerifySignature(Piece(dir, SigFile) ?? throw new UrcapException(Localizer.Pick("urworks.sig fehlt", "urworks.sig missing")), file => Piece(dir, file));
-            if ($"{(string?)sig0["vendorID"]}~{(string?)sig0["urcapID"]}" != id || (string?)sig0["Version"] != (string?)m["Version"]) {
+            var signed = VerifySignature(ReadUiFile(dir, SigFile) ?? throw new UrcapException(Localizer.Pick("urworks.sig fehlt", "urworks.sig missing")), file => ReadUiFile(dir, file));
+            if ($"{(string?)signed["vendorID"]}~{(string?)signed["urcapID"]}" != id || (string?)signed["Version"] != (string?)entry["Version"]) {
                 throw new UrcapException(Localizer.Pick(
                     "Paket ist nicht zu seinem Eintrag signiert — nichts angezeigt",
                     "Package is not signed for its entry — nothing shown"));
             }
-            var cfg = JsonNode.Parse(Piece(dir, ".manifest.json")!) as JsonObject
+            var manifestJson = JsonNode.Parse(ReadUiFile(dir, ".manifest.json")!) as JsonObject
                 ?? throw new UrcapException(Localizer.Pick(".manifest.json unlesbar", ".manifest.json unreadable"));
-            CheckCompatibility(cfg, (string?)m["urcapName"] ?? id);
-            m["signature"] = cfg;
-            m["ok"] = true;
+            CheckCompatibility(manifestJson, (string?)entry["urcapName"] ?? id);
+            entry["signature"] = manifestJson;
+            entry["ok"] = true;
         } catch (Exception e) {
-            m["ok"] = false;
-            m["hint"] = e is UrcapException
+            entry["ok"] = false;
+            entry["hint"] = e is UrcapException
                 ? e.Message
                 : Localizer.Pick("Eintrag verworfen (Paket zerstört?): ", "Entry discarded (package damaged?): ") + e.Message;
         }
-        return m;
+        return entry;
     }
 
     private static JsonObject List() {
-        var a = new JsonArray();
+        var urcaps = new JsonArray();
         if (Directory.Exists(Root)) {
             foreach (string d in Directory.GetDirectories(Root).Where(d => SafeId.IsMatch(Path.GetFileName(d))).OrderBy(a => a)) {
-                a.Add(Describe(d));
+                urcaps.Add(Describe(d));
             }
         }
         return new() {
-            ["urcaps"] = a
+            ["urcaps"] = urcaps
         };
     }
 
@@ -369,8 +369,8 @@ internal sealed class UrcapService {
         }
         string dir = Path.Combine(Root, id);
         try {
-            var sig = VerifySignature(Piece(dir, SigFile) ?? throw new UrcapException(Localizer.Pick("urworks.sig fehlt", "urworks.sig missing")), file => Piece(dir, file));
-            return ((JsonObject)sig["sigs_allow"]!).ContainsKey(path) ? Piece(dir, path) : null;
+            var sig = VerifySignature(ReadUiFile(dir, SigFile) ?? throw new UrcapException(Localizer.Pick("urworks.sig fehlt", "urworks.sig missing")), file => ReadUiFile(dir, file));
+            return ((JsonObject)sig["sigs_allow"]!).ContainsKey(path) ? ReadUiFile(dir, path) : null;
         } catch {
             return null;
         }
@@ -378,47 +378,47 @@ internal sealed class UrcapService {
 
     // Manifest: zeilenweise "schlüssel": "wert", der erste Wert gilt; webArchive darf mehrfach vorkommen
     private static PackageManifest ParseManifest(byte[] body) {
-        var cfg = new PackageManifest();
+        var manifest = new PackageManifest();
         var rx = new Regex("^\\s*\"(vendorID|urcapID|vendorName|urcapName|Version|webArchive)\"\\s*:\\s*\"([^\"\\\\]*)\"");
         foreach (string line in Encoding.UTF8.GetString(body).Split('\n')) {
             var m = rx.Match(line.TrimEnd('\r'));
             if (!m.Success) {
                 continue;
             }
-            string v = m.Groups[2].Value;
+            string value = m.Groups[2].Value;
             switch (m.Groups[1].Value) {
             case "vendorID":
-                cfg.VendorID ??= v;
+                manifest.VendorID ??= value;
 
                 break;
             case "urcapID":
-                cfg.UrcapID ??= v;
+                manifest.UrcapID ??= value;
 
                 break;
             case "vendorName":
-                cfg.VendorName ??= v;
+                manifest.VendorName ??= value;
 
                 break;
             case "urcapName":
-                cfg.UrcapName ??= v;
+                manifest.UrcapName ??= value;
 
                 break;
             case "Version":
-                cfg.Version ??= v;
+                manifest.Version ??= value;
 
                 break;
             case "webArchive":
-                cfg.WebArchives.Add(v);
+                manifest.WebArchives.Add(value);
 
                 break;
             }
         }
-        if (cfg.VendorID is null || cfg.UrcapID is null || cfg.Version is null) {
+        if (manifest.VendorID is null || manifest.UrcapID is null || manifest.Version is null) {
             throw new UrcapException(Localizer.Pick(
                 "Manifest unvollständig: vendorID/urcapID/Version fehlen",
                 "Manifest incomplete: vendorID/urcapID/Version missing"));
         }
-        return cfg;
+        return manifest;
     }
 
     private static byte[] ReadAll(Stream stream, long length) {
@@ -450,7 +450,7 @@ internal sealed class UrcapService {
     }
 
     // Roboter abfragen: erreichbar?, Programmnamen, aktuelles Programm und dessen Angaben
-    private static async Task<IResult> GetPackageInfo(HttpContext ctx) {
+    private static async Task<IResult> QueryRobot(HttpContext ctx) {
         var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
         string host = ((string?)body?["host"] ?? "").Trim();
         int port = ((int?)body?["port"]).GetValueOrDefault(80);
