@@ -40,7 +40,7 @@ internal sealed class RobotContactMonitor : IDisposable
         _cfg = cfg;
     }
 
-    private void Rep(string state, string detail, JsonObject? extra = null)
+    private void Report(string state, string detail, JsonObject? extra = null)
     {
         var o = extra ?? new JsonObject();
         o[Resources.Messages.bS()] = Resources.Messages.Fo(); o[Resources.Messages.Fe()] = _id; o[Resources.Messages.cS()] = state; o[Resources.Messages.cT()] = detail;
@@ -55,34 +55,34 @@ internal sealed class RobotContactMonitor : IDisposable
         {
             try
             {
-                using var rc = new ControllerConnection();
-                rc.Connect(_host, _rtdePort, 3000);
-                var (setupId, miss) = rc.RequestChannelTypes(new[] { Resources.Messages.JO() });
+                using var rtde = new ControllerConnection();
+                rtde.Connect(_host, _rtdePort, 3000);
+                var (setupId, types) = rtde.RequestChannelTypes(new[] { Resources.Messages.JO() });
                 // Setup must return a nonzero id and report the expected type for the first
                 // channel; otherwise the reason is reported and retried after 5 s.
-                if (setupId == 0 || miss.Length < 1 || miss[0] != Resources.Messages.Jo())
+                if (setupId == 0 || types.Length < 1 || types[0] != Resources.Messages.Jo())
                 {
-                    var type = miss.Length != 0 ? miss[0] : Resources.Messages.aF();
-                    Rep(Resources.Messages.iw(), type == Resources.Messages.JP()
+                    var type = types.Length != 0 ? types[0] : Resources.Messages.aF();
+                    Report(Resources.Messages.iw(), type == Resources.Messages.JP()
                         ? Localizer.Pick(Resources.Messages.Jq(), Resources.Messages.JR())
                         : Localizer.Pick(Resources.Messages.Jp(), Resources.Messages.JQ()));
                     Pause(5000);
                     continue;
                 }
-                rc.SubscribeChannels(Hz, new[] { Resources.Messages.iZ(), Resources.Messages.Jr(), Resources.Messages.JS(), Resources.Messages.IT(), Resources.Messages.Js(), Resources.Messages.JT(), Resources.Messages.Jt() });
-                rc.StartStreaming();
+                rtde.SubscribeChannels(Hz, new[] { Resources.Messages.iZ(), Resources.Messages.Jr(), Resources.Messages.JS(), Resources.Messages.IT(), Resources.Messages.Js(), Resources.Messages.JT(), Resources.Messages.Jt() });
+                rtde.StartStreaming();
                 // A zero wrench is sent before enabling, so the input holds a defined value from
                 // the start.
-                var current = new double[] { 0, 0, 0, 0, 0, 0 };
-                rc.SendValues(setupId, miss, new object[] { current });
-                Rep(Resources.Messages.JU(), Localizer.Pick(Resources.Messages.Ju(), Resources.Messages.JV()));
-                Inject(rc, setupId, miss);
+                var zeroWrench = new double[] { 0, 0, 0, 0, 0, 0 };
+                rtde.SendValues(setupId, types, new object[] { zeroWrench });
+                Report(Resources.Messages.JU(), Localizer.Pick(Resources.Messages.Ju(), Resources.Messages.JV()));
+                Inject(rtde, setupId, types);
                 // Once Inject returns, the connection is not reopened.
                 break;
             }
             catch (Exception ex) when (!_end)
             {
-                Rep(Resources.Messages.eR(), Localizer.Pick(
+                Report(Resources.Messages.eR(), Localizer.Pick(
                     Resources.Messages.Jn() + _host + Resources.Messages.JB() + _rtdePort + Resources.Messages.Dq() + ex.Message + Resources.Messages.Jb(),
                     Resources.Messages.Jv() + _host + Resources.Messages.JB() + _rtdePort + Resources.Messages.Dq() + ex.Message + Resources.Messages.JC()));
                 Pause(2000);
@@ -91,7 +91,7 @@ internal sealed class RobotContactMonitor : IDisposable
         }
         // Best effort: runs only when enabling once succeeded and the in-loop disable did not.
         if (_enabledEver && !_disabled) SetExternalForce(false).Wait(3500);   // best-effort disable on exit
-        Rep(Resources.Messages.cm(), Localizer.Pick(Resources.Messages.JW(), Resources.Messages.Jw()));
+        Report(Resources.Messages.cm(), Localizer.Pick(Resources.Messages.JW(), Resources.Messages.Jw()));
     }
 
     /// <summary>
@@ -99,13 +99,13 @@ internal sealed class RobotContactMonitor : IDisposable
     /// </summary>
     private void Pause(int ms) { for (int i = 0; i < ms / 50 && !_end; i++) Thread.Sleep(50); }
 
-    private void Inject(ControllerConnection rtde, byte setupId, string[] miss)
+    private void Inject(ControllerConnection rtde, byte setupId, string[] types)
     {
         var enableTask = SetExternalForce(true);
         bool enableOk = false;
         string? enableErr = null;
         uint safety = uint.MaxValue;
-        long last = 0;
+        long lastStatus = 0;
         long armedAt = Environment.TickCount64, lastMove = 0;
         int frameCount = 0; long fpsStart = Environment.TickCount64; double fps = 0;
         Task<string?>? disableTask = null;
@@ -125,7 +125,7 @@ internal sealed class RobotContactMonitor : IDisposable
             // injected. The loop exits 200 ms after the disable finishes, or after 4 s regardless.
             if (disableTask != null)
             {
-                rtde.SendValues(setupId, miss, new object[] { ToolWeightWrench(input) });
+                rtde.SendValues(setupId, types, new object[] { ToolWeightWrench(input) });
                 if (disableTask.IsCompleted && exitAt == long.MaxValue) exitAt = now + 200;
                 if (now >= exitAt) break;
                 if (now - disableQueuedAt > 4000) break;       // never wedge the shutdown
@@ -148,8 +148,8 @@ internal sealed class RobotContactMonitor : IDisposable
                 safety = s;
             }
 
-            var ap = Compute(input);
-            rtde.SendValues(setupId, miss, new object[] { ap.Sensor });
+            var result = Compute(input);
+            rtde.SendValues(setupId, types, new object[] { result.Sensor });
 
             frameCount++;
             if (now - fpsStart >= 1000) { fps = frameCount * 1000.0 / (now - fpsStart); frameCount = 0; fpsStart = now; }
@@ -158,7 +158,7 @@ internal sealed class RobotContactMonitor : IDisposable
             // moving is true when the measured force agrees with the commanded total. lastMove
             // marks when disagreement began and is cleared while they agree or before enabling
             // succeeds.
-            bool moving = measured != null && Matches(measured, ap.TotalBase);
+            bool moving = measured != null && Matches(measured, result.TotalBase);
             if (moving || !enableOk) lastMove = 0;
             else if (lastMove == 0) lastMove = now;
             // After 1.5 s of disagreement, and at least 3 s since the last arming, the enable
@@ -166,9 +166,9 @@ internal sealed class RobotContactMonitor : IDisposable
             if (enableOk && lastMove > 0 && now - lastMove > 1500 && now - armedAt > 3000 && enableTask == null) enableTask = SetExternalForce(true);
 
             // Status goes out every 100 ms, about every 12–13 frames at 125 Hz.
-            if (now - last >= 100)
+            if (now - lastStatus >= 100)
             {
-                last = now;
+                lastStatus = now;
                 string state; string detail;
                 if (enableErr != null) { state = Resources.Messages.aw(); detail = enableErr; }
                 else if (!enableOk) { state = Resources.Messages.JU(); detail = Localizer.Pick(Resources.Messages.JX(), Resources.Messages.Jx()); }
@@ -176,20 +176,20 @@ internal sealed class RobotContactMonitor : IDisposable
                 else { state = Resources.Messages.BT(); detail = Localizer.Pick(Resources.Messages.JZ(), Resources.Messages.Jz()); }
                 var row = new JsonObject
                 {
-                    [Resources.Messages.jA()] = RoundArray(ap.ContactBase, 2),
-                    [Resources.Messages.ja()] = RoundArray(ap.HandBase, 2),
-                    [Resources.Messages.jB()] = RoundArray(ap.TotalBase, 2),
+                    [Resources.Messages.jA()] = RoundArray(result.ContactBase, 2),
+                    [Resources.Messages.ja()] = RoundArray(result.HandBase, 2),
+                    [Resources.Messages.jB()] = RoundArray(result.TotalBase, 2),
                     [Resources.Messages.jb()] = measured == null ? null : RoundArray(measured, 2),
                     [Resources.Messages.jC()] = moving,
                     [Resources.Messages.Je()] = Math.Round(fps),
-                    [Resources.Messages.jc()] = ap.Deep,
-                    [Resources.Messages.jD()] = ap.Clamped,
+                    [Resources.Messages.jc()] = result.Deep,
+                    [Resources.Messages.jD()] = result.Clamped,
                     [Resources.Messages.IT()] = input.TryGetValue(Resources.Messages.IT(), out var sv2) ? (JsonNode)Math.Round((double)sv2!, 3) : null,
                     [Resources.Messages.jd()] = s == 2,
-                    [Resources.Messages.jE()] = new JsonArray(ap.Hits.Select(h => (JsonNode?)new JsonObject
+                    [Resources.Messages.jE()] = new JsonArray(result.Hits.Select(h => (JsonNode?)new JsonObject
                         { [Resources.Messages.xv()] = h.Probe, [Resources.Messages.Sq()] = h.Body, [Resources.Messages.jF()] = RoundArray(h.Position, 5), [Resources.Messages.iQ()] = RoundArray(h.Force, 2), [Resources.Messages.nS()] = Math.Round(h.Depth * 1000, 2) }).ToArray()),
                 };
-                Rep(state, detail, row);
+                Report(state, detail, row);
             }
         }
         // Counts as disabled only if the disable command completed and returned no error, so Run
@@ -199,12 +199,12 @@ internal sealed class RobotContactMonitor : IDisposable
 
     private static bool Matches(double[] a, double[] b)
     {
-        double d = Math.Sqrt(sq(a[0] - b[0]) + sq(a[1] - b[1]) + sq(a[2] - b[2]));
-        double m = Math.Sqrt(sq(b[0]) + sq(b[1]) + sq(b[2]));
+        double d = Math.Sqrt(Square(a[0] - b[0]) + Square(a[1] - b[1]) + Square(a[2] - b[2]));
+        double m = Math.Sqrt(Square(b[0]) + Square(b[1]) + Square(b[2]));
         // Tolerance is 0.5 N plus 3 % of the commanded force norm: 100 N allows 3.5 N.
         return d <= 0.5 + 0.03 * m;
     }
-    private static double sq(double x) => x * x;
+    private static double Square(double x) => x * x;
 
     /// <summary>
     /// Returns null on success or a localized message on failure. The 3 s token covers connect,
@@ -250,9 +250,9 @@ internal sealed class RobotContactMonitor : IDisposable
     {
         var te = (double[])input[Resources.Messages.Jr()]!;
         var ti = input.TryGetValue(Resources.Messages.JS(), out var tiv) ? (double[])tiv! : new double[6];
-        var interval = AxisAngleToMatrix(te[3], te[4], te[5]);
-        var invRotation = AxisAngleToMatrix(ti[3], ti[4], ti[5]);
-        var rel = MulTransposed3(interval, invRotation);
+        var teRotation = AxisAngleToMatrix(te[3], te[4], te[5]);
+        var tiRotation = AxisAngleToMatrix(ti[3], ti[4], ti[5]);
+        var rel = MulTransposed3(teRotation, tiRotation);
         var posRel = Mul(rel, new[] { ti[0], ti[1], ti[2] });
         return (rel, new[] { te[0] - posRel[0], te[1] - posRel[1], te[2] - posRel[2] });
     }
@@ -271,13 +271,13 @@ internal sealed class RobotContactMonitor : IDisposable
         var te = (double[])input[Resources.Messages.Jr()]!;
         var tips = new List<(string key, double[] p, double r)>();
         if (cfg.TcpProbe && cfg.TcpRadius > 0) tips.Add((Resources.Messages.fi(), new[] { te[0], te[1], te[2] }, cfg.TcpRadius));
-        foreach (var pr in cfg.Probes)
+        foreach (var probe in cfg.Probes)
         {
-            var lp = Mul(toolRot, pr.Position);
-            tips.Add((pr.Key, new[] { toolPos[0] + lp[0], toolPos[1] + lp[1], toolPos[2] + lp[2] }, pr.Radius));
+            var lp = Mul(toolRot, probe.Position);
+            tips.Add((probe.Key, new[] { toolPos[0] + lp[0], toolPos[1] + lp[1], toolPos[2] + lp[2] }, probe.Radius));
         }
         var fsum = new double[3]; var msum = new double[3];
-        foreach (var (key, p, rr) in tips)
+        foreach (var (key, p, radius) in tips)
         {
             var v = new double[3];
             // Velocity is a finite difference only when the sample gap is between 0.1 ms and 100
@@ -288,7 +288,7 @@ internal sealed class RobotContactMonitor : IDisposable
             _prev[key] = (p, t);
             foreach (var body in cfg.Bodies)
             {
-                var hit = IntersectBox(p, rr, body);
+                var hit = IntersectBox(p, radius, body);
                 if (hit == null) continue;
                 var (cp, n, depth) = hit.Value;
                 var closing = -(v[0] * n[0] + v[1] * n[1] + v[2] * n[2]);   // depth rate, + = pressing deeper
@@ -329,17 +329,17 @@ internal sealed class RobotContactMonitor : IDisposable
                            mTool[0] + weight[3], mTool[1] + weight[4], mTool[2] + weight[5] };
         // Non-finite components are zeroed so the controller never receives NaN or infinity.
         for (int i = 0; i < 6; i++) if (!double.IsFinite(r.Sensor[i])) r.Sensor[i] = 0;
-        var toolInInterval = new[] { te[0] - toolPos[0], te[1] - toolPos[1], te[2] - toolPos[2] };
-        r.ContactBase = ShiftMoment(r.ContactBase, toolInInterval);
-        r.HandBase = ShiftMoment(r.HandBase, toolInInterval);
-        r.TotalBase = ShiftMoment(r.TotalBase, toolInInterval);
+        var toolToTe = new[] { te[0] - toolPos[0], te[1] - toolPos[1], te[2] - toolPos[2] };
+        r.ContactBase = ShiftMoment(r.ContactBase, toolToTe);
+        r.HandBase = ShiftMoment(r.HandBase, toolToTe);
+        r.TotalBase = ShiftMoment(r.TotalBase, toolToTe);
         return r;
     }
 
-    private static double[] ShiftMoment(double[] force_torque, double[] moment)
+    private static double[] ShiftMoment(double[] wrench, double[] offset)
     {
-        var moment_arm = Cross(moment, new[] { force_torque[0], force_torque[1], force_torque[2] });
-        return new[] { force_torque[0], force_torque[1], force_torque[2], force_torque[3] - moment_arm[0], force_torque[4] - moment_arm[1], force_torque[5] - moment_arm[2] };
+        var shift = Cross(offset, new[] { wrench[0], wrench[1], wrench[2] });
+        return new[] { wrench[0], wrench[1], wrench[2], wrench[3] - shift[0], wrench[4] - shift[1], wrench[5] - shift[2] };
     }
 
     private static bool ClampNorm(double[] v, double max)
@@ -443,10 +443,10 @@ internal sealed class RobotContactMonitor : IDisposable
         foreach (var n in doc[Resources.Messages.je()]?.AsArray() ?? new JsonArray())
         {
             var p = ParseVector(n?[Resources.Messages.jF()], 3);
-            double rr = (double?)n?[Resources.Messages.jf()] ?? 0;
+            double radius = (double?)n?[Resources.Messages.jf()] ?? 0;
             // Probes need a 3-vector position and a radius strictly between 0 and 1 m; others are
             // dropped silently.
-            if (p != null && rr > 0 && rr < 1) probes.Add(new ProbePoint((string?)n![Resources.Messages.jG()] ?? Resources.Messages.aZ(), p, rr));
+            if (p != null && radius > 0 && radius < 1) probes.Add(new ProbePoint((string?)n![Resources.Messages.jG()] ?? Resources.Messages.aZ(), p, radius));
         }
         var bodies = new List<ContactBody>();
         foreach (var n in doc[Resources.Messages.jg()]?.AsArray() ?? new JsonArray())
@@ -454,12 +454,12 @@ internal sealed class RobotContactMonitor : IDisposable
             var m = ParseVector(n?[Resources.Messages.jH()], 16);
             var center = ParseVector(n?[Resources.Messages.jh()], 3);
             var dims = ParseVector(n?[Resources.Messages.jI()], 3);
-            double kk = (double?)n?[Resources.Messages.ji()] ?? 1;
-            if (m != null && center != null && dims != null && dims.All(v => v > 0) && kk > 0)
+            double rawStiffness = (double?)n?[Resources.Messages.ji()] ?? 1;
+            if (m != null && center != null && dims != null && dims.All(v => v > 0) && rawStiffness > 0)
             {
                 // Stiffness input is capped at 1000 and scaled by 1000 into N/m. Damping follows
                 // from it: input 5 gives 5000 N/m and 10 + 50 = 60 N·s/m.
-                var stiffness = Math.Min(kk, 1000) * 1000;
+                var stiffness = Math.Min(rawStiffness, 1000) * 1000;
                 // Treats the 16 values as a column-major 4×4: rotation rows take every fourth
                 // element, translation is elements 12–14.
                 bodies.Add(new ContactBody((string?)n![Resources.Messages.jG()] ?? Resources.Messages.aZ(), new[] { m[0], m[4], m[8], m[1], m[5], m[9], m[2], m[6], m[10] },
