@@ -82,7 +82,7 @@ internal sealed class SessionHub : IDisposable
     };
 
     // Report a request for a feature the licence does not allow; true when it was denied.
-    private bool Notify(string feature, string req, string ep = null)
+    private bool ReportIfDenied(string feature, string req, string ep = null)
     {
         if (IsAllowed(feature)) return false;
         var f = global::Buffers.LicenseManager.Features.FirstOrDefault(z => z.Id == feature);
@@ -213,7 +213,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Vf())              // OPC UA: connect
         {
-            if (Notify(Resources.Messages.rB(), req)) return;
+            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
             var opts = new OpcUaClient.ConnectionSettings(
                 (string)m[Resources.Messages.GY()],
                 (string)m[Resources.Messages.VN()] ?? Resources.Messages.EO(),
@@ -251,10 +251,10 @@ internal sealed class SessionHub : IDisposable
                     msg[Resources.Messages.wF()] = await _opc.ListTrustedCertificatesAsync();
                     msg[Resources.Messages.aBC()] = !string.IsNullOrWhiteSpace(user) && CredentialStore.Exists(ep, user);
                 }
-                catch (Exception zz)
+                catch (Exception z)
                 {
                     msg[Resources.Messages.BT()] = false;
-                    msg[Resources.Messages.cT()] = zz.Message;
+                    msg[Resources.Messages.cT()] = z.Message;
                 }
                 Broadcast(msg);
             });
@@ -274,7 +274,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Vk())              // OPC UA: browse
         {
-            if (Notify(Resources.Messages.rB(), req)) return;
+            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
             string start = (string)m[Resources.Messages.ev()];
             _ = Task.Run(async () =>
             {
@@ -309,7 +309,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.VH())              // OPC UA: write a node
         {
-            if (Notify(Resources.Messages.rB(), req)) return;
+            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
             string node = (string)m[Resources.Messages.Vq()];
             // The clone detaches the value from the incoming message before it is used in the
             // background task.
@@ -385,23 +385,23 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Ve())              // Robot session: set a signal directly
         {
-            if (!IsAllowed(Resources.Messages.FI()) || !_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession s2) || !s2.Online) return;
-            string node0 = (string)m[Resources.Messages.Vx()] ?? Resources.Messages.aF();
-            bool raw0 = (bool?)m[Resources.Messages.VX()] ?? false;
-            if (node0.StartsWith(Resources.Messages.Fi()) && int.TryParse(node0.AsSpan(4), out int ts2))
+            if (!IsAllowed(Resources.Messages.FI()) || !_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session) || !session.Online) return;
+            string signal = (string)m[Resources.Messages.Vx()] ?? Resources.Messages.aF();
+            bool on = (bool?)m[Resources.Messages.VX()] ?? false;
+            if (signal.StartsWith(Resources.Messages.Fi()) && int.TryParse(signal.AsSpan(4), out int register))
             {
                 // The write is skipped when the register already reads the requested state, with
                 // nonzero meaning on. An unknown signal is written anyway.
-                if (s2.GetSignal(node0) is double p2 && (p2 != 0) == raw0) return;
-                s2.WriteRegister(ts2, raw0);
+                if (session.GetSignal(signal) is double current && (current != 0) == on) return;
+                session.WriteRegister(register, on);
             }
-            else if (node0.StartsWith(Resources.Messages.FJ()) || node0.StartsWith(Resources.Messages.Fj()) || node0.StartsWith(Resources.Messages.FK()))
-                s2.SetInputValue(node0, raw0);
+            else if (signal.StartsWith(Resources.Messages.FJ()) || signal.StartsWith(Resources.Messages.Fj()) || signal.StartsWith(Resources.Messages.FK()))
+                session.SetInputValue(signal, on);
         }
         else if (t == Resources.Messages.af())              // Robot session: secondary command
         {
-            if (Notify(Resources.Messages.FI(), req, id)) return;
-            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession ssi))
+            if (ReportIfDenied(Resources.Messages.FI(), req, id)) return;
+            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session))
             {
                 Reply(req, false, Localizer.Pick(Resources.Messages.VY(), Resources.Messages.Vy()));
                 return;
@@ -411,7 +411,7 @@ internal sealed class SessionHub : IDisposable
             _ = Task.Run(async () =>
             {
                 string err;
-                try { err = await ssi.SendSecondaryCommandAsync(key, value); } catch (Exception z) { err = z.Message; }
+                try { err = await session.SendSecondaryCommandAsync(key, value); } catch (Exception z) { err = z.Message; }
                 Reply(req, err == null, err ?? Resources.Messages.yH(), id);
             });
         }
@@ -435,15 +435,15 @@ internal sealed class SessionHub : IDisposable
                 Reply(req, false, Localizer.Pick(Resources.Messages.vb(), Resources.Messages.vC()), id);
                 return;
             }
-            int rtde = (int?)m[Resources.Messages.NK()] ?? 30004;
+            int rtdePort = (int?)m[Resources.Messages.NK()] ?? 30004;
             // A missing, zero or negative SSH port becomes 22.
-            int sshp = (int?)m[Resources.Messages.Vv()] is int p && p > 0 ? p : 22;
-            string sshu = ((string)m[Resources.Messages.Ms()] ?? Resources.Messages.aF()).Trim();
+            int sshPort = (int?)m[Resources.Messages.Vv()] is int p && p > 0 ? p : 22;
+            string sshUser = ((string)m[Resources.Messages.Ms()] ?? Resources.Messages.aF()).Trim();
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    var (ok, msg) = await SimulatorControl.ConfigureStepAsync(host, sshp, sshu, rtde, factor);
+                    var (ok, msg) = await SimulatorControl.ConfigureStepAsync(host, sshPort, sshUser, rtdePort, factor);
                     Reply(req, ok, msg, id);
                 }
                 catch (Exception z) { Reply(req, false, z.Message, id); }
@@ -451,17 +451,17 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Hz())              // Robot session: refresh labels
         {
-            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession ss)) return;
-            _ = Task.Run(() => ss.RefreshLabelsAsync(null, true));
+            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session)) return;
+            _ = Task.Run(() => session.RefreshLabelsAsync(null, true));
         }
         else if (t == Resources.Messages.Fo())              // Force monitor
         {
-            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession sse)) return;
-            bool lock_v = (bool?)m[Resources.Messages.cn()] ?? false;
+            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session)) return;
+            bool on = (bool?)m[Resources.Messages.cn()] ?? false;
             // This is the same one-notice rule, kept per session id in _forceLockedSent.
-            if (lock_v && !IsAllowed(Resources.Messages.Fo()))
+            if (on && !IsAllowed(Resources.Messages.Fo()))
             {
-                sse.SetForceConfig(null);
+                session.SetForceConfig(null);
                 if (!_forceLockedSent.Contains(id))
                 {
                     _forceLockedSent.Add(id);
@@ -471,17 +471,17 @@ internal sealed class SessionHub : IDisposable
             else
             {
                 _forceLockedSent.Remove(id);
-                sse.SetForceConfig(lock_v ? RobotContactMonitor.ParseConfig(m) : null);
+                session.SetForceConfig(on ? RobotContactMonitor.ParseConfig(m) : null);
             }
         }
         else if (t == Resources.Messages.FP())              // Conveyor sim
         {
-            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession ssc)) return;
-            bool lock_d = (bool?)m[Resources.Messages.cn()] ?? false;
+            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session)) return;
+            bool on = (bool?)m[Resources.Messages.cn()] ?? false;
             // This is the same one-notice rule, kept per session id in _conveyorLockedSent.
-            if (lock_d && !IsAllowed(Resources.Messages.FP()))
+            if (on && !IsAllowed(Resources.Messages.FP()))
             {
-                ssc.SetConveyorConfig(null);
+                session.SetConveyorConfig(null);
                 if (!_conveyorLockedSent.Contains(id))
                 {
                     _conveyorLockedSent.Add(id);
@@ -491,27 +491,27 @@ internal sealed class SessionHub : IDisposable
             else
             {
                 _conveyorLockedSent.Remove(id);
-                ssc.SetConveyorConfig(lock_d ? ConveyorController.ParseConfig(m) : null);
+                session.SetConveyorConfig(on ? ConveyorController.ParseConfig(m) : null);
             }
         }
         else if (t == Resources.Messages.Fp())              // Guided motion target
         {
-            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession ssg)) return;
+            if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session)) return;
             double[] joints = null;
             // Joints are accepted only as exactly six entries. Null entries become NaN, and any
             // other length passes null.
-            if (m[Resources.Messages.mV()] is JsonArray ba && ba.Count == 6) joints = ba.Select(g => (double?)g ?? double.NaN).ToArray();
-            ssg.SetGuideTarget((bool?)m[Resources.Messages.cn()] ?? false, joints, (bool?)m[Resources.Messages.vc()] ?? false, (double?)m[Resources.Messages.Ke()]);
+            if (m[Resources.Messages.mV()] is JsonArray array && array.Count == 6) joints = array.Select(g => (double?)g ?? double.NaN).ToArray();
+            session.SetGuideTarget((bool?)m[Resources.Messages.cn()] ?? false, joints, (bool?)m[Resources.Messages.vc()] ?? false, (double?)m[Resources.Messages.Ke()]);
         }
         else if (t == Resources.Messages.Vd())              // Signal links between sessions
         {
             var links = new List<MessageLink>();
-            foreach (var req2 in m[Resources.Messages.Vd()]?.AsArray() ?? new JsonArray())
+            foreach (var entry in m[Resources.Messages.Vd()]?.AsArray() ?? new JsonArray())
             {
-                string src = (string)req2?[Resources.Messages.pu()], dst = (string)req2?[Resources.Messages.Vx()];
+                string src = (string)entry?[Resources.Messages.pu()], dst = (string)entry?[Resources.Messages.Vx()];
                 if (!string.IsNullOrEmpty(src) && !string.IsNullOrEmpty(dst))
-                    links.Add(new MessageLink((string)req2[Resources.Messages.vD()], src,
-                                           (string)req2[Resources.Messages.vd()], dst, (bool?)req2[Resources.Messages.Vs()] ?? false));
+                    links.Add(new MessageLink((string)entry[Resources.Messages.vD()], src,
+                                           (string)entry[Resources.Messages.vd()], dst, (bool?)entry[Resources.Messages.Vs()] ?? false));
             }
             // Without the licensed feature the link set is emptied, so links that were running
             // stop being applied.
@@ -555,17 +555,17 @@ internal sealed class SessionHub : IDisposable
                         return;
                     }
                 }
-                JsonObject gg;
+                JsonObject reply;
                 try
                 {
                     if (t == Resources.Messages.VI())
-                        gg = await FetchProgramStateAsync(host, apiPort, dashPort, flavor, (string)m[Resources.Messages.hC()]);
+                        reply = await FetchProgramStateAsync(host, apiPort, dashPort, flavor, (string)m[Resources.Messages.hC()]);
                     else
-                        gg = await RunMovesAsync(host, apiPort, dashPort, flavor, m);
+                        reply = await RunMovesAsync(host, apiPort, dashPort, flavor, m);
                 }
-                catch (Exception z) { gg = new() { [Resources.Messages.BT()] = false, [Resources.Messages.cT()] = z.Message }; }
-                gg[Resources.Messages.bS()] = Resources.Messages.aC(); gg[Resources.Messages.bU()] = req; gg[Resources.Messages.Fe()] = id;
-                Broadcast(gg);
+                catch (Exception z) { reply = new() { [Resources.Messages.BT()] = false, [Resources.Messages.cT()] = z.Message }; }
+                reply[Resources.Messages.bS()] = Resources.Messages.aC(); reply[Resources.Messages.bU()] = req; reply[Resources.Messages.Fe()] = id;
+                Broadcast(reply);
             });
         }
         else if (t == Resources.Messages.Vm())              // Scan a host for controllers
@@ -601,7 +601,7 @@ internal sealed class SessionHub : IDisposable
             }
             catch { }
         }
-        string version = (await TcpCommandClient.FetchServerDetailsAsync(host, dashPort, 1500)).Item1;
+        string version = (await TcpCommandClient.FetchServerDetailsAsync(host, dashPort, 1500)).Version;
         // A major version below 10 selects the older family. An unknown version, or 10 and above,
         // gives null.
         return version != null && TcpCommandClient.ParseMajorVersion(version) < 10 ? Resources.Messages.mC() : null;
@@ -741,13 +741,12 @@ internal sealed class SessionHub : IDisposable
     {
         // Disposal runs on the thread pool so the command handler is not blocked, and its errors
         // are swallowed.
-        var t = Task.Run(() => { try { session.Dispose(); } catch { } });
+        var disposal = Task.Run(() => { try { session.Dispose(); } catch { } });
         lock (_endLock)
         {
-            Task ec;
             // An earlier cleanup for the same id that is still running is joined with this one, so
             // a later StartSession waits for both disposals.
-            var all = _ending.TryGetValue(session.Id, out ec) && !ec.IsCompleted ? Task.WhenAll(ec, t) : t;
+            var all = _ending.TryGetValue(session.Id, out var earlier) && !earlier.IsCompleted ? Task.WhenAll(earlier, disposal) : disposal;
             _ending[session.Id] = all;
             // The entry is removed only if it is still this task. A newer chain stored for the
             // same id by a later retirement stays in place.
@@ -758,12 +757,12 @@ internal sealed class SessionHub : IDisposable
     // Connect only after a previous session with the same id has finished its cleanup.
     private void StartSession(RobotSession session)
     {
-        Task ea;
+        Task pending;
         // The pending cleanup is read under the lock. The continuation connects whether disposal
         // succeeded or threw, since disposal errors are swallowed.
-        lock (_endLock) ea = _ending.TryGetValue(session.Id, out var ec) && !ec.IsCompleted ? ec : null;
-        if (ea == null) session.Connect();
-        else ea.ContinueWith(_ => session.Connect(), TaskScheduler.Default);
+        lock (_endLock) pending = _ending.TryGetValue(session.Id, out var earlier) && !earlier.IsCompleted ? earlier : null;
+        if (pending == null) session.Connect();
+        else pending.ContinueWith(_ => session.Connect(), TaskScheduler.Default);
     }
 
     // The shared clock factor follows the fastest online session; factors within 0.15 of 1 count as 1.
@@ -771,14 +770,14 @@ internal sealed class SessionHub : IDisposable
     {
         // Sessions that are offline or report a tempo of 0 or less are ignored. A tempo within
         // 0.15 of 1 counts as 1, so 1.1 becomes 1 while 2.0 stays 2.0.
-        var on = _sessions.Values.Where(z => z.Online && z.Tempo > 0)
-            .Select(z => (z.Id, t: Math.Abs(z.Tempo - 1d) < 0.15 ? 1d : z.Tempo)).ToList();
-        double max = on.Count == 0 ? 1d : on.Max(k => k.t);
+        var online = _sessions.Values.Where(z => z.Online && z.Tempo > 0)
+            .Select(z => (z.Id, tempo: Math.Abs(z.Tempo - 1d) < 0.15 ? 1d : z.Tempo)).ToList();
+        double max = online.Count == 0 ? 1d : online.Max(k => k.tempo);
         // No lead is named when every online session runs at about 1.
-        string lead = on.Count == 0 || max == 1d ? null : on.First(k => k.t == max).Id;
+        string lead = online.Count == 0 || max == 1d ? null : online.First(k => k.tempo == max).Id;
         // Lag is flagged when the slowest online session is under 90% of the fastest. For example,
         // 2.0 and 1.5 lag because 1.5 < 1.8.
-        bool lag = on.Count > 1 && on.Min(k => k.t) < max * 0.9;
+        bool lag = online.Count > 1 && online.Min(k => k.tempo) < max * 0.9;
         // The clock is broadcast only when SetFactor returns true.
         if (ClockScaler.SetFactor(max, lag, lead)) Broadcast(ClockScaler.Snapshot());
     }
