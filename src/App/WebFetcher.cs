@@ -261,17 +261,17 @@ internal sealed class WebFetcher
     /// <remarks>Charset header wins, then a declared charset in the markup, then UTF-8.</remarks>
     private static string WebText(byte[] b, string? charset)
     {
-        Encoding? e = null;
+        Encoding? encoding = null;
         if (!string.IsNullOrEmpty(charset))
             try
             {
-                e = Encoding.GetEncoding(charset.Trim('"'));
+                encoding = Encoding.GetEncoding(charset.Trim('"'));
             }
             catch
             {
             }
 
-        if (e == null)
+        if (encoding == null)
         {
             Match declared = Regex.Match(
                 Encoding.ASCII.GetString(b, 0, Math.Min(b.Length, 4096)),
@@ -281,14 +281,14 @@ internal sealed class WebFetcher
             if (declared.Success)
                 try
                 {
-                    e = Encoding.GetEncoding(declared.Groups[1].Value);
+                    encoding = Encoding.GetEncoding(declared.Groups[1].Value);
                 }
                 catch
                 {
                 }
         }
 
-        return (e ?? new UTF8Encoding(false)).GetString(b);
+        return (encoding ?? new UTF8Encoding(false)).GetString(b);
     }
 
     private static string WebTitle(string html)
@@ -316,7 +316,7 @@ internal sealed class WebFetcher
 
         void Link(string href, string? label)
         {
-            if (list.Count >= TimeoutSec || string.IsNullOrWhiteSpace(href) || href.StartsWith(Messages.CY(), StringComparison.OrdinalIgnoreCase))
+            if (list.Count >= 25 || string.IsNullOrWhiteSpace(href) || href.StartsWith(Messages.CY(), StringComparison.OrdinalIgnoreCase))
                 return;
 
             if (!Uri.TryCreate(baseUri, WebUtility.HtmlDecode(href.Trim()), out var u)
@@ -330,7 +330,7 @@ internal sealed class WebFetcher
             list.Add(new JsonObject
             {
                 [Messages.cA()] = url,
-                [Messages.ca()] = Peel(WebUtility.HtmlDecode(label ?? Messages.aF()).Trim(), 120),
+                [Messages.ca()] = Truncate(WebUtility.HtmlDecode(label ?? Messages.aF()).Trim(), 120),
             });
         }
 
@@ -355,7 +355,7 @@ internal sealed class WebFetcher
         return list;
     }
 
-    private static string Peel(string? s, int max) =>
+    private static string Truncate(string? s, int max) =>
         s is null ? Messages.aF() : s.Length > max ? s[..max] + Messages.bq() : s;
 
     // ---------------------------------------------------------- result extraction
@@ -415,8 +415,8 @@ internal sealed class WebFetcher
         if (!Uri.TryCreate(raw, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
             return Err(
                 Localizer.Pick(
-                    Messages.sY() + Peel(raw, 200) + Messages.sy(),
-                    Messages.sZ() + Peel(raw, 200) + Messages.sz()
+                    Messages.sY() + Truncate(raw, 200) + Messages.sy(),
+                    Messages.sZ() + Truncate(raw, 200) + Messages.sz()
                 )
             );
 
@@ -468,41 +468,40 @@ internal sealed class WebFetcher
                     );
                 }
 
-                string mt = resp.Content.Headers.ContentType?.MediaType ?? Messages.aF();
-                string ct = mt.ToLowerInvariant();
-                string? cs = resp.Content.Headers.ContentType?.CharSet;
+                string contentType = (resp.Content.Headers.ContentType?.MediaType ?? Messages.aF()).ToLowerInvariant();
+                string? charset = resp.Content.Headers.ContentType?.CharSet;
                 string finalUrl = uri.ToString();
-                string disp = WebFileName(resp, uri);
-                string kind = ClassifyContent(ct, finalUrl);
-                JsonObject okR = new() { [Messages.BT()] = true, [Messages.cA()] = finalUrl };
-                okR[Messages.Tg()] = requested.ToString() != finalUrl ? requested.ToString() : null;
-                okR[Messages.ab()] = ct;
-                okR[Messages.Bh()] = kind;
-                okR[Messages.Bu()] = disp;
+                string fileName = WebFileName(resp, uri);
+                string kind = ClassifyContent(contentType, finalUrl);
+                JsonObject result = new() { [Messages.BT()] = true, [Messages.cA()] = finalUrl };
+                result[Messages.Tg()] = requested.ToString() != finalUrl ? requested.ToString() : null;
+                result[Messages.ab()] = contentType;
+                result[Messages.Bh()] = kind;
+                result[Messages.Bu()] = fileName;
                 if (kind == Messages.Cd() || kind == Messages.av())
                 {
-                    var (b, trunc) = await Capped(resp, MaxTextBytes);
-                    string text = WebText(b, cs);
-                    if (kind == Messages.Cd() || ct.Length == 0 && text.TrimStart().StartsWith('<'))
+                    var (bytes, truncated) = await Capped(resp, MaxTextBytes);
+                    string text = WebText(bytes, charset);
+                    if (kind == Messages.Cd() || contentType.Length == 0 && text.TrimStart().StartsWith('<'))
                     {
-                        okR[Messages.Bh()] = Messages.Cd();
-                        okR[Messages.TH()] = WebTitle(text);
-                        okR[Messages.Th()] = HtmlOutline(text, uri);
+                        result[Messages.Bh()] = Messages.Cd();
+                        result[Messages.TH()] = WebTitle(text);
+                        result[Messages.Th()] = HtmlOutline(text, uri);
                         text = HtmlToText(text, uri);
                     }
 
-                    okR[Messages.av()] = text.Trim();
-                    okR[Messages.qE()] = b.Length;
-                    okR[Messages.TI()] = trunc;
-                    return okR;
+                    result[Messages.av()] = text.Trim();
+                    result[Messages.qE()] = bytes.Length;
+                    result[Messages.TI()] = truncated;
+                    return result;
                 }
 
-                var l = resp.Content.Headers.ContentLength;
-                if (l > MaxBinaryBytes)
+                var length = resp.Content.Headers.ContentLength;
+                if (length > MaxBinaryBytes)
                     return Err(
                         Localizer.Pick(
-                            disp + Messages.Dq() + l / (1024 * 1024) + Messages.Ti() + MaxBinaryBytes / (1024 * 1024) + Messages.hR(),
-                            disp + Messages.Dq() + l / (1024 * 1024) + Messages.TJ() + MaxBinaryBytes / (1024 * 1024) + Messages.hR()
+                            fileName + Messages.Dq() + length / (1024 * 1024) + Messages.Ti() + MaxBinaryBytes / (1024 * 1024) + Messages.hR(),
+                            fileName + Messages.Dq() + length / (1024 * 1024) + Messages.TJ() + MaxBinaryBytes / (1024 * 1024) + Messages.hR()
                         )
                     );
 
@@ -511,8 +510,8 @@ internal sealed class WebFetcher
                 {
                     return Err(
                         Localizer.Pick(
-                            disp + Messages.Tj() + MaxBinaryBytes / (1024 * 1024) + Messages.TK(),
-                            disp + Messages.Tk() + MaxBinaryBytes / (1024 * 1024) + Messages.TK()
+                            fileName + Messages.Tj() + MaxBinaryBytes / (1024 * 1024) + Messages.TK(),
+                            fileName + Messages.Tk() + MaxBinaryBytes / (1024 * 1024) + Messages.TK()
                         )
                     );
                 }
@@ -525,9 +524,9 @@ internal sealed class WebFetcher
                         )
                     );
 
-                okR[Messages.Cj()] = StoreBlob(body, ct.Length > 0 ? ct : Messages.fz(), disp);
-                okR[Messages.qE()] = body.Length;
-                return okR;
+                result[Messages.Cj()] = StoreBlob(body, contentType.Length > 0 ? contentType : Messages.fz(), fileName);
+                result[Messages.qE()] = body.Length;
+                return result;
             }
         }
         catch (TaskCanceledException)
