@@ -19,7 +19,7 @@ namespace Assistant;
 sealed class CopilotBridge
 {
     readonly SessionHub _hub;
-    readonly ToolHost _cli;
+    readonly ToolHost _toolHost;
     readonly ConcurrentDictionary<string, Process> _running = new();
     readonly ConcurrentDictionary<string, string> _codexThreads = new(); // panel session -> codex thread id.
     readonly ConcurrentDictionary<string, TaskCompletionSource<JsonNode>> _pendingCalls = new();
@@ -53,7 +53,7 @@ sealed class CopilotBridge
     {
         _hub = hub;
         // The harness can clear the status cache through this callback.
-        _cli = new ToolHost(() => _status = null);
+        _toolHost = new ToolHost(() => _status = null);
         _hub.OnAiMessage = HandleHubMessage;
         Directory.CreateDirectory(_workDir);
     }
@@ -69,7 +69,7 @@ sealed class CopilotBridge
             return Results.Text(s.ToJsonString(), Res.bZ());
         });
 
-        _cli.MapRoutes(app);
+        _toolHost.MapRoutes(app);
 
         // The AI command: message + session + CLI choice.
         app.MapPost(Res.u(), async ([ParameterMarker] HttpContext ctx) =>
@@ -154,8 +154,8 @@ sealed class CopilotBridge
         await Task.WhenAll(claude, codex, copilot);
 
         var status = new JsonObject { [Res.z()] = claude.Result, [Res.ar()] = codex.Result };
-        var copilotState = ToolHost.ExtractVersion(copilot.Result);
-        status[Res.BF()] = copilotState != null ? copilotState + Res.sM() : null;
+        var copilotVersion = ToolHost.ExtractVersion(copilot.Result);
+        status[Res.BF()] = copilotVersion != null ? copilotVersion + Res.sM() : null;
         status[Res.bT()] = _tools.Count;
         status[Res.sm()] = Res.v();
         _status = status;
@@ -427,7 +427,7 @@ sealed class CopilotBridge
 
     static List<AttachmentItem> ReadAttachments(JsonArray arr)
     {
-        var ok = new List<AttachmentItem>();
+        var accepted = new List<AttachmentItem>();
         foreach (var a in arr ?? [])
         {
             var kind = (string)a?[Res.Bh()];
@@ -435,7 +435,7 @@ sealed class CopilotBridge
             var data = (string)a?[Res.Bi()] ?? Res.aF();
             // At most 40 attachments are accepted, and empty data is skipped. The count includes
             // only accepted items.
-            if (data.Length == 0 || ok.Count >= 40)
+            if (data.Length == 0 || accepted.Count >= 40)
             {
                 continue;
             }
@@ -445,11 +445,11 @@ sealed class CopilotBridge
             if ((kind == Res.BJ() ? ImageTypes.Contains(media) : kind == Res.Bj() && media == Res.BK()) &&
                 Regex.IsMatch(data, Res.Bk()))
             {
-                ok.Add(new AttachmentItem(kind, media, data));
+                accepted.Add(new AttachmentItem(kind, media, data));
             }
         }
 
-        return ok;
+        return accepted;
     }
 
     static string BuildStreamInput(string text, List<AttachmentItem> atts)
