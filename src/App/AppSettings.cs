@@ -50,8 +50,8 @@ internal sealed class AppSettings
     /// <summary>
     /// Null, NaN or infinity gives 1.0; other values are clamped, e.g. 3.0 becomes 2.5.
     /// </summary>
-    public static double ClampZoom(double? z) =>
-        z is double d && double.IsFinite(d) ? Math.Clamp(d, UiZoomMin, UiZoomMax) : 1.0;
+    public static double ClampZoom(double? zoom) =>
+        zoom is double d && double.IsFinite(d) ? Math.Clamp(d, UiZoomMin, UiZoomMax) : 1.0;
 
 
     public static event Action<double>? UiZoomChanged;
@@ -59,22 +59,22 @@ internal sealed class AppSettings
     /// <summary>
     /// Saves first; the static event notifies handlers of changes from any instance.
     /// </summary>
-    public void SetUiZoom(double z)
+    public void SetUiZoom(double zoom)
     {
-        UiZoom = ClampZoom(z);
+        UiZoom = ClampZoom(zoom);
         Save();
         UiZoomChanged?.Invoke(UiZoom.Value);
     }
 
 
-    static string PathOf => Path.Combine(Program.DataDir, Messages.Gd());
+    static string FilePath => Path.Combine(Program.DataDir, Messages.Gd());
 
     /// <summary>
     /// A missing file, bad JSON or a JSON null yields defaults.
     /// </summary>
     public static AppSettings Load()
     {
-        try { return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(PathOf)) ?? new(); }
+        try { return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new(); }
         catch { return new AppSettings(); }
     }
 
@@ -85,7 +85,7 @@ internal sealed class AppSettings
     {
         try
         {
-            File.WriteAllText(PathOf, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { }
     }

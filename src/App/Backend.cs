@@ -10,7 +10,7 @@ namespace App;
 static class AccessGuard
 {
     static string? _mcpToken;
-    public static string McpToken => _mcpToken ??= _loadOrCreateMcp();
+    public static string McpToken => _mcpToken ??= LoadOrCreateMcpToken();
 
     public static string BuildTokenUrl(int port) => Messages.GF() + port + Messages.Gf() + Token;
 
@@ -18,23 +18,23 @@ static class AccessGuard
     {
         // The cookie name includes the port, so instances on different ports keep separate
         // sessions.
-        string cookie = Messages.GG() + port, port2 = Messages.GF() + port, port3 = Messages.Gg() + port;
+        string cookie = Messages.GG() + port, origin1 = Messages.GF() + port, origin2 = Messages.Gg() + port;
         app.Use(async (c, next) =>
         {
             var host = c.Request.Host;
             if ((host.Port != port || (host.Host != Messages.om() && !host.Host.Equals(Messages.Fa(), StringComparison.OrdinalIgnoreCase))))
-            { await _deny(c, 403, Localizer.Pick(Messages.aBK(), Messages.aBk())); return; }
+            { await DenyAsync(c, 403, Localizer.Pick(Messages.aBK(), Messages.aBk())); return; }
             var origin = c.Request.Headers.Origin.ToString();
             // Requests without Origin pass; a present Origin must equal one of the two port-bound
             // origins, ignoring case.
-            if (origin.Length > 0 && !Array.Exists([port2, port3], x => string.Equals(x, origin, StringComparison.OrdinalIgnoreCase) ) )
-            { await _deny(c, 403, Localizer.Pick(Messages.aBL(), Messages.aBl())); return; }
+            if (origin.Length > 0 && !Array.Exists([origin1, origin2], x => string.Equals(x, origin, StringComparison.OrdinalIgnoreCase) ) )
+            { await DenyAsync(c, 403, Localizer.Pick(Messages.aBL(), Messages.aBl())); return; }
 
             // Always redirects with the token parameter removed; a wrong token sets no cookie, so
             // the next request is refused.
-            if (c.Request.Query.TryGetValue(Messages.ji() , out var k))
+            if (c.Request.Query.TryGetValue(Messages.ji() , out var tokenParam))
             {
-                if (SecureEquals(k.ToString(), Token)) c.Response.Cookies.Append(cookie, Token, new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Strict, Path = Messages.Ck() , IsEssential = true });
+                if (SecureEquals(tokenParam.ToString(), Token)) c.Response.Cookies.Append(cookie, Token, new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Strict, Path = Messages.Ck() , IsEssential = true });
                 var rest = new QueryString(QueryString.Create(c.Request.Query.Where(kv => kv.Key != Messages.ji() ).Select(kv => new KeyValuePair<string,StringValues>(kv.Key, kv.Value))).Value ?? "");
                 c.Response.Redirect(c.Request.PathBase + c.Request.Path + rest);
                 return;
@@ -48,12 +48,12 @@ static class AccessGuard
                 var auth = c.Request.Headers.Authorization.ToString();
                 ok = auth.StartsWith(Messages.aBM() , StringComparison.OrdinalIgnoreCase) && SecureEquals(auth.Substring(7).Trim(), McpToken);
             }
-            if (!ok) { await _deny(c, 401, api ? Localizer.Pick(Messages.aBn(), Messages.aBO()) : Localizer.Pick(Messages.aBm(), Messages.aBN())); return; }
+            if (!ok) { await DenyAsync(c, 401, api ? Localizer.Pick(Messages.aBn(), Messages.aBO()) : Localizer.Pick(Messages.aBm(), Messages.aBN())); return; }
             await next();
         });
     }
 
-    static Task _deny(HttpContext c, int code, string msg)
+    static Task DenyAsync(HttpContext c, int code, string msg)
     {
         c.Response.StatusCode = code; c.Response.ContentType = Messages.GH(); return c.Response.WriteAsync(msg);
     }
@@ -66,27 +66,27 @@ static class AccessGuard
         return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(provided), Encoding.ASCII.GetBytes(expected));
     }
 
-    static string _new() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
     /// <summary>
     /// Reuses a stored token of 32+ hex characters, else writes a new one; on file errors falls
     /// back to Token.
     /// </summary>
-    static string _loadOrCreateMcp()
+    static string LoadOrCreateMcpToken()
     {
-        string p = Path.Combine(Program.DataDir, Messages.Gh());
+        string path = Path.Combine(Program.DataDir, Messages.Gh());
         try
         {
-            string t = File.Exists(p) ? File.ReadAllText(p).Trim() : Messages.aF();
-            if (t.Length >= 32 && t.All(char.IsAsciiHexDigit)) return t;
-            t = _new(); File.WriteAllText(p, t); return t;
+            string token = File.Exists(path) ? File.ReadAllText(path).Trim() : Messages.aF();
+            if (token.Length >= 32 && token.All(char.IsAsciiHexDigit)) return token;
+            token = NewToken(); File.WriteAllText(path, token); return token;
         }
         catch { return Token; }
     }
     /// <summary>
     /// Fresh per process: 32 random bytes as 64 lowercase hex characters.
     /// </summary>
-    public static string Token { get; } = _new();
+    public static string Token { get; } = NewToken();
 }
 
 [AttributeUsage(AttributeTargets.Parameter)]

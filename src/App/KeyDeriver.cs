@@ -5,7 +5,7 @@ namespace App;
 
 internal static class KeyDeriver {
     static readonly byte[] Mask = new byte[64];
-    public static (byte[] K, byte[] M) DeriveKeys() {
+    public static (byte[] Key, byte[] MacKey) DeriveKeys() {
         byte[] hash = SHA512.HashData(Encoding.UTF8.GetBytes(Resources.Messages.io()));
         byte[] keys = new byte[64];
         for (int i = 0; i < 64; i++) {
