@@ -119,17 +119,17 @@ internal sealed class CameraServer : IDisposable
         WebApplication app = null;
         try
         {
-            WebApplicationOptions ropts = new()
+            WebApplicationOptions options = new()
             {
                 // EvreTro is single-file; ASP.NET Core's Directory.GetFiles("appsettings*.json")
                 // cannot enumerate the virtual bundle path and would crash CreateSlimBuilder.
                 ContentRootPath = AppContext.BaseDirectory,
             };
-            WebApplicationBuilder b = WebApplication.CreateSlimBuilder(ropts);
-            b.Logging.ClearProviders();
-            b.WebHost.ConfigureKestrel(ConfigureListener);
+            WebApplicationBuilder builder = WebApplication.CreateSlimBuilder(options);
+            builder.Logging.ClearProviders();
+            builder.WebHost.ConfigureKestrel(ConfigureListener);
 
-            app = b.Build();
+            app = builder.Build();
             app.Run(HandleHttpAsync);
 
             // Bind failures surface here, synchronously and under the lock.
@@ -190,14 +190,14 @@ internal sealed class CameraServer : IDisposable
     {
         // Interfaces are enumerated before taking _lock, so a slow enumeration does not block the
         // listener.
-        JsonArray paths = new();
-        foreach ((string ip, int pad, string @if) in GetLocalAddresses())
+        JsonArray addresses = new();
+        foreach ((string ip, int prefixLength, string interfaceName) in GetLocalAddresses())
         {
-            paths.Add(new JsonObject
+            addresses.Add(new JsonObject
             {
                 [Resources.Messages.cq()] = ip,
-                [Resources.Messages.cR()] = pad,
-                [Resources.Messages.Bu()] = @if,
+                [Resources.Messages.cR()] = prefixLength,
+                [Resources.Messages.Bu()] = interfaceName,
             });
         }
 
@@ -210,7 +210,7 @@ internal sealed class CameraServer : IDisposable
                 [Resources.Messages.cs()] = Port,
                 [Resources.Messages.cT()] = _msg,
                 [Resources.Messages.ct()] = _wanted,
-                [Resources.Messages.cU()] = paths,
+                [Resources.Messages.cU()] = addresses,
                 [Resources.Messages.cu()] = _count,
                 [Resources.Messages.cV()] = _last?.DeepClone(),  // DeepClone:节点只能挂在一个父节点下
             };
@@ -228,7 +228,7 @@ internal sealed class CameraServer : IDisposable
     /// </summary>
     public static List<(string Ip, int PrefixLength, string Interface)> GetLocalAddresses()
     {
-        List<(string, int, string)> paths = [];
+        List<(string, int, string)> addresses = [];
         try
         {
             foreach (NetworkInterface nif in NetworkInterface.GetAllNetworkInterfaces())
@@ -251,14 +251,14 @@ internal sealed class CameraServer : IDisposable
                     {
                         continue;
                     }
-                    paths.Add((addr.Address.ToString(), addr.PrefixLength, nif.Name));
+                    addresses.Add((addr.Address.ToString(), addr.PrefixLength, nif.Name));
                 }
             }
         }
         catch
         {
         }
-        return paths;
+        return addresses;
     }
 
     /// <summary>观察端回传结果:按 key 交给等候中的那一班。</summary>
@@ -399,15 +399,15 @@ internal sealed class CameraServer : IDisposable
                 Localizer.Pick(Resources.Messages.tM(), Resources.Messages.tm()));
         }
 
-        JsonObject js = waiter.Task.Result;
+        JsonObject reply = waiter.Task.Result;
         try
         {
             // A missing status is treated as 5.
-            int status = (int?)js[Resources.Messages.cx()] ?? 5;
+            int status = (int?)reply[Resources.Messages.cx()] ?? 5;
             // Keeps the point count between 0 and int.MaxValue - 1, matching the upper bound
             // TryReadPositiveInt puts on arguments.
-            int pointCount = Math.Clamp((int?)js[Resources.Messages.tN()] ?? 0, 0, 2147483646);
-            double capturedMs = (double?)js[Resources.Messages.tn()] ?? 0;
+            int pointCount = Math.Clamp((int?)reply[Resources.Messages.tN()] ?? 0, 0, int.MaxValue - 1);
+            double capturedMs = (double?)reply[Resources.Messages.tn()] ?? 0;
             // capturedMs is read as Unix-epoch milliseconds. Example: now 1000.300 s and
             // capturedMs 1000000 gives age 0.300 s, which is over MaxAgeS (0.250), so the reply
             // counts as stale.
@@ -419,7 +419,7 @@ internal sealed class CameraServer : IDisposable
                 throw new InvalidDataException(Localizer.Pick(Resources.Messages.tO(), Resources.Messages.to()));
             }
             age = Math.Max(0.0, age);
-            string text = (string)js[Resources.Messages.cT()];
+            string text = (string)reply[Resources.Messages.cT()];
             // Freshness is checked before status, so a stale reply always comes back as status 3
             // whatever status the viewer reported.
             if (age > MaxAgeS)
@@ -427,7 +427,7 @@ internal sealed class CameraServer : IDisposable
                 string ageText = (age * 1000.0).ToString(Resources.Messages.GW());
                 return Record(
                     Failure(3, request, pointCount, age),
-                    js,
+                    reply,
                     remote,
                     started,
                     Localizer.Pick(
@@ -440,10 +440,10 @@ internal sealed class CameraServer : IDisposable
             }
             if (status != 0)
             {
-                return Record(Failure(status, request, pointCount, age), js, remote, started, text);
+                return Record(Failure(status, request, pointCount, age), reply, remote, started, text);
             }
-            int score = (int?)js[Resources.Messages.cY()] ?? 0;
-            double[] axis = (js[Resources.Messages.cZ()] as JsonArray)?.Select(a => (double?)a ?? double.NaN).ToArray();
+            int score = (int?)reply[Resources.Messages.cY()] ?? 0;
+            double[] axis = (reply[Resources.Messages.cZ()] as JsonArray)?.Select(a => (double?)a ?? double.NaN).ToArray();
             // Score must lie in 1 to int.MaxValue - 1; zero, negative or missing (read as 0)
             // counts as invalid data.
             if (score <= 0 || score >= int.MaxValue)
@@ -456,14 +456,14 @@ internal sealed class CameraServer : IDisposable
             }
             // The 12-slot layout is fixed: 0 is always 1, then status, request, score, six axis
             // values, age and point count. Record reads slots 1, 2, 3, 4–9 and 10 by position.
-            double[] doubles = [1.0, 0, request, score, axis[0], axis[1], axis[2], axis[3], axis[4], axis[5], age, pointCount];
-            return Record(doubles, js, remote, started, text);
+            double[] result = [1.0, 0, request, score, axis[0], axis[1], axis[2], axis[3], axis[4], axis[5], age, pointCount];
+            return Record(result, reply, remote, started, text);
         }
         catch (Exception ex)
         {
             // Any bad field, including a JSON value of the wrong type failing its cast, ends here
             // as status 5 with the exception text. The reply is still recorded.
-            return Record(Failure(5, request), js, remote, started, ex.Message);
+            return Record(Failure(5, request), reply, remote, started, ex.Message);
         }
     }
 
@@ -478,7 +478,7 @@ internal sealed class CameraServer : IDisposable
         {
             value = i;
         }
-        else if (raw is double d && Math.Abs(d - Math.Round(d)) < 1e-9 && d > 0 && d < 2147483647.0)
+        else if (raw is double d && Math.Abs(d - Math.Round(d)) < 1e-9 && d > 0 && d < int.MaxValue)
         {
             value = (int)Math.Round(d);
         }
@@ -578,7 +578,7 @@ internal sealed class CameraServer : IDisposable
             // The exclusive bounds also refuse int.MinValue and int.MaxValue themselves, not only
             // values outside int.
             return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out long l) &&
-                l is > -2147483648L and < 2147483647L
+                l is > int.MinValue and < int.MaxValue
                 ? (int)l : null;
         }
         if (kind == Resources.Messages.Df())

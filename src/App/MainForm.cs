@@ -20,13 +20,13 @@ namespace App
             Text = Resources.Messages.dO();
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             BackColor = Color.FromArgb(0xEE, 0xF1, 0xF5);
-            var work = Screen.FromPoint(Cursor.Position)?.WorkingArea ?? new Rectangle(0, 0, 1600, 900);
+            var workArea = Screen.FromPoint(Cursor.Position)?.WorkingArea ?? new Rectangle(0, 0, 1600, 900);
             StartPosition = FormStartPosition.Manual;
             // There is a 40 px margin with caps. For example, a 1920×1040 work area gives
             // 1680×1000, placed at left + 120. MinimumSize can still enlarge the window on small
             // screens.
-            Size = new Size(Math.Min(1680, work.Width - 40), Math.Min(1000, work.Height - 40));
-            Location = new Point(work.Left + (work.Width - Width) / 2, work.Top + (work.Height - Height) / 2);
+            Size = new Size(Math.Min(1680, workArea.Width - 40), Math.Min(1000, workArea.Height - 40));
+            Location = new Point(workArea.Left + (workArea.Width - Width) / 2, workArea.Top + (workArea.Height - Height) / 2);
             MinimumSize = new Size(1024, 640);
             // The centred size above becomes the restore bounds, while the window starts
             // maximized.
@@ -83,14 +83,14 @@ namespace App
         public void Relaunch()
         {
             var args = new List<string>();
-            var cur = Program.StartArgs;
-            for (int i = 0; i < cur.Length; i++)
+            var startArgs = Program.StartArgs;
+            for (int i = 0; i < startArgs.Length; i++)
             {
                 // An eN argument is dropped together with the value after it.
-                if (cur[i].Equals(Resources.Messages.eN(), StringComparison.OrdinalIgnoreCase)) { i++; continue; }
+                if (startArgs[i].Equals(Resources.Messages.eN(), StringComparison.OrdinalIgnoreCase)) { i++; continue; }
                 // Arguments that name existing files are dropped unless they start with eu.
                 // Everything else is passed on.
-                if (cur[i].StartsWith(Resources.Messages.eu()) || !File.Exists(cur[i])) args.Add(cur[i]);
+                if (startArgs[i].StartsWith(Resources.Messages.eu()) || !File.Exists(startArgs[i])) args.Add(startArgs[i]);
             }
             args.Add(Resources.Messages.eV());
             args.Add(Environment.ProcessId.ToString());
@@ -127,7 +127,7 @@ namespace App
                 Padding = new Padding(16),
                 Text = Localizer.Pick(Resources.Messages.ey(), Resources.Messages.eZ())
             };
-            var ok = new Button
+            var openButton = new Button
             {
                 Text = Localizer.Pick(Resources.Messages.ez(), Resources.Messages.FA()),
                 Dock = DockStyle.Bottom,
@@ -135,9 +135,9 @@ namespace App
                 ForeColor = Color.FromArgb(0x18, 0x21, 0x2B),
                 FlatStyle = FlatStyle.Flat
             };
-            ok.Click += OnOpenInBrowserClick;
+            openButton.Click += OnOpenInBrowserClick;
             Controls.Add(label);
-            Controls.Add(ok);
+            Controls.Add(openButton);
             // The system browser opens right away. The button only opens it again.
             OpenInBrowser();
         }
@@ -152,11 +152,11 @@ namespace App
         }
         async void OpenPopup(string uri)
         {
-            var slave = new Form { Text = Resources.Messages.dO(), Icon = Icon, Size = new Size(Math.Min(1200, Width - 80), Math.Min(900, Height - 80)),
+            var popup = new Form { Text = Resources.Messages.dO(), Icon = Icon, Size = new Size(Math.Min(1200, Width - 80), Math.Min(900, Height - 80)),
                 StartPosition = FormStartPosition.CenterParent, BackColor = BackColor };
             var web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = BackColor };
-            slave.Controls.Add(web);
-            slave.Show(this);
+            popup.Controls.Add(web);
+            popup.Show(this);
             try
             {
                 // The popup shares the main environment and so the same user data folder. Any
@@ -167,12 +167,12 @@ namespace App
                 settings.AreDefaultContextMenusEnabled = false;
                 settings.AreBrowserAcceleratorKeysEnabled = false;
                 settings.IsStatusBarEnabled = false;
-                web.CoreWebView2.DocumentTitleChanged += (_, _) => slave.Text = web.CoreWebView2.DocumentTitle;
+                web.CoreWebView2.DocumentTitleChanged += (_, _) => popup.Text = web.CoreWebView2.DocumentTitle;
                 web.CoreWebView2.NewWindowRequested += (_, e) => { e.Handled = true; if (IsOwnUri(e.Uri)) OpenPopup(e.Uri); else OpenExternal(e.Uri); };
                 web.CoreWebView2.NavigationStarting += (_, e) => { if (!IsOwnUri(e.Uri)) { e.Cancel = true; OpenExternal(e.Uri); } };
                 web.CoreWebView2.Navigate(uri);
             }
-            catch { slave.Close(); }
+            catch { popup.Close(); }
         }
         static void OpenExternal(string uri)
         {
@@ -196,22 +196,22 @@ namespace App
             // never started, the window closes without asking.
             if (_allowClose || _web?.CoreWebView2 == null) return;
             e.Cancel = true;
-            string js;
-            try { js = await _web.CoreWebView2.ExecuteScriptAsync(Resources.Messages.uT()); }
-            catch { js = Resources.Messages.DX(); }
+            string scriptResult;
+            try { scriptResult = await _web.CoreWebView2.ExecuteScriptAsync(Resources.Messages.uT()); }
+            catch { scriptResult = Resources.Messages.DX(); }
             // Any script result other than DH closes at once. This includes the DX value
             // substituted when the script throws.
-            if (js != Resources.Messages.DH())
+            if (scriptResult != Resources.Messages.DH())
             {
                 CloseWindow();
                 return;
             }
-            var r = MessageBox.Show(this, Localizer.Pick(Resources.Messages.ut(), Resources.Messages.uU()), Resources.Messages.dO(),
+            var answer = MessageBox.Show(this, Localizer.Pick(Resources.Messages.ut(), Resources.Messages.uU()), Resources.Messages.dO(),
                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             // Cancel leaves the window open and _allowClose unset, so the next close attempt asks
             // again.
-            if (r == DialogResult.Cancel) return;
-            if (r == DialogResult.No) { CloseWindow(); return; }
+            if (answer == DialogResult.Cancel) return;
+            if (answer == DialogResult.No) { CloseWindow(); return; }
             // Yes runs the uu script and keeps the window open. If that script fails, the window
             // closes anyway so it is never stuck open.
             try { await _web.CoreWebView2.ExecuteScriptAsync(Resources.Messages.uu()); } catch { CloseWindow(); }
@@ -262,10 +262,10 @@ namespace App
         void OnFullScreenElementChanged(object? _, object? __) => SetFullscreen(_web!.CoreWebView2.ContainsFullScreenElement);
         void OnWebMessageReceived(object? _, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            string? m = null;
-            // This throws for non-string messages, which leaves m null and ignored.
-            try { m = e.TryGetWebMessageAsString(); } catch { }
-            if (m == Resources.Messages.FB()) SetFullscreen(!IsFullscreen);
+            string? message = null;
+            // This throws for non-string messages, which leaves message null and ignored.
+            try { message = e.TryGetWebMessageAsString(); } catch { }
+            if (message == Resources.Messages.FB()) SetFullscreen(!IsFullscreen);
         }
         void OnNewWindowRequested(object? _, CoreWebView2NewWindowRequestedEventArgs e)
         {

@@ -19,7 +19,7 @@ internal static class Program
     public static string DataDir { get; private set; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.Messages.dO());
     private static readonly ExportEndpoints Exports = new();
-    private static readonly FilePickerService CadPick = new();
+    private static readonly FilePickerService FilePicker = new();
     public static Form? Window { get; private set; }
     public static string[] StartArgs { get; private set; } = [];
 
@@ -56,28 +56,28 @@ internal static class Program
 
         var store = new Buffers.LicenseManager(DataDir);
         var hub = new SessionHub();
-        var catalog = new DocumentService();
-        var opcUa = new LibraryServer(settings);
-        var dbPerf = new FreeCadService(settings);
-        var outputs = new UrcapService();
-        var exports = new FolderEndpoints(settings);
-        var tsdb = new SaveFileEndpoints(settings);
-        var pg = new PackageManager(settings);
-        var mssql = new BridgeServer(settings);
-        var cad = new MediaJobService(pg, CadPick.ResolvePickedPath);
+        var documents = new DocumentService();
+        var library = new LibraryServer(settings);
+        var freeCad = new FreeCadService(settings);
+        var urcaps = new UrcapService();
+        var folders = new FolderEndpoints(settings);
+        var saveFiles = new SaveFileEndpoints(settings);
+        var packages = new PackageManager(settings);
+        var bridge = new BridgeServer(settings);
+        var mediaJobs = new MediaJobService(packages, FilePicker.ResolvePickedPath);
         // Cleanup is scheduled to start 30 seconds from now.
-        var refDb = new CleanupService(pg); CleanupService.ScheduleCleanup(pg, TimeSpan.FromSeconds(30));
+        var cleanup = new CleanupService(packages); CleanupService.ScheduleCleanup(packages, TimeSpan.FromSeconds(30));
         hub.Camera = new CameraServer(hub, settings);
-        if (file != null) catalog.StartFile = Path.GetFullPath(file);
-        // A missing, unparsed, zero or negative port falls back to PortPick.
-        port = port > 0 ? port : PortPick(5199, 5219);
+        if (file != null) documents.StartFile = Path.GetFullPath(file);
+        // A missing, unparsed, zero or negative port falls back to PickPort.
+        port = port > 0 ? port : PickPort(5199, 5219);
         WebApplication app;
-        try { app = BuildApp(port, hub, catalog, opcUa, dbPerf, store, outputs, exports, tsdb, settings, pg, mssql, cad, refDb); app.StartAsync().GetAwaiter().GetResult(); }
+        try { app = BuildApp(port, hub, documents, library, freeCad, store, urcaps, folders, saveFiles, settings, packages, bridge, mediaJobs, cleanup); app.StartAsync().GetAwaiter().GetResult(); }
         catch (Exception ex) { MessageBox.Show(Localizer.Pick(Resources.Messages.gQ(), Resources.Messages.gq()) + ex.Message, Resources.Messages.dO(), MessageBoxButtons.OK, MessageBoxIcon.Error); return 2; }
         string url = AccessGuard.BuildTokenUrl(port);
         // Owners are set only after the server is already serving. Requests handled before this
         // line see no owner.
-        var form = new MainForm(url, false, hub, settings); Window = form; catalog.Owner = form; opcUa.Owner = form; dbPerf.Owner = form; outputs.Owner = form; exports.Owner = form; tsdb.Owner = form; pg.Owner = form; mssql.Owner = form; Exports.Owner = form; CadPick.Owner = form;
+        var form = new MainForm(url, false, hub, settings); Window = form; documents.Owner = form; library.Owner = form; freeCad.Owner = form; urcaps.Owner = form; folders.Owner = form; saveFiles.Owner = form; packages.Owner = form; bridge.Owner = form; Exports.Owner = form; FilePicker.Owner = form;
         // Invoke blocks the calling thread until the user answers. No is the default button, and a
         // disposed form always means false.
         hub.ConfirmWrite = text => !form.IsDisposed && (bool)form.Invoke(() => MessageBox.Show(form, text, Localizer.Pick(Resources.Messages.wT(), Resources.Messages.wt()), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes);
@@ -86,7 +86,7 @@ internal static class Program
         // Runs after the window closes. The server gets a 2-second stop timeout, and errors are
         // ignored so the disposals below still run.
         try { app.StopAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult(); } catch { }
-        dbPerf.Dispose(); cad.Dispose(); pg.Dispose(); mssql.Dispose(); hub.Dispose();
+        freeCad.Dispose(); mediaJobs.Dispose(); packages.Dispose(); bridge.Dispose(); hub.Dispose();
         return 0;
     }
 
@@ -99,14 +99,14 @@ internal static class Program
         try { Directory.Move(legacy, DataDir); } catch { DataDir = legacy; }
     }
 
-    private static int PortPick(int lo, int hi)
+    private static int PickPort(int lo, int hi)
     {
         // Tries 5199 through 5219 inclusive, 21 ports. A port is only known to be free at the
         // moment of the check. If another process takes it before Kestrel binds, StartAsync throws
         // and Main returns 2.
         for (int p = lo; p <= hi; p++)
         {
-            try { var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, p); l.Start(); l.Stop(); return p; }
+            try { var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, p); listener.Start(); listener.Stop(); return p; }
             catch { }
         }
         // Port 0 lets the OS assign a free loopback port.
@@ -116,26 +116,26 @@ internal static class Program
         return fallback;
     }
 
-    private static WebApplication BuildApp(int port, SessionHub hub, DocumentService cat, LibraryServer ua, FreeCadService db, Buffers.LicenseManager store, UrcapService outs, FolderEndpoints exp, SaveFileEndpoints ts, AppSettings settings, PackageManager pg, BridgeServer mssql, MediaJobService cad, CleanupService refDb)
+    private static WebApplication BuildApp(int port, SessionHub hub, DocumentService documents, LibraryServer library, FreeCadService freeCad, Buffers.LicenseManager store, UrcapService urcaps, FolderEndpoints folders, SaveFileEndpoints saveFiles, AppSettings settings, PackageManager packages, BridgeServer bridge, MediaJobService mediaJobs, CleanupService cleanup)
     {
-        var app = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, WebRootPath = AssetFiles.Root });
-        app.Logging.ClearProviders();
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, WebRootPath = AssetFiles.Root });
+        builder.Logging.ClearProviders();
         // The server binds to loopback only. 2147483648 bytes is 2 GiB, the per-request body
         // limit.
-        app.WebHost.ConfigureKestrel(o => { o.Listen(IPAddress.Loopback, port); o.Limits.MaxRequestBodySize = 2147483648; });
-        var built = app.Build();
+        builder.WebHost.ConfigureKestrel(o => { o.Listen(IPAddress.Loopback, port); o.Limits.MaxRequestBodySize = 2147483648; });
+        var app = builder.Build();
         // This runs first, so every response gets these headers, including static files and
         // rejected requests.
-        built.Use((ctx, next) => { ctx.Response.Headers[Resources.Messages.aBo()] = Resources.Messages.aBP(); ctx.Response.Headers[Resources.Messages.aBp()] = Resources.Messages.aBQ(); return next(); });
+        app.Use((ctx, next) => { ctx.Response.Headers[Resources.Messages.aBo()] = Resources.Messages.aBP(); ctx.Response.Headers[Resources.Messages.aBp()] = Resources.Messages.aBQ(); return next(); });
         // The origin guard is registered before WebSockets, static files and all endpoints, so it
         // sees every request.
-        AccessGuard.AddOriginGuard(built, port);
-        built.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
-        var ct = new FileExtensionContentTypeProvider();
-        ct.Mappings[Resources.Messages.fK()] = Resources.Messages.ej(); ct.Mappings[Resources.Messages.fL()] = Resources.Messages.gr(); ct.Mappings[Resources.Messages.fN()] = Resources.Messages.gS(); ct.Mappings[Resources.Messages.fn()] = Resources.Messages.gs(); ct.Mappings[Resources.Messages.gT()] = Resources.Messages.gt(); ct.Mappings[Resources.Messages.gU()] = Resources.Messages.gu(); ct.Mappings[Resources.Messages.gV()] = Resources.Messages.GH(); ct.Mappings[Resources.Messages.gv()] = Resources.Messages.fz(); ct.Mappings[Resources.Messages.gW()] = Resources.Messages.gw();
-        built.UseDefaultFiles(new DefaultFilesOptions { FileProvider = AssetFiles.Provider });
-        built.UseStaticFiles(new StaticFileOptions { FileProvider = AssetFiles.Provider, ContentTypeProvider = ct, OnPrepareResponse = ctx => ctx.Context.Response.Headers.CacheControl = Resources.Messages.fy() });
-        built.Map(Resources.Messages.gX(), async ctx =>
+        AccessGuard.AddOriginGuard(app, port);
+        app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
+        var contentTypes = new FileExtensionContentTypeProvider();
+        contentTypes.Mappings[Resources.Messages.fK()] = Resources.Messages.ej(); contentTypes.Mappings[Resources.Messages.fL()] = Resources.Messages.gr(); contentTypes.Mappings[Resources.Messages.fN()] = Resources.Messages.gS(); contentTypes.Mappings[Resources.Messages.fn()] = Resources.Messages.gs(); contentTypes.Mappings[Resources.Messages.gT()] = Resources.Messages.gt(); contentTypes.Mappings[Resources.Messages.gU()] = Resources.Messages.gu(); contentTypes.Mappings[Resources.Messages.gV()] = Resources.Messages.GH(); contentTypes.Mappings[Resources.Messages.gv()] = Resources.Messages.fz(); contentTypes.Mappings[Resources.Messages.gW()] = Resources.Messages.gw();
+        app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = AssetFiles.Provider });
+        app.UseStaticFiles(new StaticFileOptions { FileProvider = AssetFiles.Provider, ContentTypeProvider = contentTypes, OnPrepareResponse = ctx => ctx.Context.Response.Headers.CacheControl = Resources.Messages.fy() });
+        app.Map(Resources.Messages.gX(), async ctx =>
         {
             if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
             // WebSocket upgrades without an Origin header are refused. Non-WebSocket requests to
@@ -144,12 +144,12 @@ internal static class Program
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
             await hub.RunClientAsync(socket, ctx.RequestAborted);
         });
-        built.MapGet(Resources.Messages.gx(), () => Results.Json(new { version = Version, dataDir = DataDir }));
-        built.MapGet(Resources.Messages.gY(), () => Results.Json(new { zoom = AppSettings.ClampZoom(settings.UiZoom), language = Localizer.Lang, active = GraphicsMode.Mode, value = GraphicsMode.NormalizeMode(settings.GpuMode) }));
+        app.MapGet(Resources.Messages.gx(), () => Results.Json(new { version = Version, dataDir = DataDir }));
+        app.MapGet(Resources.Messages.gY(), () => Results.Json(new { zoom = AppSettings.ClampZoom(settings.UiZoom), language = Localizer.Lang, active = GraphicsMode.Mode, value = GraphicsMode.NormalizeMode(settings.GpuMode) }));
         // Only the saved setting changes here. GraphicsMode.Mode stays as it was, so the response
         // reports the active and saved values separately.
-        built.MapPost(Resources.Messages.gy(), ([FromQuery(Name = "value")] string value) => { settings.GpuMode = GraphicsMode.NormalizeMode(value); settings.Save(); Logger.Append(Resources.Messages.qb(), $"{Resources.Messages.wV()}{settings.GpuMode}{Resources.Messages.wv()}{GraphicsMode.Mode}{Resources.Messages.cg()}"); return Results.Json(new { ok = true, active = GraphicsMode.Mode, value = settings.GpuMode }); });
-        built.MapPost(Resources.Messages.gZ(), () =>
+        app.MapPost(Resources.Messages.gy(), ([FromQuery(Name = "value")] string value) => { settings.GpuMode = GraphicsMode.NormalizeMode(value); settings.Save(); Logger.Append(Resources.Messages.qb(), $"{Resources.Messages.wV()}{settings.GpuMode}{Resources.Messages.wv()}{GraphicsMode.Mode}{Resources.Messages.cg()}"); return Results.Json(new { ok = true, active = GraphicsMode.Mode, value = settings.GpuMode }); });
+        app.MapPost(Resources.Messages.gZ(), () =>
         {
             if (Window is not MainForm form || form.IsDisposed) return Results.Json(new { ok = false });
             // BeginInvoke queues the relaunch on the UI thread and returns at once, so this
@@ -158,8 +158,8 @@ internal static class Program
             return Results.Json(new { ok = true });
         });
         // The whole body is read, then at most 4000 characters are logged.
-        built.MapPost(Resources.Messages.gz(), async (HttpContext ctx) => { using var reader = new StreamReader(ctx.Request.Body); string log = await reader.ReadToEndAsync(); Logger.Append(Resources.Messages.qb(), log.Length > 4000 ? log[..4000] : log); return Results.Ok(); });
-        built.MapPost(Resources.Messages.HA(), () =>
+        app.MapPost(Resources.Messages.gz(), async (HttpContext ctx) => { using var reader = new StreamReader(ctx.Request.Body); string log = await reader.ReadToEndAsync(); Logger.Append(Resources.Messages.qb(), log.Length > 4000 ? log[..4000] : log); return Results.Ok(); });
+        app.MapPost(Resources.Messages.HA(), () =>
         {
             try
             {
@@ -169,25 +169,25 @@ internal static class Program
             }
             catch (Exception ex) { return Results.Json(new { ok = false, error = ex.Message }, statusCode: StatusCodes.Status500InternalServerError); }
         });
-        built.MapPost(Resources.Messages.Ha(), ([FromQuery(Name = "value")] string value) => { settings.SetLanguage(value); return Results.Json(new { ok = true, language = Localizer.Lang }); });
-        built.MapPost(Resources.Messages.HB(), ([FromQuery(Name = "value")] double value) => { settings.SetUiZoom(value); return Results.Json(new { ok = true, zoom = settings.UiZoom }); });
-        built.MapPost(Resources.Messages.Hb(), ([FromQuery(Name = "port")] int port) => { try { hub.Camera?.SetPort(port); return Results.Json(new { ok = true, port }); } catch (Exception ex) { return Results.Json(new { ok = false, error = ex.Message }, statusCode: StatusCodes.Status400BadRequest); } });
-        cat.MapEndpoints(built);
-        ua.MapRoutes(built);
-        db.MapRoutes(built);
-        store.MapEndpoints(built);
-        MiscEndpoints.MapEndpoints(built);
-        outs.MapRoutes(built);
-        exp.MapEndpoints(built);
-        ts.MapEndpoints(built);
-        pg.MapRoutes(built);
-        cad.MapEndpoints(built);
-        refDb.MapEndpoints(built);
-        mssql.MapRoutes(built);
-        new CopilotBridge(hub).MapRoutes(built);
-        new WebFetcher().MapFetchRoutes(built);
-        Exports.MapEndpoints(built);
-        CadPick.MapEndpoints(built);
-        return built;
+        app.MapPost(Resources.Messages.Ha(), ([FromQuery(Name = "value")] string value) => { settings.SetLanguage(value); return Results.Json(new { ok = true, language = Localizer.Lang }); });
+        app.MapPost(Resources.Messages.HB(), ([FromQuery(Name = "value")] double value) => { settings.SetUiZoom(value); return Results.Json(new { ok = true, zoom = settings.UiZoom }); });
+        app.MapPost(Resources.Messages.Hb(), ([FromQuery(Name = "port")] int port) => { try { hub.Camera?.SetPort(port); return Results.Json(new { ok = true, port }); } catch (Exception ex) { return Results.Json(new { ok = false, error = ex.Message }, statusCode: StatusCodes.Status400BadRequest); } });
+        documents.MapEndpoints(app);
+        library.MapRoutes(app);
+        freeCad.MapRoutes(app);
+        store.MapEndpoints(app);
+        MiscEndpoints.MapEndpoints(app);
+        urcaps.MapRoutes(app);
+        folders.MapEndpoints(app);
+        saveFiles.MapEndpoints(app);
+        packages.MapRoutes(app);
+        mediaJobs.MapEndpoints(app);
+        cleanup.MapEndpoints(app);
+        bridge.MapRoutes(app);
+        new CopilotBridge(hub).MapRoutes(app);
+        new WebFetcher().MapFetchRoutes(app);
+        Exports.MapEndpoints(app);
+        FilePicker.MapEndpoints(app);
+        return app;
     }
 }

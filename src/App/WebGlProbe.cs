@@ -94,7 +94,7 @@ namespace App
                          [Resources.Messages.eo()] = Environment.OSVersion.VersionString };
             // A fresh profile folder per run keeps runs from sharing browser state. It is deleted
             // again once the result is written.
-            string udf = Path.Combine(Path.GetTempPath(),
+            string userDataFolder = Path.Combine(Path.GetTempPath(),
                 Resources.Messages.eP() + Guid.NewGuid().ToString(Resources.Messages.Ci()).Substring(0, 10));
             var watch = Stopwatch.StartNew();
             // Clocked from the start: creating the form / WebView2 loading on a loaded machine
@@ -129,7 +129,7 @@ namespace App
                     try
                     {
                         var env = await CoreWebView2Environment.CreateAsync(
-                            userDataFolder: udf,
+                            userDataFolder: userDataFolder,
                             options: new CoreWebView2EnvironmentOptions(GraphicsMode.GetBrowserArguments(mode)));
                         // Recorded before the control is created so the runtime version survives
                         // later failures.
@@ -142,9 +142,9 @@ namespace App
                         {
                             // The array is created on the first failure, and each later failure is
                             // appended to it.
-                            var arr = result[Resources.Messages.uS()] as JsonArray ?? new JsonArray();
-                            arr.Add($"{a.ProcessFailedKind}{Resources.Messages.X()}{a.Reason}{Resources.Messages.us()}{a.ExitCode}");
-                            result[Resources.Messages.uS()] = arr;
+                            var failures = result[Resources.Messages.uS()] as JsonArray ?? new JsonArray();
+                            failures.Add($"{a.ProcessFailedKind}{Resources.Messages.X()}{a.Reason}{Resources.Messages.us()}{a.ExitCode}");
+                            result[Resources.Messages.uS()] = failures;
                         };
                         web.CoreWebView2.WebMessageReceived += (_, a) =>
                         {
@@ -172,9 +172,9 @@ namespace App
                 int code = answered ? Evaluate(result) : NoWebView;
                 Write(outFile, result, code, watch);
                 // A renderer takes a beat to release the store — deleting right away loses every time.
-                for (int i = 0; i < 10 && Directory.Exists(udf); i++)
+                for (int i = 0; i < 10 && Directory.Exists(userDataFolder); i++)
                 {
-                    try { Directory.Delete(udf, true); }
+                    try { Directory.Delete(userDataFolder, true); }
                     catch
                     {
                         Thread.Sleep(300);
@@ -189,10 +189,10 @@ namespace App
         /// A missing or non-boolean flag counts as false. Both of the first two flags must be true
         /// and the third false, otherwise the run is Failed.
         /// </summary>
-        static int Evaluate(JsonObject r)
+        static int Evaluate(JsonObject result)
         {
-            if (!Bool(r, Resources.Messages.eQ()) || !Bool(r, Resources.Messages.eq()) || Bool(r, Resources.Messages.eR())) return Failed;
-            return Bool(r, Resources.Messages.eL()) ? SoftwareOnly : Ok;
+            if (!IsTrue(result, Resources.Messages.eQ()) || !IsTrue(result, Resources.Messages.eq()) || IsTrue(result, Resources.Messages.eR())) return Failed;
+            return IsTrue(result, Resources.Messages.eL()) ? SoftwareOnly : Ok;
         }
 
         /// <summary>
@@ -215,6 +215,6 @@ namespace App
             catch { }
         }
 
-        static bool Bool(JsonObject r, string k) => r[k] is JsonValue v && v.TryGetValue(out bool b) && b;
+        static bool IsTrue(JsonObject result, string key) => result[key] is JsonValue v && v.TryGetValue(out bool b) && b;
     }
 }
