@@ -419,9 +419,9 @@ internal sealed class LibraryServer
             // calls for the same path may both hash, and both store the same result.
             lock (_revs)
             {
-                if (_revs.TryGetValue(path, out var c) && c.Sz == info.Length && c.Mt == info.LastWriteTimeUtc
-                    && c.ThSz == metaSize && c.ThMt == metaTime)
-                    return c.Rev;
+                if (_revs.TryGetValue(path, out var cached) && cached.Size == info.Length && cached.Time == info.LastWriteTimeUtc
+                    && cached.MetaSize == metaSize && cached.MetaTime == metaTime)
+                    return cached.Rev;
             }
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // FileShare.ReadWrite lets the hash read a file that another process still holds open
@@ -476,7 +476,7 @@ internal sealed class LibraryServer
     };
 
     /// <summary>Size+mtime → full-content SHA-256 (hex, 16 chars), cached per path.</summary>
-    private static readonly Dictionary<string, (long Sz, DateTime Mt, long ThSz, DateTime ThMt, string Rev)> _revs =
+    private static readonly Dictionary<string, (long Size, DateTime Time, long MetaSize, DateTime MetaTime, string Rev)> _revs =
         new(StringComparer.OrdinalIgnoreCase);
 
     // ---------- GET: library listing ----------
