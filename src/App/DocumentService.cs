@@ -44,7 +44,7 @@ namespace App
             app.MapPost(Resources.Messages.HG(), new RequestDelegate(ServeDocument));
             app.MapGet(Resources.Messages.Hg(), Status);
             app.MapGet(Resources.Messages.HH(), Recent);
-            app.MapGet(Resources.Messages.Hh(), Load);
+            app.MapGet(Resources.Messages.Hh(), Preview);
             app.MapPost(Resources.Messages.HI(), new Func<HttpContext, Task<IResult>>(Autosave));
             app.MapGet(Resources.Messages.HI(), AutosaveGet);
             app.MapDelete(Resources.Messages.HI(), AutosaveDelete);
@@ -68,16 +68,16 @@ namespace App
                 {
                     while (n < buffer.Length && (r = stream.Read(buffer, n, buffer.Length - n)) > 0) n += r;
                 }
-                ReadOnlySpan<byte> se = buffer.AsSpan(0, n);
+                ReadOnlySpan<byte> head = buffer.AsSpan(0, n);
                 // The pattern matches only the compact form with no space after the colon. A file
                 // written with other spacing gives no preview.
-                int sec = se.IndexOf("\"preview\":{"u8);
-                if (sec < 0) return null;
+                int previewAt = head.IndexOf("\"preview\":{"u8);
+                if (previewAt < 0) return null;
                 // This takes the first image literal after the preview key. It is not checked to
                 // lie inside that object.
-                int imgLit = se.Slice(sec).IndexOf("\"image\":\"data:"u8);
+                int imgLit = head.Slice(previewAt).IndexOf("\"image\":\"data:"u8);
                 if (imgLit < 0) return null;
-                ReadOnlySpan<byte> rest = se.Slice(sec + imgLit + "\"image\":\"data:"u8.Length);
+                ReadOnlySpan<byte> rest = head.Slice(previewAt + imgLit + "\"image\":\"data:"u8.Length);
                 int semi = rest.IndexOf(";base64,"u8);
                 if (semi <= 0 || semi > 40) return null;             // mime is at most a few chars
                 mime = System.Text.Encoding.ASCII.GetString(rest.Slice(0, semi));
@@ -101,7 +101,7 @@ namespace App
             // Invoke blocks the request thread until the dialog closes.
             return (T)Owner.Invoke(func);
         }
-        private static string Name(string name)
+        private static string CleanName(string name)
         {
             // Each invalid character becomes '_', so "a/b" gives "a_b".
             foreach (char ch in Path.GetInvalidFileNameChars()) name = name.Replace(ch, '_');
@@ -154,7 +154,7 @@ namespace App
                 var chosen = OnUiThread(() =>
                 {
                     using (var dlg = new SaveFileDialog { Filter = SaveFilter, DefaultExt = Resources.Messages.wz().TrimStart('.'), AddExtension = true,
-                        FileName = Name(string.IsNullOrWhiteSpace(name) ? Localizer.Pick(Resources.Messages.PD(), Resources.Messages.XA()) : name) + Resources.Messages.wz(), Title = Localizer.Pick(Resources.Messages.Xa(), Resources.Messages.XB()) })
+                        FileName = CleanName(string.IsNullOrWhiteSpace(name) ? Localizer.Pick(Resources.Messages.PD(), Resources.Messages.XA()) : name) + Resources.Messages.wz(), Title = Localizer.Pick(Resources.Messages.Xa(), Resources.Messages.XB()) })
                     {
                         if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(Path.GetDirectoryName(path) ?? Resources.Messages.aF())) dlg.InitialDirectory = Path.GetDirectoryName(path);
                         return dlg.ShowDialog(Owner) == DialogResult.OK ? dlg.FileName : null;
@@ -215,14 +215,14 @@ namespace App
         private IResult Status() => Results.Json(new
         {
             StartFile,
-            autosave = File.Exists(AutosavePath) ? new FileInfo(AutosavePath).LastWriteTime.ToString(Resources.Messages.Hk()) : (string)null
+            autosave = File.Exists(AutosavePath) ? new FileInfo(AutosavePath).LastWriteTime.ToString(Resources.Messages.Hk()) : null
         });
         /// <summary>
         /// Of up to 12 stored entries, only the first 8 that still exist are returned.
         /// </summary>
         private IResult Recent() =>
             Results.Json(ReadRecent().Where(File.Exists).Take(8).Select(p => new { path = p, name = Path.GetFileNameWithoutExtension(p), modified = File.GetLastWriteTime(p).ToString(Resources.Messages.wZ()) }));
-        private IResult Load([ParameterMarker] HttpContext ctx)
+        private IResult Preview([ParameterMarker] HttpContext ctx)
         {
             var path = ctx.Request.Query[Resources.Messages.HL()].ToString();
             // An unknown path gives 404 here, not 403 as in ServeDocument.
