@@ -9,8 +9,8 @@ using Messages = Resources.Messages;
 namespace App;
 
 /// <summary>
-/// Saves data sent by the page. Step 1: Save As dialog (choose directory and file name).
-/// Step 2: stream the request body to the file and register a token for it, so that it can
+/// Saves data sent by the page. A Save As dialog chooses directory and file name, then the
+/// request body is streamed to the file and a token registered for it, so that it can
 /// later be opened in the default app.
 /// </summary>
 internal sealed class SaveFileEndpoints
@@ -32,7 +32,7 @@ internal sealed class SaveFileEndpoints
     /// Only the Messages.Cb() kind gets its own dialog filter; every other kind gets the other
     /// filter.
     /// </summary>
-    static string MimeOf(string kind)
+    static string FilterOf(string kind)
         => kind == Messages.Cb()
             ? Localizer.Pick(Messages.dR(), Messages.ds())
             : Localizer.Pick(Messages.Hl(), Messages.HM());
@@ -102,9 +102,9 @@ internal sealed class SaveFileEndpoints
         => Owner is not null && !Owner.IsDisposed ? (T)Owner.Invoke(f) : f();
 
     /// <summary>
-    /// Maps kind to extension and type. An unknown kind is rejected before any dialog opens.
+    /// Maps kind to extension and filter. An unknown kind is rejected before any dialog opens.
     /// </summary>
-    static readonly Dictionary<string, (string Ext, string Mime)> Kinds = new()
+    static readonly Dictionary<string, (string Ext, string Filter)> Kinds = new()
     {
         [Messages.Hp()] = (Messages.HQ(), Messages.Hl()),
         [Messages.Cb()] = (Messages.Br(), Messages.dR()),
@@ -159,7 +159,7 @@ internal sealed class SaveFileEndpoints
             {
                 using SaveFileDialog dlg = new()
                 {
-                    Filter = MimeOf(kind),
+                    Filter = FilterOf(kind),
                     DefaultExt = spec.Ext.TrimStart('.'),
                     AddExtension = true,
                     FileName = fileName,
