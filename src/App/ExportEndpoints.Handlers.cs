@@ -19,7 +19,7 @@ namespace App
         /// Maps each accepted extension to its dialog filter, dialog title, base folder, subfolder
         /// and alternate filter and title; Localizer.Pick chooses the text pair.
         /// </summary>
-        private static readonly Dictionary<string, (string Filter, string What, Environment.SpecialFolder Base, string Sub, string FilterAlt, string WhatAlt)> Kinds = new()
+        private static readonly Dictionary<string, (string Filter, string Title, Environment.SpecialFolder Base, string Sub, string FilterAlt, string TitleAlt)> Kinds = new()
         {
             [Messages.dm()] = (Messages.dN(), Messages.dn(), Environment.SpecialFolder.MyVideos, Messages.dO(), Messages.@do(), Messages.dP()),
             [Messages.dp()] = (Messages.dQ(), Messages.dn(), Environment.SpecialFolder.MyVideos, Messages.dO(), Messages.dq(), Messages.dP()),
@@ -33,7 +33,7 @@ namespace App
             [Messages.Cd()] = (Messages.Eh(), Messages.EI(), Environment.SpecialFolder.MyDocuments, Path.Combine(Messages.dO(), Messages.Ei()), Messages.EJ(), Messages.Ej())
         };
 
-        private static readonly Dictionary<string, (string Product, string Messages, string Instructions)> LicensedExt = new()
+        private static readonly Dictionary<string, (string Product, string Message, string MessageAlt)> LicensedExt = new()
         {
             [Messages.Cd()] = (Messages.EK(), Messages.Ek(), Messages.EL())
         };
@@ -53,7 +53,7 @@ namespace App
                 {
                     [Messages.BT()] = false,
                     [Messages.FF()] = lic.Product,
-                    [Messages.aw()] = Localizer.Pick(lic.Messages, lic.Instructions)
+                    [Messages.aw()] = Localizer.Pick(lic.Message, lic.MessageAlt)
                 }.ToJsonString();
                 return Results.Text(blocked, Messages.bZ());
             }
@@ -80,7 +80,7 @@ namespace App
 
                 // The last folder is remembered per dialog title, so extensions that share a title
                 // share a folder.
-                _lastDir.TryGetValue(kind.What, out var start);
+                _lastDir.TryGetValue(kind.Title, out var start);
                 if (string.IsNullOrWhiteSpace(start) || !Directory.Exists(start))
                     start = Path.Combine(Environment.GetFolderPath(kind.Base), kind.Sub);
 
@@ -96,7 +96,7 @@ namespace App
                         AddExtension = true,
                         FileName = file,
                         InitialDirectory = start,
-                        Title = Localizer.Pick(kind.What, kind.WhatAlt),
+                        Title = Localizer.Pick(kind.Title, kind.TitleAlt),
                         OverwritePrompt = true
                     };
                     return dlg.ShowDialog(Owner) == DialogResult.OK ? dlg.FileName : null;
@@ -113,11 +113,11 @@ namespace App
                 if (!string.Equals(Path.GetExtension(picked), Messages.DO() + ext, StringComparison.OrdinalIgnoreCase))
                 {
                     picked += Messages.DO() + ext;
-                    if (File.Exists(picked) && !OnUiThread(() => SaveFileEndpoints.ConfirmReplace(Owner, picked, Localizer.Pick(kind.What, kind.WhatAlt))))
+                    if (File.Exists(picked) && !OnUiThread(() => SaveFileEndpoints.ConfirmReplace(Owner, picked, Localizer.Pick(kind.Title, kind.TitleAlt))))
                         return Results.Json(new FlagResult<bool, bool>(false, true));
                 }
 
-                _lastDir[kind.What] = Path.GetDirectoryName(picked)!;
+                _lastDir[kind.Title] = Path.GetDirectoryName(picked)!;
                 path = picked;
             }
 
