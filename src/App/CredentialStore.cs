@@ -34,8 +34,7 @@ namespace App
                 // The file is reread under the lock on every call, so each write saves what was
                 // loaded plus one change.
                 var store = Load();
-                var key = Key(service, account);
-                var node = store[key] as JsonValue;
+                var node = store[Key(service, account)] as JsonValue;
                 if (node == null || !node.TryGetValue(out string protectedBase64))
                     return null;
                 try

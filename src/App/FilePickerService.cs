@@ -44,7 +44,7 @@ internal sealed class FilePickerService
         {
             var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
             if (Owner is null || Owner.IsDisposed) return Results.Json(new { ok = false, files = Array.Empty<object>() });
-            var filter = ИмяФильтра(body);
+            var filter = BuildFilter(body);
             var title = (string?)body?["title"] ?? Localizer.Pick(Resources.Messages.tC(), Resources.Messages.tc());
             // The dialog must run on the form's UI thread. The request thread waits here until the
             // user closes it.
@@ -60,7 +60,7 @@ internal sealed class FilePickerService
             // Registration times use UtcNow, so the one-hour cutoff uses it too.
             foreach (var k in _picked.Where(kv => kv.Value.at < DateTime.UtcNow.AddHours(-1)).Select(kv => kv.Key).ToList()) _picked.TryRemove(k, out _);
             // Paths that no longer exist are left out of the result and get no token.
-            return Results.Json(new { files = paths.Where(File.Exists).Select(Рег).ToList() });
+            return Results.Json(new { files = paths.Where(File.Exists).Select(Register).ToList() });
         });
 
         app.MapGet("/file/bytes", async (HttpContext ctx, [Microsoft.AspNetCore.Mvc.FromQuery(Name = "id")] string? id) =>
@@ -73,7 +73,7 @@ internal sealed class FilePickerService
         });
     }
 
-    private object Рег(string path)
+    private object Register(string path)
     {
         var token = Guid.NewGuid().ToString(Resources.Messages.Ci());
         _picked[token] = (path, DateTime.UtcNow);
@@ -88,21 +88,21 @@ internal sealed class FilePickerService
     /// Turn the model's filter list [{desc:'Images', exts:['.jpg']}] into a WinForms dialog filter:
     /// a combined entry for all listed extensions first, then one entry per group, then "all files".
     /// </summary>
-    static string ИмяФильтра(JsonObject? body)
+    static string BuildFilter(JsonObject? body)
     {
         var entries = new List<(string label, string pattern)>();
         var all = new List<string>();
         var arr = body?["filter"] as JsonArray ?? new JsonArray();
         // An accepted extension starts with a dot and is under 20 characters, for example ".jpg".
         // "jpg" is rejected.
-        static bool исп(string? t) =>
+        static bool IsAcceptedExt(string? t) =>
             t != null && t.StartsWith('.') && t.Length < 20 && t.All(c => char.IsLetterOrDigit(c) || c is '*' or '.' or '_');
         foreach (var group in arr.OfType<JsonObject>())
         {
             var exts = group["exts"] as JsonArray ?? new JsonArray();
             // Extensions are lowercased and deduplicated, so ".JPG" and ".jpg" both become
             // "*.jpg".
-            var list = exts.Select(n => (string?)n).Where(исп).Select(t => "*" + t!.ToLowerInvariant()).Distinct().ToList();
+            var list = exts.Select(n => (string?)n).Where(IsAcceptedExt).Select(t => "*" + t!.ToLowerInvariant()).Distinct().ToList();
             // A group with no accepted extension adds no entry.
             if (list.Count == 0) continue;
             entries.Add((Sanitize((string?)group["desc"]) + Resources.Messages.ay() + string.Join(Resources.Messages.cG(), list) + Resources.Messages.cg(),

@@ -151,7 +151,7 @@ internal static class ProfileConverter
         string type,
         double[] values)
     {
-        JsonObject fixture = new()
+        return new JsonObject
         {
             [Resources.Messages.Bu()] = name,
             [Resources.Messages.Bh()] = place,
@@ -161,7 +161,6 @@ internal static class ProfileConverter
             [Resources.Messages.lD()] = values.Length > 4 && values[4] != 0,
             [Resources.Messages.fh()] = !(values.Length > 5) || values[5] != 0
         };
-        return fixture;
     }
 
     private static JsonObject ReadMatrix(
@@ -403,7 +402,7 @@ internal static class ProfileConverter
             {
                 // A header is at least "[]", so the length is never below 2. "[]" gives a section
                 // with an empty name.
-                string sectionName = line.Substring(1, line.Length - 1 - 1).Trim();
+                string sectionName = line.Substring(1, line.Length - 2).Trim();
                 if (!sections.TryGetValue(sectionName, out current))
                     sections[sectionName] = current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
