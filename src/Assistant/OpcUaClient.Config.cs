@@ -16,7 +16,7 @@ internal sealed partial class OpcUaClient : IDisposable
     {
         var pki = Path.Combine(Program.DataDir, "editor-pki");
         // Creates each store directory so the stores exist before validation.
-        string P(string s) { var d = Path.Combine(pki, s); Directory.CreateDirectory(d); return d; }
+        string StoreDir(string name) { var d = Path.Combine(pki, name); Directory.CreateDirectory(d); return d; }
         var cfg = new ApplicationConfiguration
         {
             ApplicationName = "Additive Works Runtime",
@@ -27,15 +27,15 @@ internal sealed partial class OpcUaClient : IDisposable
                 ApplicationCertificate = new CertificateIdentifier
                 {
                     StoreType = "LocalJseX509Store",
-                    StorePath = P("own"),
+                    StorePath = StoreDir("own"),
                     SubjectName = "CN=Additive Works Runtime Editor Client"
                 },
                 TrustedPeerCertificates = new CertificateTrustList
-                { StoreType = "LocalJseX509Store", StorePath = P("trusted") },
+                { StoreType = "LocalJseX509Store", StorePath = StoreDir("trusted") },
                 TrustedIssuerCertificates = new CertificateTrustList
-                { StoreType = "LocalJseX509Store", StorePath = P("issuer") },
+                { StoreType = "LocalJseX509Store", StorePath = StoreDir("issuer") },
                 RejectedCertificateStore = new CertificateTrustList
-                { StoreType = "LocalJseX509Store", StorePath = P("rejected") },
+                { StoreType = "LocalJseX509Store", StorePath = StoreDir("rejected") },
                 AutoAcceptUntrustedCertificates = false,
                 RejectSHA1SignedCertificates = true,
                 MinimumCertificateKeySize = 2048,

@@ -21,7 +21,7 @@ internal sealed partial class OpcUaClient : IDisposable
         try
         {
             await DropSessionAsync();
-            _opts = settings;
+            _settings = settings;
             _endpoint = (settings.Endpoint ?? "").Trim();
             // Anything other than the opc.tcp scheme is rejected before any network call.
             if (!_endpoint.StartsWith("opc.tcp://", StringComparison.OrdinalIgnoreCase))
@@ -35,43 +35,43 @@ internal sealed partial class OpcUaClient : IDisposable
                 if (_config == null) _config = await BuildConfigAsync(); // cert + trust
 
                 String serverUrl = _endpoint;
-                EndpointDescriptionCollection eps;
+                EndpointDescriptionCollection endpoints;
                 // One 8 s token covers both creating the discovery client and listing its
                 // endpoints.
-                using (var ccts = new CancellationTokenSource(8000))
-                using (var dc = await DiscoveryClient.CreateAsync(_config,
-                    new Uri(serverUrl), DiagnosticsMasks.None, ccts.Token))
-                    eps = await dc.GetEndpointsAsync(null, ccts.Token);
-                // On success sderr may still hold the unencrypted-fallback note, which is shown in
+                using (var timeout = new CancellationTokenSource(8000))
+                using (var discovery = await DiscoveryClient.CreateAsync(_config,
+                    new Uri(serverUrl), DiagnosticsMasks.None, timeout.Token))
+                    endpoints = await discovery.GetEndpointsAsync(null, timeout.Token);
+                // On success, note may still hold the unencrypted-fallback text, which is shown in
                 // the ready message.
-                var (epd, sderr) = SelectEndpoint(eps, settings.Security);
-                if (epd == null) { SetState("error_connect", sderr!); return; }
-                epd = CoreClientUtils.SelectEndpoint(_config, new Uri(serverUrl),
-                    new EndpointDescriptionCollection { epd },
-                    epd.SecurityMode != MessageSecurityMode.None, Telemetry);
+                var (endpoint, note) = SelectEndpoint(endpoints, settings.Security);
+                if (endpoint == null) { SetState("error_connect", note!); return; }
+                endpoint = CoreClientUtils.SelectEndpoint(_config, new Uri(serverUrl),
+                    new EndpointDescriptionCollection { endpoint },
+                    endpoint.SecurityMode != MessageSecurityMode.None, Telemetry);
                 var user = (settings.User ?? "").Trim();
-                (String, String)? cred = null;
+                (String, String)? credential = null;
                 IUserIdentity identity;
                 if (user.Length == 0)
                 {
                     // An empty user name means anonymous login, allowed only if the endpoint
                     // offers an anonymous token.
-                    if (!epd.UserIdentityTokens.Any(u => u.TokenType == UserTokenType.Anonymous))
+                    if (!endpoint.UserIdentityTokens.Any(u => u.TokenType == UserTokenType.Anonymous))
                     { SetState("error_connect", Localizer.Pick("Сервер не разрешает анонимный доступ", "Server anonim foydalanishga ruxsat bermaydi")); return; }
                     identity = new UserIdentity(new AnonymousIdentityToken());
                 }
                 else
                 {
-                    var pol = epd.UserIdentityTokens
+                    var tokenPolicy = endpoint.UserIdentityTokens
                                  .FirstOrDefault(u => u.TokenType == UserTokenType.UserName);
-                    if (pol == null)
+                    if (tokenPolicy == null)
                     { SetState("error_connect", Localizer.Pick("Сервер не принимает вход по логину", "Server login orqali kirishni qabul qilmaydi")); return; }
                     // A token policy with no security policy of its own inherits the endpoint's.
-                    var pSec = String.IsNullOrEmpty(pol.SecurityPolicyUri)
-                        ? epd.SecurityPolicyUri : pol.SecurityPolicyUri;
+                    var tokenSecurity = String.IsNullOrEmpty(tokenPolicy.SecurityPolicyUri)
+                        ? endpoint.SecurityPolicyUri : tokenPolicy.SecurityPolicyUri;
                     // Login is refused when both the channel and the token policy are None.
-                    if (epd.SecurityMode == MessageSecurityMode.None
-                        && (pSec == null || pSec == SecurityPolicies.None))
+                    if (endpoint.SecurityMode == MessageSecurityMode.None
+                        && (tokenSecurity == null || tokenSecurity == SecurityPolicies.None))
                     {
                         // tarmoqda parol ochiq kelib qolmasin
                         SetState("error_connect", Localizer.Pick("Вход по логину без шифрования запрещён — выберите Basic256Sha256", "Shifrlashsiz login orqali kirish man qilingan — Basic256Sha256 ni tanlang"));
@@ -80,12 +80,12 @@ internal sealed partial class OpcUaClient : IDisposable
                     var key = _endpoint + "\t" + user;
                     // The password is taken from the typed value first, then the cache for the
                     // same endpoint and user, then the vault.
-                    var pw = !String.IsNullOrEmpty(settings.Password) ? settings.Password
-                        : _pwKey == key && _pw != null ? _pw
+                    var password = !String.IsNullOrEmpty(settings.Password) ? settings.Password
+                        : _passwordKey == key && _password != null ? _password
                         : CredentialStore.Retrieve(_endpoint, user);
-                    if (String.IsNullOrEmpty(pw))
+                    if (String.IsNullOrEmpty(password))
                     { SetState("error_connect", Localizer.Pick($"Пароль для {user} не введён", $"{user} uchun parol kiritilmadi")); return; }
-                    cred = (key, pw);
+                    credential = (key, password);
                     // The vault changes only when a password was typed. With Remember off, any
                     // stored password is removed.
                     if (!String.IsNullOrEmpty(settings.Password))
@@ -93,35 +93,35 @@ internal sealed partial class OpcUaClient : IDisposable
                         if (settings.Remember) CredentialStore.Store(_endpoint, user, settings.Password);
                         else CredentialStore.Remove(_endpoint, user);
                     }
-                    identity = new UserIdentity(user, System.Text.Encoding.UTF8.GetBytes(pw));
+                    identity = new UserIdentity(user, System.Text.Encoding.UTF8.GetBytes(password));
                 }
                 // A server certificate is required for a secured channel and also for any login.
                 Boolean needsCert =
-                    epd.SecurityMode != MessageSecurityMode.None
+                    endpoint.SecurityMode != MessageSecurityMode.None
                     || user.Length > 0;
-                if (needsCert && epd.ServerCertificate is not { Length: > 0 })
+                if (needsCert && endpoint.ServerCertificate is not { Length: > 0 })
                 { SetState("error_connect", Localizer.Pick(ResourceStrings.NoServerCertificate(), ResourceStrings.NoServerCertificateEn())); return; }
                 // May prompt the user. A non-null result is the refusal message.
-                if (needsCert && epd.ServerCertificate is { Length: > 0 } &&
-                    await VetCertificateAsync(epd.ServerCertificate) is { } certErr)
+                if (needsCert && endpoint.ServerCertificate is { Length: > 0 } &&
+                    await VetCertificateAsync(endpoint.ServerCertificate) is { } certErr)
                 { SetState("error_connect", certErr); return; }
-                var cfgEp = new ConfiguredEndpoint(null, epd,
+                var configuredEndpoint = new ConfiguredEndpoint(null, endpoint,
                     EndpointConfiguration.Create(_config));
                 _session = await new DefaultSessionFactory(Telemetry).CreateAsync(
-                    _config, cfgEp, false, "Additive Works Runtime", 60000, identity, null, CancellationToken.None);
+                    _config, configuredEndpoint, false, "Additive Works Runtime", 60000, identity, null, CancellationToken.None);
                 // Cached only after the session was created, so a rejected password is never kept.
-                if (cred != null) { _pwKey = cred.Value.Item1; _pw = cred.Value.Item2; }
+                if (credential != null) { _passwordKey = credential.Value.Item1; _password = credential.Value.Item2; }
                 // New session: the first poll reports every value, and every output is written
                 // again.
                 lock (_lock) { _values.Clear(); _written.Clear(); }
                 SetState("ready", Localizer.Pick(
-                    $"{ResourceStrings.ConnectedPrefix()}{ModeName(epd)}{(user.Length > 0 ? ResourceStrings.UserSeparator() + user : ResourceStrings.AnonymousLabel())}{ResourceStrings.DetailOpen()}{epd.EndpointUrl}{ResourceStrings.DetailClose()}"
-                    + (epd.SecurityMode == MessageSecurityMode.None
-                        ? ResourceStrings.UnencryptedLabel() + (sderr != null ? ResourceStrings.NoteSeparator() + sderr : "")
+                    $"{ResourceStrings.ConnectedPrefix()}{ModeName(endpoint)}{(user.Length > 0 ? ResourceStrings.UserSeparator() + user : ResourceStrings.AnonymousLabel())}{ResourceStrings.DetailOpen()}{endpoint.EndpointUrl}{ResourceStrings.DetailClose()}"
+                    + (endpoint.SecurityMode == MessageSecurityMode.None
+                        ? ResourceStrings.UnencryptedLabel() + (note != null ? ResourceStrings.NoteSeparator() + note : "")
                         : ""),
-                    $"{ResourceStrings.ConnectedPrefixEn()}{ModeName(epd)}{(user.Length > 0 ? ResourceStrings.UserSeparatorEn() + user : ResourceStrings.AnonymousLabelEn())}{ResourceStrings.DetailOpen()}{epd.EndpointUrl}{ResourceStrings.DetailClose()}"
-                    + (epd.SecurityMode == MessageSecurityMode.None
-                        ? ResourceStrings.UnencryptedLabelEn() + (sderr != null ? ResourceStrings.NoteSeparator() + sderr : "")
+                    $"{ResourceStrings.ConnectedPrefixEn()}{ModeName(endpoint)}{(user.Length > 0 ? ResourceStrings.UserSeparatorEn() + user : ResourceStrings.AnonymousLabelEn())}{ResourceStrings.DetailOpen()}{endpoint.EndpointUrl}{ResourceStrings.DetailClose()}"
+                    + (endpoint.SecurityMode == MessageSecurityMode.None
+                        ? ResourceStrings.UnencryptedLabelEn() + (note != null ? ResourceStrings.NoteSeparator() + note : "")
                         : "")));
                 _loop = new CancellationTokenSource();
                 _ = Task.Run(PollLoop);
@@ -212,11 +212,11 @@ internal sealed partial class OpcUaClient : IDisposable
         if (ex is ServiceResultException sre)
         {
             uint code = sre.StatusCode;
-            if (code == 0x808A0000 || code == 0x80830000 || code == 0x80AC0000)
+            if (code == StatusCodes.BadNotConnected || code == 0x80830000 || code == 0x80AC0000)
                 return Localizer.Pick(ResourceStrings.ServerUnreachable(), ResourceStrings.ServerUnreachableEn());
             if (code == 0x80210000 || code == 0x80200000 || code == 0x801F0000)
                 return Localizer.Pick(ResourceStrings.LoginRejected(), ResourceStrings.LoginRejectedEn());
-            if (code == 0x801A0000 || code == 0x80130000)
+            if (code == StatusCodes.BadCertificateUntrusted || code == StatusCodes.BadSecurityChecksFailed)
                 return Localizer.Pick(ResourceStrings.CertificateRejected(), ResourceStrings.CertificateRejectedEn());
             if (code == 0x80160000)
                 return Localizer.Pick(ResourceStrings.HostNameMismatch(), ResourceStrings.HostNameMismatchEn());

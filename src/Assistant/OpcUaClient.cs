@@ -19,16 +19,16 @@ internal sealed partial class OpcUaClient : IDisposable
     /// Settings from the last ConnectAsync call. After a poll failure the loop reconnects with a
     /// copy of these, with the password cleared.
     /// </summary>
-    private ConnectionSettings? _opts;
+    private ConnectionSettings? _settings;
     /// <summary>
-    /// Key is endpoint, a tab, then user name. It identifies whose password is cached in _pw.
+    /// Key is endpoint, a tab, then user name. It identifies whose password is cached in _password.
     /// </summary>
-    private string? _pwKey;
+    private string? _passwordKey;
     /// <summary>
     /// Set only after a session was created with this password, so automatic reconnects can log in
     /// without the password being typed again.
     /// </summary>
-    private string? _pw;
+    private string? _password;
     private readonly Action<JsonObject> _send;
     private readonly Func<string, RobotSession?> _sessionOf;
     private ApplicationConfiguration? _config;
@@ -234,7 +234,7 @@ internal sealed partial class OpcUaClient : IDisposable
                 try { await Task.Delay(3000, ct); } catch { return; }
                 // With a null password, ConnectAsync uses the cached password or the vault and
                 // leaves the vault unchanged.
-                var again = _opts! with { Password = null };
+                var again = _settings! with { Password = null };
                 _ = Task.Run(() => ConnectAsync(again));
                 return;
             }
