@@ -33,7 +33,7 @@ internal sealed class PackageManager(AppSettings settings) : IDisposable
     public bool HasInstalledDir(string pkg) => Directory.Exists(Path.Combine(PackagesRoot, pkg));
 
     /// <summary>The installed package's version, or null when it has none.</summary>
-    public string? ReadInstalledDir(string pkg)
+    public string? ReadInstalledVersion(string pkg)
     {
         var file = Path.Combine(PackagesRoot, pkg, "version");
         return File.Exists(file) ? File.ReadAllText(file).Trim() : null;
