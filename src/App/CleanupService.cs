@@ -8,7 +8,7 @@ namespace App;
 
 /// <summary>Cache cleanup: the tiered disk cap over the work caches, the post-install
 /// sweep, and the cache endpoints that measure, clear and open each cache folder.</summary>
-internal sealed class CleanupService(PackageManager nv) {
+internal sealed class CleanupService(PackageManager packages) {
     // The work caches are capped at 5 GB.
     private const long WorkCapBytes = 5 * 1024L * 1024 * 1024;
     // How many kit install logs to keep; the rest are pruned.
@@ -86,8 +86,8 @@ internal sealed class CleanupService(PackageManager nv) {
                 foreach (var f in new DirectoryInfo(d).EnumerateFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).Skip(KeepKitLogs).ToList()) {
                     // The length is read before deleting because it can't be read once the file is
                     // gone.
-                    var sz = f.Length;
-                    if (TryDelete(f)) freed += sz;
+                    var length = f.Length;
+                    if (TryDelete(f)) freed += length;
                 }
         // These folders are removed whole on every run, whatever their age and whatever the cap.
         foreach (var dir in CandidateDirectories()) {
@@ -148,18 +148,18 @@ internal sealed class CleanupService(PackageManager nv) {
 
     /// <summary>Every cache path the UI manager measures and, where allowed, offers to clear.</summary>
     private IEnumerable<CacheEntry> Items() {
-        yield return new(Resources.Messages.XR(), Resources.Messages.XO(), [Path.Combine(nv.WorkDir, "calc"), Path.Combine(nv.WorkDir, "vectors")], true);
+        yield return new(Resources.Messages.XR(), Resources.Messages.XO(), [Path.Combine(packages.WorkDir, "calc"), Path.Combine(packages.WorkDir, "vectors")], true);
         yield return new(Resources.Messages.Xr(), Resources.Messages.XO(), [CadTemp, FreeCadTemp], true);
         yield return new(Resources.Messages.XP(), Resources.Messages.XS(),
-            new[] { Path.Combine(nv.WorkDir, "installs") }.Concat(CandidateDirectories()).ToArray(), true);
-        yield return new(Resources.Messages.Xs(), Resources.Messages.XS(), [nv.WarpDir], true);
+            new[] { Path.Combine(packages.WorkDir, "installs") }.Concat(CandidateDirectories()).ToArray(), true);
+        yield return new(Resources.Messages.Xs(), Resources.Messages.XS(), [packages.WarpDir], true);
         // Only clearable when the window is a MainForm, which is what the cast in Clear relies on.
         yield return new(Resources.Messages.Xo(), Resources.Messages.XS(), [Path.Combine(Program.DataDir, Resources.Messages.uV())],
             Program.Window is MainForm);
         yield return new(Resources.Messages.cB(), Resources.Messages.XT(), [Path.Combine(Program.DataDir, Resources.Messages.cB())], false);
         foreach (var pkg in PackageManager.Packages)
-            if (nv.HasInstalledDir(pkg))
-                yield return new(Resources.Messages.Xt() + pkg, Resources.Messages.Xn(), [Path.Combine(nv.PackagesRoot, pkg)], true);
+            if (packages.HasInstalledDir(pkg))
+                yield return new(Resources.Messages.Xt() + pkg, Resources.Messages.Xn(), [Path.Combine(packages.PackagesRoot, pkg)], true);
         yield return new(Resources.Messages.XU(), Resources.Messages.aC(), [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Autodesk")], false);
         yield return new(Resources.Messages.Xu(), Resources.Messages.aC(), [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Autodesk")], false);
         yield return new(Resources.Messages.XV(), Resources.Messages.aC(), [Path.Combine(Docs, "Autodesk", Resources.Messages.qG())], false);
@@ -198,7 +198,7 @@ internal sealed class CleanupService(PackageManager nv) {
             var freed = Measure(item.Dirs).bytes; // measured by actual count, not the possibly stale prior size
             var group = item.Group;
             if (group == Resources.Messages.Xn()) {
-                nv.Uninstall(key.Substring(4));
+                packages.Uninstall(key.Substring(4));
             } else if (group == Resources.Messages.XO()) {
                 // Only entries older than ten minutes go, so an evaluation that is running keeps
                 // its files.
@@ -213,7 +213,7 @@ internal sealed class CleanupService(PackageManager nv) {
                 foreach (var exe in key == Resources.Messages.XP()
                              ? new[] { Resources.Messages.pT(), Resources.Messages.PV() }
                              : new[] { Resources.Messages.pT(), Resources.Messages.pU() })
-                    nv.StopService(exe); // release the folders first
+                    packages.StopService(exe); // release the folders first
                 // Delete failures are ignored here; whatever is left shows up in the after
                 // measurement.
                 foreach (var dir in item.Dirs.Where(Directory.Exists)) TryDelete(new DirectoryInfo(dir));
@@ -232,7 +232,7 @@ internal sealed class CleanupService(PackageManager nv) {
         try {
             Process.Start(new ProcessStartInfo(Resources.Messages.GC(), Resources.Messages.bQ() + dir + Resources.Messages.bQ()) { UseShellExecute = true });
         } catch (Exception ex) { return Results.Json(new ErrorResult<bool, string>(false, ex.Message)); }
-        return Results.Json(new FlagResult2<bool>(true));
+        return Results.Json(new OkFlagResult<bool>(true));
     }
 
     private sealed record CacheEntry(string Key, string Group, string[] Dirs, bool Clear);

@@ -8,4 +8,4 @@ internal sealed record SampleMissingResult<TSuccess, TPath, TError>(TSuccess Suc
 internal sealed record SampleResult<TSuccess, TPath, TContent>(TSuccess Success, TPath Path, TContent Content);
 internal sealed record ErrorResult<TOk, TError>(TOk Ok, TError Error);
 internal sealed record ValueResult<TOk, TFreed>(TOk Ok, TFreed Freed);
-internal sealed record FlagResult2<TOk>(TOk Ok);
+internal sealed record OkFlagResult<TOk>(TOk Ok);
