@@ -118,7 +118,7 @@ namespace App
     }
 
     // Namensfeld aus der Antwort des Servers; null bei Fehler.
-    public async Task<string> GetFirstNameAsync(CancellationToken ct = default(CancellationToken))
+    public async Task<string> GetCurrentNameAsync(CancellationToken ct = default(CancellationToken))
     {
       var response = await this.GetAsync(Resources.Messages.YY(), ct).ConfigureAwait(false);
       return response.Ok ? (string)response.Json?[Resources.Messages.Bu()] : null;

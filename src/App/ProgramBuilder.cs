@@ -31,7 +31,7 @@ internal static class ProgramBuilder
         ApiClient api, string program)
     {
         List<string> names = await api.GetNamesAsync();
-        string active = await api.GetFirstNameAsync();
+        string active = await api.GetCurrentNameAsync();
         ApiClient.ApiResponse state = await api.GetAsync(Resources.Messages.YA());
 
         // The requested program is used if it exists, else the loaded one if it exists, else the
@@ -168,7 +168,7 @@ internal static class ProgramBuilder
             return Fail(result, Localizer.Pick(Resources.Messages.YE(), Resources.Messages.Ye()));
         }
 
-        string active = await api.GetFirstNameAsync();
+        string active = await api.GetCurrentNameAsync();
         // When no program is requested, the loaded program is used.
         string program = string.IsNullOrEmpty(request.Program) ? active : request.Program;
         if (string.IsNullOrEmpty(program))

@@ -622,7 +622,7 @@ internal sealed class RobotSession : IDisposable
             return;
         }
         if (program == null)
-            program = await _api.GetFirstNameAsync(_stop.Token);
+            program = await _api.GetCurrentNameAsync(_stop.Token);
         if (string.IsNullOrEmpty(program))
             return;
         JsonObject raw = await _api.GetObjectAsync(program, _stop.Token);

@@ -383,7 +383,7 @@ internal sealed class ToolHost
         catch { }
     }
 
-    //  — shared motors —
+    //  — shared helpers —
 
     internal static string ExtractVersion(string text)
     {

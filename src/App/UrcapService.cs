@@ -470,7 +470,7 @@ internal sealed class UrcapService {
             string? current = null;
             using (var cts = new CancellationTokenSource(3000)) {
                 try {
-                    current = await api.GetFirstNameAsync(cts.Token);
+                    current = await api.GetCurrentNameAsync(cts.Token);
                 } catch {
                     /* ohne aktuelles Programm weiter */
                 }

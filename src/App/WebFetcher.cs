@@ -316,7 +316,7 @@ internal sealed class WebFetcher
 
         void Link(string href, string? label)
         {
-            if (list.Count >= 25 || string.IsNullOrWhiteSpace(href) || href.StartsWith(Messages.CY(), StringComparison.OrdinalIgnoreCase))
+            if (list.Count >= TimeoutSec || string.IsNullOrWhiteSpace(href) || href.StartsWith(Messages.CY(), StringComparison.OrdinalIgnoreCase))
                 return;
 
             if (!Uri.TryCreate(baseUri, WebUtility.HtmlDecode(href.Trim()), out var u)
