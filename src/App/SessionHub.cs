@@ -82,7 +82,7 @@ internal sealed class SessionHub : IDisposable
     };
 
     // Report a request for a feature the licence does not allow; true when it was denied.
-    private bool ReportIfDenied(string feature, string req, string ep = null)
+    private bool Notify(string feature, string req, string ep = null)
     {
         if (IsAllowed(feature)) return false;
         var f = global::Buffers.LicenseManager.Features.FirstOrDefault(z => z.Id == feature);
@@ -213,7 +213,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Vf())              // OPC UA: connect
         {
-            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
+            if (Notify(Resources.Messages.rB(), req)) return;
             var opts = new OpcUaClient.ConnectionSettings(
                 (string)m[Resources.Messages.GY()],
                 (string)m[Resources.Messages.VN()] ?? Resources.Messages.EO(),
@@ -274,7 +274,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.Vk())              // OPC UA: browse
         {
-            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
+            if (Notify(Resources.Messages.rB(), req)) return;
             string start = (string)m[Resources.Messages.ev()];
             _ = Task.Run(async () =>
             {
@@ -309,7 +309,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.VH())              // OPC UA: write a node
         {
-            if (ReportIfDenied(Resources.Messages.rB(), req)) return;
+            if (Notify(Resources.Messages.rB(), req)) return;
             string node = (string)m[Resources.Messages.Vq()];
             // The clone detaches the value from the incoming message before it is used in the
             // background task.
@@ -400,7 +400,7 @@ internal sealed class SessionHub : IDisposable
         }
         else if (t == Resources.Messages.af())              // Robot session: secondary command
         {
-            if (ReportIfDenied(Resources.Messages.FI(), req, id)) return;
+            if (Notify(Resources.Messages.FI(), req, id)) return;
             if (!_sessions.TryGetValue(id ?? Resources.Messages.aF(), out RobotSession session))
             {
                 Reply(req, false, Localizer.Pick(Resources.Messages.VY(), Resources.Messages.Vy()));
