@@ -54,8 +54,17 @@ public class RenderJobTests
         }
     }
 
-    internal static Process Service(string packageDir) =>
-        Process.GetProcessesByName(M.PV()).Single(p => p.MainModule!.FileName.StartsWith(packageDir));
+    /// <summary>The package's running service. A job reports rendering just before it starts the service, so this waits
+    /// up to 10 s for the process to appear.</summary>
+    internal static Process Service(string packageDir)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(100))
+        {
+            var service = Process.GetProcessesByName(M.PV()).SingleOrDefault(p => p.MainModule!.FileName.StartsWith(packageDir));
+            if (service != null) return service;
+            if (DateTime.UtcNow > until) throw new InvalidOperationException("The package's service did not start.");
+        }
+    }
 
     [Fact]
     public async Task AnUploadedZipIsRenderedWithProgressItsQualityClampedAndItsResultFetchedOnce()
